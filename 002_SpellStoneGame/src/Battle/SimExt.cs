@@ -1,0 +1,13 @@
+using Godot;
+using SpellStone.Sim.Core;
+
+namespace SpellStone.Game.Battle;
+
+/// <summary>
+/// Converts between Godot and sim vectors, component by component.
+/// </summary>
+public static class SimExt
+{
+    public static Vector2 V(this SpellStone.Sim.Core.Vec2 v) => new(v.X, v.Y);
+    public static SpellStone.Sim.Core.Vec2 S(this Vector2 v) => new(v.X, v.Y);
+}
