@@ -118,7 +118,7 @@ public static class GameAccess
     /// to 4 in the default mission are allowed, e.g. level 3 Heroic is refused.
     /// </summary>
     public static bool CanPlay(bool isIos, bool ownsFullGame, int level,
-        int levelCount, Mission mission = Mission.Default) =>
+        int levelCount, Mission mission = Mission.Campaign) =>
         level >= 1 && level <= levelCount &&
-        (!isIos || ownsFullGame || level <= FreeLevels && mission == Mission.Default);
+        (!isIos || ownsFullGame || level <= FreeLevels && mission == Mission.Campaign);
 }

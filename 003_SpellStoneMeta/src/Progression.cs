@@ -26,7 +26,7 @@ public sealed class RewardSummary
 
     public List<string> NewEncyclopediaEntries { get; init; } = new(); // "enemy:goblin", …
 
-    /// <summary>Which mission ran — <see cref="Mission.Standard"/> outside a Challenge.</summary>
+    /// <summary>Which mission ran — <see cref="Mission.Campaign"/> outside a Challenge.</summary>
     public Mission Mission { get; init; }
 
     /// <summary>True only the very first time this challenge mission was won. Its full
@@ -131,7 +131,7 @@ public static class Progression
     /// Onslaught follows its win.</summary>
     public static bool IsMissionOpen(Profile p, DataCatalog catalog, int levelIndex, Mission mission)
     {
-        if (mission == Mission.Standard) return true;
+        if (mission == Mission.Campaign) return true;
         var level = catalog.Level(levelIndex);
         if (level is null || !Missions.HasChallenges(level)) return false;
         // Levels before 4 offer challenges only once level 4 is completed.
@@ -152,17 +152,17 @@ public static class Progression
     /// are won (or none is open yet).</summary>
     public static Mission NextMission(Profile p, DataCatalog catalog, int levelIndex)
     {
-        if (!IsMissionOpen(p, catalog, levelIndex, Mission.Heroic)) return Mission.Standard;
+        if (!IsMissionOpen(p, catalog, levelIndex, Mission.Heroic)) return Mission.Campaign;
         var prog = p.Level(levelIndex);
         // Heroic is offered until won, then Onslaught until won, then Standard.
-        return prog.HeroicWon ? prog.OnslaughtWon ? Mission.Standard : Mission.Onslaught : Mission.Heroic;
+        return prog.HeroicWon ? prog.OnslaughtWon ? Mission.Campaign : Mission.Onslaught : Mission.Heroic;
     }
 
     /// <summary>Apply a finished battle: subtract consumables used in a win, grant gems/XP/unlocks,
     /// and mark the reveal beat when a first clear lands mid-chapter. <paramref name="heroId"/> is
     /// the hero that fought.</summary>
     public static RewardSummary ApplyBattleResult(Profile p, DataCatalog catalog,
-        int levelIndex, BattleResult result, string heroId, Mission mission = Mission.Standard)
+        int levelIndex, BattleResult result, string heroId, Mission mission = Mission.Campaign)
     {
         // Taken before any progress changes so that NewUpgradePoints reports only what this battle
         // added.
@@ -195,7 +195,7 @@ public static class Progression
         var newStars = 0;
         var gems = 0;
         var missionFirst = false;
-        if (result.Won && mission != Mission.Standard)
+        if (result.Won && mission != Mission.Campaign)
         {
             // A challenge win still counts as a win, but it leaves stars, best lives and
             // completion as they are.

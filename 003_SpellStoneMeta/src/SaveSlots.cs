@@ -22,11 +22,11 @@ public sealed class SaveSlots
     public Profile Load(int slot) => Open(slot).Profile;
     public (SlotState State, Profile? Profile) Open(int slot)
     {
-        string current = storage.Read(FileName(slot));
+        string? current = storage.Read(FileName(slot));
         var (state, profile) = Parse(current);
         if (state is SlotState.Ok or SlotState.Newer) return (state, profile);
         // Current damaged or gone: fall back to the backup written by the last successful save.
-        string backup = storage.Read(BackupName(slot));
+        string? backup = storage.Read(BackupName(slot));
         var (backupState, recovered) = Parse(backup);
         // A newer backup stays Newer even when the current file is damaged, so a recovery never
         // rolls the slot back to an older format.
@@ -35,13 +35,13 @@ public sealed class SaveSlots
             return (state == SlotState.Empty && string.IsNullOrWhiteSpace(backup) ? SlotState.Empty : SlotState.Damaged, null);
         // Quarantine the original bytes before overwriting.
         if (!string.IsNullOrWhiteSpace(current)) SetAside(slot, current!);
-        storage.Write(FileName(slot), backup);
+        storage.Write(FileName(slot), backup!);
         return (SlotState.Recovered, recovered);
     }
 
     public bool Save(int slot, Profile profile)
     {
-        string current = storage.Read(FileName(slot));
+        string? current = storage.Read(FileName(slot));
         SlotState state = Parse(current).State;
         if (state == SlotState.Newer) return false;
         // The backup is refreshed only from a current file that parsed cleanly. If that write
@@ -58,14 +58,14 @@ public sealed class SaveSlots
     /// Only damaged contents are set aside before removal. A readable slot and its backup are
     /// deleted outright.
     /// </summary>
-    public void Delete(int slot) { string current = storage.Read(FileName(slot)); if (current is { Length: > 0 } && Parse(current).State == SlotState.Damaged) SetAside(slot, current); storage.Delete(FileName(slot)); storage.Delete(BackupName(slot)); }
+    public void Delete(int slot) { string? current = storage.Read(FileName(slot)); if (current is { Length: > 0 } && Parse(current).State == SlotState.Damaged) SetAside(slot, current); storage.Delete(FileName(slot)); storage.Delete(BackupName(slot)); }
 
     public SlotSummary? Summary(int slot)
     {
         var (state, profile) = Open(slot);
         if (state == SlotState.Empty) return null;
         if (profile == null)
-            return new SlotSummary(slot, Difficulty.Standard, 0, 0, catalog.Levels.Count * 3, 0, "", DateTime.MinValue, 0, state);
+            return new SlotSummary(slot, Difficulty.Normal, 0, 0, catalog.Levels.Count * 3, 0, "", DateTime.MinValue, 0, state);
         return new SlotSummary(slot, profile.Difficulty, profile.Levels.Values.Count(l => l.Completed), Progression.TotalStars(profile),
             catalog.Levels.Count * 3, profile.Gems, profile.SelectedHero, profile.LastPlayedUtc, profile.PlaySeconds,
             state, Achievements.Highest(profile));

@@ -326,9 +326,9 @@ public sealed class AutoPlayer
         {
             bool flying = sim.PathDefs[p].Flying;
             if (flying && !tower.TargetsAir) continue;
-            // Flying path samples weigh 4 for physical towers and 0.5 for others that can target
+            // Flying path samples weigh 4 for arrow towers and 0.5 for others that can target
             // air.
-            float weight = flying ? (tower.DamageType == DamageType.Physical ? 4f :
+            float weight = flying ? (tower.DamageType == DamageType.Arrow ? 4f :
                 0.5f) : 1f;
             var path = sim.Paths[p];
             for (float d = 0; d < path.Length; d += 40)

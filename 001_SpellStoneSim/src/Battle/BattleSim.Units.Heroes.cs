@@ -300,7 +300,7 @@ public sealed partial class BattleSim
   {
     bool hero = u.Kind == UnitKind.Hero;
     bool magic = hero && u.DamageType != DamageType.Arrow;
-    var p = RentProjectile(hero ? (magic ? ProjectileKind.HeroMagic : ProjectileKind.HeroArrow) : ProjectileKind.SoldierBow,
+    var p = RentProjectile(hero ? (magic ? ProjectileKind.HeroBolt : ProjectileKind.HeroArrow) : ProjectileKind.ThrownSpear,
                            u.Visual, u.Pos + new Vec2(0f, -40f));
     p.Homing = true;
     p.Target = target;

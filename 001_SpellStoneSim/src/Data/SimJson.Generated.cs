@@ -7,7 +7,6 @@ namespace SpellStone.Sim.Data
     using global::System.Globalization;
     using global::System.Text.Json;
     using global::System.Text.Json.Serialization;
-    using global::System.Text.Json.Serialization.Converters;
     using global::System.Text.Json.Serialization.Metadata;
     using global::System.Text.Json.Nodes;
     using global::System.Diagnostics.CodeAnalysis;

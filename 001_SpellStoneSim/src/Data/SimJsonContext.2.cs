@@ -304,7 +304,7 @@ namespace SpellStone.Sim.Data
                 // name. A numeric value in the file is accepted only if that converter's defaults
                 // allow integers. Renaming an enum member breaks existing files that use the old
                 // name.
-                global::System.Text.Json.Serialization.JsonConverter converter = ExpandConverter(typeof(global::SpellStone.Sim.Data.HeroSpecialKind), new global::System.Text.Json.Serialization.JsonStringEnumConverter<global::SpellStone.Sim.Data.HeroSpecialKind>(), options, emitNullCheck: true);
+                global::System.Text.Json.Serialization.JsonConverter converter = ExpandConverter(typeof(global::SpellStone.Sim.Data.HeroSpecialKind), new global::System.Text.Json.Serialization.JsonStringEnumConverter<global::SpellStone.Sim.Data.HeroSpecialKind>(), options);
                 jsonTypeInfo = global::System.Text.Json.Serialization.Metadata.JsonMetadataServices.CreateValueInfo<global::SpellStone.Sim.Data.HeroSpecialKind>(options, converter);
             }
 

@@ -7,29 +7,17 @@
 
 namespace SpellStone.Sim.Data
 {
-    // Context that maps the sim's definition types to and from JSON. The options below apply to
-    // every type listed. Names are camel-cased (for example "LivesCost" becomes "livesCost"),
-    // enums are read and written as their names, comments and trailing commas in input are skipped
-    // instead of failing, and output is indented.
+    // Context that maps the sim's definition types to and from JSON. The options declared in
+    // SimJsonContext.5.cs apply to every type listed there. Names are camel-cased (for example
+    // "LivesCost" becomes "livesCost"), enums are read and written as their names, comments and
+    // trailing commas in input are skipped instead of failing, and output is indented.
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Text.Json.SourceGeneration", "8.0.13.2707")]
-    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::System.Collections.Generic.List<global::EnemyDef>))]
-    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::System.Collections.Generic.List<global::TowerDef>))]
-    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::System.Collections.Generic.List<global::HeroDef>))]
-    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::System.Collections.Generic.List<global::PowerupDef>))]
-    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::System.Collections.Generic.List<global::ConsumableDef>))]
-    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::System.Collections.Generic.List<global::UpgradeLineDef>))]
-    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::System.Collections.Generic.List<global::DifficultyDef>))]
-    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::LevelDef))]
-    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::WorldMapDef))]
-    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::System.Collections.Generic.Dictionary<string, global::MissionTuneDef>))]
-    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::System.Collections.Generic.Dictionary<string, global::System.Collections.Generic.Dictionary<string, string[]>>))]
-    [global::System.Text.Json.Serialization.JsonSourceGenerationOptions(PropertyNamingPolicy = global::System.Text.Json.Serialization.JsonKnownNamingPolicy.CamelCase, UseStringEnumConverter = true, ReadCommentHandling = global::System.Text.Json.JsonCommentHandling.Skip, AllowTrailingCommas = true, WriteIndented = true)]
     public partial class SimJsonContext : global::System.Text.Json.Serialization.JsonSerializerContext, global::System.Text.Json.Serialization.Metadata.IJsonTypeInfoResolver
     {
         // Writes an EnemyDef as a single JSON object using precomputed property names. Writing
         // does not use the per-property metadata, so a property added to EnemyDef must also be
         // written here or it never reaches the output.
-        private void EnemyDefSerializeHandler(global::System.Text.Json.Utf8JsonWriter writer, global::EnemyDef value)
+        private void EnemyDefSerializeHandler(global::System.Text.Json.Utf8JsonWriter writer, global::SpellStone.Sim.Data.EnemyDef value)
         {
             // A null definition becomes the JSON literal null rather than an empty object. Nested
             // handlers rely on this to write null for absent children.
@@ -125,28 +113,28 @@ namespace SpellStone.Sim.Data
         /// Defines the source generated JSON serialization contract metadata for a given type.
         /// </summary>
         #pragma warning disable 8769
-        public global::System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::HeroDef> HeroDef
+        public global::System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::SpellStone.Sim.Data.HeroDef> HeroDef
         #pragma warning restore 8769
         {
             // The first access resolves the metadata through Options and caches it in the field.
             // Later accesses reuse the cached instance.
-            get => _HeroDef ??= (global::System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::HeroDef>)Options.GetTypeInfo(typeof(global::HeroDef));
+            get => _HeroDef ??= (global::System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::SpellStone.Sim.Data.HeroDef>)Options.GetTypeInfo(typeof(global::SpellStone.Sim.Data.HeroDef));
         }
         
         // Builds the HeroDef metadata. The constructor creator, the property list and the
         // serialize handler together define how a hero is read and written.
-        private global::System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::HeroDef> Create_HeroDef(global::System.Text.Json.JsonSerializerOptions options)
+        private global::System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::SpellStone.Sim.Data.HeroDef> Create_HeroDef(global::System.Text.Json.JsonSerializerOptions options)
         {
             // If the options carry a custom converter for HeroDef, that converter's metadata is
             // used and the object description below is skipped entirely.
-            if (!TryGetTypeInfoForRuntimeCustomConverter<global::HeroDef>(options, out global::System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::HeroDef> jsonTypeInfo))
+            if (!TryGetTypeInfoForRuntimeCustomConverter<global::SpellStone.Sim.Data.HeroDef>(options, out global::System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::SpellStone.Sim.Data.HeroDef> jsonTypeInfo))
             {
                 // ObjectCreator is null because a hero is created only through the parameterized
                 // creator, once the required values have been collected.
-                global::System.Text.Json.Serialization.Metadata.JsonObjectInfoValues<global::HeroDef> objectInfo = new()
+                global::System.Text.Json.Serialization.Metadata.JsonObjectInfoValues<global::SpellStone.Sim.Data.HeroDef> objectInfo = new()
                 {
                     ObjectCreator = null,
-                    ObjectWithParameterizedConstructorCreator = static args => new global::HeroDef(){ Id = (string)args[0], Name = (string)args[1], Special = (global::HeroSpecialDef)args[2] },
+                    ObjectWithParameterizedConstructorCreator = static args => new global::SpellStone.Sim.Data.HeroDef(){ Id = (string)args[0], Name = (string)args[1], Special = (global::SpellStone.Sim.Data.HeroSpecialDef)args[2] },
                     PropertyMetadataInitializer = _ => HeroDefPropInit(options),
                     ConstructorParameterMetadataInitializer = HeroDefCtorParamInit,
                     SerializeHandler = HeroDefSerializeHandler
@@ -154,7 +142,7 @@ namespace SpellStone.Sim.Data
         
                 // Combines the creator, the property metadata and the serialize handler into one
                 // contract for HeroDef.
-                jsonTypeInfo = global::System.Text.Json.Serialization.Metadata.JsonMetadataServices.CreateObjectInfo<global::HeroDef>(options, objectInfo);
+                jsonTypeInfo = global::System.Text.Json.Serialization.Metadata.JsonMetadataServices.CreateObjectInfo<global::SpellStone.Sim.Data.HeroDef>(options, objectInfo);
                 // Default number handling means a hero's numeric fields must be JSON numbers. A
                 // quoted value such as "12" fails to read.
                 jsonTypeInfo.NumberHandling = default;
@@ -182,10 +170,10 @@ namespace SpellStone.Sim.Data
                 IsProperty = true,
                 IsPublic = true,
                 IsVirtual = false,
-                DeclaringType = typeof(global::HeroDef),
+                DeclaringType = typeof(global::SpellStone.Sim.Data.HeroDef),
                 Converter = null,
-                Getter = static obj => ((global::HeroDef)obj).Id,
-                Setter = static (obj, value) => ((global::HeroDef)obj).Id = value!,
+                Getter = static obj => ((global::SpellStone.Sim.Data.HeroDef)obj).Id,
+                Setter = static (obj, value) => ((global::SpellStone.Sim.Data.HeroDef)obj).Id = value!,
                 IgnoreCondition = default,
                 HasJsonInclude = false,
                 IsExtensionData = false,
@@ -205,10 +193,10 @@ namespace SpellStone.Sim.Data
                 IsProperty = true,
                 IsPublic = true,
                 IsVirtual = false,
-                DeclaringType = typeof(global::HeroDef),
+                DeclaringType = typeof(global::SpellStone.Sim.Data.HeroDef),
                 Converter = null,
-                Getter = static obj => ((global::HeroDef)obj).Name,
-                Setter = static (obj, value) => ((global::HeroDef)obj).Name = value!,
+                Getter = static obj => ((global::SpellStone.Sim.Data.HeroDef)obj).Name,
+                Setter = static (obj, value) => ((global::SpellStone.Sim.Data.HeroDef)obj).Name = value!,
                 IgnoreCondition = default,
                 HasJsonInclude = false,
                 IsExtensionData = false,
@@ -226,10 +214,10 @@ namespace SpellStone.Sim.Data
                 IsProperty = true,
                 IsPublic = true,
                 IsVirtual = false,
-                DeclaringType = typeof(global::HeroDef),
+                DeclaringType = typeof(global::SpellStone.Sim.Data.HeroDef),
                 Converter = null,
-                Getter = static obj => ((global::HeroDef)obj).Title,
-                Setter = static (obj, value) => ((global::HeroDef)obj).Title = value!,
+                Getter = static obj => ((global::SpellStone.Sim.Data.HeroDef)obj).Title,
+                Setter = static (obj, value) => ((global::SpellStone.Sim.Data.HeroDef)obj).Title = value!,
                 IgnoreCondition = default,
                 HasJsonInclude = false,
                 IsExtensionData = false,
@@ -247,10 +235,10 @@ namespace SpellStone.Sim.Data
                 IsProperty = true,
                 IsPublic = true,
                 IsVirtual = false,
-                DeclaringType = typeof(global::HeroDef),
+                DeclaringType = typeof(global::SpellStone.Sim.Data.HeroDef),
                 Converter = null,
-                Getter = static obj => ((global::HeroDef)obj).Description,
-                Setter = static (obj, value) => ((global::HeroDef)obj).Description = value!,
+                Getter = static obj => ((global::SpellStone.Sim.Data.HeroDef)obj).Description,
+                Setter = static (obj, value) => ((global::SpellStone.Sim.Data.HeroDef)obj).Description = value!,
                 IgnoreCondition = default,
                 HasJsonInclude = false,
                 IsExtensionData = false,
@@ -266,10 +254,10 @@ namespace SpellStone.Sim.Data
                 IsProperty = true,
                 IsPublic = true,
                 IsVirtual = false,
-                DeclaringType = typeof(global::HeroDef),
+                DeclaringType = typeof(global::SpellStone.Sim.Data.HeroDef),
                 Converter = null,
-                Getter = static obj => ((global::HeroDef)obj).Ranged,
-                Setter = static (obj, value) => ((global::HeroDef)obj).Ranged = value,
+                Getter = static obj => ((global::SpellStone.Sim.Data.HeroDef)obj).Ranged,
+                Setter = static (obj, value) => ((global::SpellStone.Sim.Data.HeroDef)obj).Ranged = value,
                 IgnoreCondition = default,
                 HasJsonInclude = false,
                 IsExtensionData = false,
@@ -285,10 +273,10 @@ namespace SpellStone.Sim.Data
                 IsProperty = true,
                 IsPublic = true,
                 IsVirtual = false,
-                DeclaringType = typeof(global::HeroDef),
+                DeclaringType = typeof(global::SpellStone.Sim.Data.HeroDef),
                 Converter = null,
-                Getter = static obj => ((global::HeroDef)obj).HitsAir,
-                Setter = static (obj, value) => ((global::HeroDef)obj).HitsAir = value,
+                Getter = static obj => ((global::SpellStone.Sim.Data.HeroDef)obj).HitsAir,
+                Setter = static (obj, value) => ((global::SpellStone.Sim.Data.HeroDef)obj).HitsAir = value,
                 IgnoreCondition = default,
                 HasJsonInclude = false,
                 IsExtensionData = false,
@@ -301,15 +289,15 @@ namespace SpellStone.Sim.Data
         
             // Typed as the enum, so the string enum option applies and the value is read from its
             // name.
-            var info6 = new global::System.Text.Json.Serialization.Metadata.JsonPropertyInfoValues<global::DamageType>()
+            var info6 = new global::System.Text.Json.Serialization.Metadata.JsonPropertyInfoValues<global::SpellStone.Sim.Data.DamageType>()
             {
                 IsProperty = true,
                 IsPublic = true,
                 IsVirtual = false,
-                DeclaringType = typeof(global::HeroDef),
+                DeclaringType = typeof(global::SpellStone.Sim.Data.HeroDef),
                 Converter = null,
-                Getter = static obj => ((global::HeroDef)obj).DamageType,
-                Setter = static (obj, value) => ((global::HeroDef)obj).DamageType = value,
+                Getter = static obj => ((global::SpellStone.Sim.Data.HeroDef)obj).DamageType,
+                Setter = static (obj, value) => ((global::SpellStone.Sim.Data.HeroDef)obj).DamageType = value,
                 IgnoreCondition = default,
                 HasJsonInclude = false,
                 IsExtensionData = false,
@@ -319,7 +307,7 @@ namespace SpellStone.Sim.Data
             };
         
             // A name that is not a member of DamageType fails to read.
-            properties[6] = global::System.Text.Json.Serialization.Metadata.JsonMetadataServices.CreatePropertyInfo<global::DamageType>(options, info6);
+            properties[6] = global::System.Text.Json.Serialization.Metadata.JsonMetadataServices.CreatePropertyInfo<global::SpellStone.Sim.Data.DamageType>(options, info6);
         
             // Read as a float, so integer JSON such as 100 is accepted and widened.
             var info7 = new global::System.Text.Json.Serialization.Metadata.JsonPropertyInfoValues<float>()
@@ -327,10 +315,10 @@ namespace SpellStone.Sim.Data
                 IsProperty = true,
                 IsPublic = true,
                 IsVirtual = false,
-                DeclaringType = typeof(global::HeroDef),
+                DeclaringType = typeof(global::SpellStone.Sim.Data.HeroDef),
                 Converter = null,
-                Getter = static obj => ((global::HeroDef)obj).Hp,
-                Setter = static (obj, value) => ((global::HeroDef)obj).Hp = value,
+                Getter = static obj => ((global::SpellStone.Sim.Data.HeroDef)obj).Hp,
+                Setter = static (obj, value) => ((global::SpellStone.Sim.Data.HeroDef)obj).Hp = value,
                 IgnoreCondition = default,
                 HasJsonInclude = false,
                 IsExtensionData = false,
@@ -346,10 +334,10 @@ namespace SpellStone.Sim.Data
                 IsProperty = true,
                 IsPublic = true,
                 IsVirtual = false,
-                DeclaringType = typeof(global::HeroDef),
+                DeclaringType = typeof(global::SpellStone.Sim.Data.HeroDef),
                 Converter = null,
-                Getter = static obj => ((global::HeroDef)obj).Damage,
-                Setter = static (obj, value) => ((global::HeroDef)obj).Damage = value,
+                Getter = static obj => ((global::SpellStone.Sim.Data.HeroDef)obj).Damage,
+                Setter = static (obj, value) => ((global::SpellStone.Sim.Data.HeroDef)obj).Damage = value,
                 IgnoreCondition = default,
                 HasJsonInclude = false,
                 IsExtensionData = false,
@@ -365,10 +353,10 @@ namespace SpellStone.Sim.Data
                 IsProperty = true,
                 IsPublic = true,
                 IsVirtual = false,
-                DeclaringType = typeof(global::HeroDef),
+                DeclaringType = typeof(global::SpellStone.Sim.Data.HeroDef),
                 Converter = null,
-                Getter = static obj => ((global::HeroDef)obj).Interval,
-                Setter = static (obj, value) => ((global::HeroDef)obj).Interval = value,
+                Getter = static obj => ((global::SpellStone.Sim.Data.HeroDef)obj).Interval,
+                Setter = static (obj, value) => ((global::SpellStone.Sim.Data.HeroDef)obj).Interval = value,
                 IgnoreCondition = default,
                 HasJsonInclude = false,
                 IsExtensionData = false,
@@ -384,10 +372,10 @@ namespace SpellStone.Sim.Data
                 IsProperty = true,
                 IsPublic = true,
                 IsVirtual = false,
-                DeclaringType = typeof(global::HeroDef),
+                DeclaringType = typeof(global::SpellStone.Sim.Data.HeroDef),
                 Converter = null,
-                Getter = static obj => ((global::HeroDef)obj).Range,
-                Setter = static (obj, value) => ((global::HeroDef)obj).Range = value,
+                Getter = static obj => ((global::SpellStone.Sim.Data.HeroDef)obj).Range,
+                Setter = static (obj, value) => ((global::SpellStone.Sim.Data.HeroDef)obj).Range = value,
                 IgnoreCondition = default,
                 HasJsonInclude = false,
                 IsExtensionData = false,
@@ -403,10 +391,10 @@ namespace SpellStone.Sim.Data
                 IsProperty = true,
                 IsPublic = true,
                 IsVirtual = false,
-                DeclaringType = typeof(global::HeroDef),
+                DeclaringType = typeof(global::SpellStone.Sim.Data.HeroDef),
                 Converter = null,
-                Getter = static obj => ((global::HeroDef)obj).Speed,
-                Setter = static (obj, value) => ((global::HeroDef)obj).Speed = value,
+                Getter = static obj => ((global::SpellStone.Sim.Data.HeroDef)obj).Speed,
+                Setter = static (obj, value) => ((global::SpellStone.Sim.Data.HeroDef)obj).Speed = value,
                 IgnoreCondition = default,
                 HasJsonInclude = false,
                 IsExtensionData = false,
@@ -422,10 +410,10 @@ namespace SpellStone.Sim.Data
                 IsProperty = true,
                 IsPublic = true,
                 IsVirtual = false,
-                DeclaringType = typeof(global::HeroDef),
+                DeclaringType = typeof(global::SpellStone.Sim.Data.HeroDef),
                 Converter = null,
-                Getter = static obj => ((global::HeroDef)obj).Armor,
-                Setter = static (obj, value) => ((global::HeroDef)obj).Armor = value,
+                Getter = static obj => ((global::SpellStone.Sim.Data.HeroDef)obj).Armor,
+                Setter = static (obj, value) => ((global::SpellStone.Sim.Data.HeroDef)obj).Armor = value,
                 IgnoreCondition = default,
                 HasJsonInclude = false,
                 IsExtensionData = false,
@@ -441,10 +429,10 @@ namespace SpellStone.Sim.Data
                 IsProperty = true,
                 IsPublic = true,
                 IsVirtual = false,
-                DeclaringType = typeof(global::HeroDef),
+                DeclaringType = typeof(global::SpellStone.Sim.Data.HeroDef),
                 Converter = null,
-                Getter = static obj => ((global::HeroDef)obj).Splash,
-                Setter = static (obj, value) => ((global::HeroDef)obj).Splash = value,
+                Getter = static obj => ((global::SpellStone.Sim.Data.HeroDef)obj).Splash,
+                Setter = static (obj, value) => ((global::SpellStone.Sim.Data.HeroDef)obj).Splash = value,
                 IgnoreCondition = default,
                 HasJsonInclude = false,
                 IsExtensionData = false,
@@ -461,10 +449,10 @@ namespace SpellStone.Sim.Data
                 IsProperty = true,
                 IsPublic = true,
                 IsVirtual = false,
-                DeclaringType = typeof(global::HeroDef),
+                DeclaringType = typeof(global::SpellStone.Sim.Data.HeroDef),
                 Converter = null,
-                Getter = static obj => ((global::HeroDef)obj).BlockCount,
-                Setter = static (obj, value) => ((global::HeroDef)obj).BlockCount = value,
+                Getter = static obj => ((global::SpellStone.Sim.Data.HeroDef)obj).BlockCount,
+                Setter = static (obj, value) => ((global::SpellStone.Sim.Data.HeroDef)obj).BlockCount = value,
                 IgnoreCondition = default,
                 HasJsonInclude = false,
                 IsExtensionData = false,
@@ -480,10 +468,10 @@ namespace SpellStone.Sim.Data
                 IsProperty = true,
                 IsPublic = true,
                 IsVirtual = false,
-                DeclaringType = typeof(global::HeroDef),
+                DeclaringType = typeof(global::SpellStone.Sim.Data.HeroDef),
                 Converter = null,
-                Getter = static obj => ((global::HeroDef)obj).Respawn,
-                Setter = static (obj, value) => ((global::HeroDef)obj).Respawn = value,
+                Getter = static obj => ((global::SpellStone.Sim.Data.HeroDef)obj).Respawn,
+                Setter = static (obj, value) => ((global::SpellStone.Sim.Data.HeroDef)obj).Respawn = value,
                 IgnoreCondition = default,
                 HasJsonInclude = false,
                 IsExtensionData = false,
@@ -495,15 +483,15 @@ namespace SpellStone.Sim.Data
             properties[15] = global::System.Text.Json.Serialization.Metadata.JsonMetadataServices.CreatePropertyInfo<float>(options, info15);
         
             // A nested definition object, read through the HeroSpecialDef metadata.
-            var info16 = new global::System.Text.Json.Serialization.Metadata.JsonPropertyInfoValues<global::HeroSpecialDef>()
+            var info16 = new global::System.Text.Json.Serialization.Metadata.JsonPropertyInfoValues<global::SpellStone.Sim.Data.HeroSpecialDef>()
             {
                 IsProperty = true,
                 IsPublic = true,
                 IsVirtual = false,
-                DeclaringType = typeof(global::HeroDef),
+                DeclaringType = typeof(global::SpellStone.Sim.Data.HeroDef),
                 Converter = null,
-                Getter = static obj => ((global::HeroDef)obj).Special,
-                Setter = static (obj, value) => ((global::HeroDef)obj).Special = value,
+                Getter = static obj => ((global::SpellStone.Sim.Data.HeroDef)obj).Special,
+                Setter = static (obj, value) => ((global::SpellStone.Sim.Data.HeroDef)obj).Special = value,
                 IgnoreCondition = default,
                 HasJsonInclude = false,
                 IsExtensionData = false,
@@ -512,20 +500,20 @@ namespace SpellStone.Sim.Data
                 JsonPropertyName = null
             };
         
-            properties[16] = global::System.Text.Json.Serialization.Metadata.JsonMetadataServices.CreatePropertyInfo<global::HeroSpecialDef>(options, info16);
+            properties[16] = global::System.Text.Json.Serialization.Metadata.JsonMetadataServices.CreatePropertyInfo<global::SpellStone.Sim.Data.HeroSpecialDef>(options, info16);
             // Required: a hero without "special" is rejected when read.
             properties[16].IsRequired = true;
         
             // Optional nested unlock object. It stays unset when the property is missing.
-            var info17 = new global::System.Text.Json.Serialization.Metadata.JsonPropertyInfoValues<global::HeroUnlockDef>()
+            var info17 = new global::System.Text.Json.Serialization.Metadata.JsonPropertyInfoValues<global::SpellStone.Sim.Data.HeroUnlockDef>()
             {
                 IsProperty = true,
                 IsPublic = true,
                 IsVirtual = false,
-                DeclaringType = typeof(global::HeroDef),
+                DeclaringType = typeof(global::SpellStone.Sim.Data.HeroDef),
                 Converter = null,
-                Getter = static obj => ((global::HeroDef)obj).Unlock,
-                Setter = static (obj, value) => ((global::HeroDef)obj).Unlock = value,
+                Getter = static obj => ((global::SpellStone.Sim.Data.HeroDef)obj).Unlock,
+                Setter = static (obj, value) => ((global::SpellStone.Sim.Data.HeroDef)obj).Unlock = value,
                 IgnoreCondition = default,
                 HasJsonInclude = false,
                 IsExtensionData = false,
@@ -534,17 +522,17 @@ namespace SpellStone.Sim.Data
                 JsonPropertyName = null
             };
         
-            properties[17] = global::System.Text.Json.Serialization.Metadata.JsonMetadataServices.CreatePropertyInfo<global::HeroUnlockDef>(options, info17);
+            properties[17] = global::System.Text.Json.Serialization.Metadata.JsonMetadataServices.CreatePropertyInfo<global::SpellStone.Sim.Data.HeroUnlockDef>(options, info17);
         
             var info18 = new global::System.Text.Json.Serialization.Metadata.JsonPropertyInfoValues<string>()
             {
                 IsProperty = true,
                 IsPublic = true,
                 IsVirtual = false,
-                DeclaringType = typeof(global::HeroDef),
+                DeclaringType = typeof(global::SpellStone.Sim.Data.HeroDef),
                 Converter = null,
-                Getter = static obj => ((global::HeroDef)obj).Color,
-                Setter = static (obj, value) => ((global::HeroDef)obj).Color = value,
+                Getter = static obj => ((global::SpellStone.Sim.Data.HeroDef)obj).Color,
+                Setter = static (obj, value) => ((global::SpellStone.Sim.Data.HeroDef)obj).Color = value,
                 IgnoreCondition = default,
                 HasJsonInclude = false,
                 IsExtensionData = false,
@@ -561,7 +549,7 @@ namespace SpellStone.Sim.Data
         
         // Writes a HeroDef directly. The properties are mirrored by hand from the metadata above,
         // so both must change together.
-        private void HeroDefSerializeHandler(global::System.Text.Json.Utf8JsonWriter writer, global::HeroDef value)
+        private void HeroDefSerializeHandler(global::System.Text.Json.Utf8JsonWriter writer, global::SpellStone.Sim.Data.HeroDef value)
         {
             if (value == null)
             {
@@ -622,7 +610,7 @@ namespace SpellStone.Sim.Data
             new()
             {
                 Name = "Special",
-                ParameterType = typeof(global::HeroSpecialDef),
+                ParameterType = typeof(global::SpellStone.Sim.Data.HeroSpecialDef),
                 Position = 2,
             },
         };
@@ -631,29 +619,29 @@ namespace SpellStone.Sim.Data
         /// Defines the source generated JSON serialization contract metadata for a given type.
         /// </summary>
         #pragma warning disable 8769
-        public global::System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::HeroSpecialDef> HeroSpecialDef
+        public global::System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::SpellStone.Sim.Data.HeroSpecialDef> HeroSpecialDef
         #pragma warning restore 8769
         {
             // Cached in the same lazy way as the HeroDef accessor.
-            get => _HeroSpecialDef ??= (global::System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::HeroSpecialDef>)Options.GetTypeInfo(typeof(global::HeroSpecialDef));
+            get => _HeroSpecialDef ??= (global::System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::SpellStone.Sim.Data.HeroSpecialDef>)Options.GetTypeInfo(typeof(global::SpellStone.Sim.Data.HeroSpecialDef));
         }
         
         // Builds the HeroSpecialDef metadata in the same pattern as HeroDef. Only Name is passed
         // through the parameterized creator.
-        private global::System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::HeroSpecialDef> Create_HeroSpecialDef(global::System.Text.Json.JsonSerializerOptions options)
+        private global::System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::SpellStone.Sim.Data.HeroSpecialDef> Create_HeroSpecialDef(global::System.Text.Json.JsonSerializerOptions options)
         {
-            if (!TryGetTypeInfoForRuntimeCustomConverter<global::HeroSpecialDef>(options, out global::System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::HeroSpecialDef> jsonTypeInfo))
+            if (!TryGetTypeInfoForRuntimeCustomConverter<global::SpellStone.Sim.Data.HeroSpecialDef>(options, out global::System.Text.Json.Serialization.Metadata.JsonTypeInfo<global::SpellStone.Sim.Data.HeroSpecialDef> jsonTypeInfo))
             {
-                global::System.Text.Json.Serialization.Metadata.JsonObjectInfoValues<global::HeroSpecialDef> objectInfo = new()
+                global::System.Text.Json.Serialization.Metadata.JsonObjectInfoValues<global::SpellStone.Sim.Data.HeroSpecialDef> objectInfo = new()
                 {
                     ObjectCreator = null,
-                    ObjectWithParameterizedConstructorCreator = static args => new global::HeroSpecialDef(){ Name = (string)args[0] },
+                    ObjectWithParameterizedConstructorCreator = static args => new global::SpellStone.Sim.Data.HeroSpecialDef(){ Name = (string)args[0] },
                     PropertyMetadataInitializer = _ => HeroSpecialDefPropInit(options),
                     ConstructorParameterMetadataInitializer = HeroSpecialDefCtorParamInit,
                     SerializeHandler = HeroSpecialDefSerializeHandler
                 };
         
-                jsonTypeInfo = global::System.Text.Json.Serialization.Metadata.JsonMetadataServices.CreateObjectInfo<global::HeroSpecialDef>(options, objectInfo);
+                jsonTypeInfo = global::System.Text.Json.Serialization.Metadata.JsonMetadataServices.CreateObjectInfo<global::SpellStone.Sim.Data.HeroSpecialDef>(options, objectInfo);
                 // Default number handling: numeric values must be JSON numbers, not strings.
                 jsonTypeInfo.NumberHandling = default;
             }
