@@ -6,11 +6,13 @@ using SpellStone.Sim.Core;
 namespace SpellStone.Sim.Data;
 
 /// <summary>
-/// All tunable game data, parsed from game/data/*.json. Cross references are validated by Validate().
+/// All tunable game data, parsed from 002_SpellStoneGame/data/*.json (res://data in the game). Cross references are validated by Validate().
 /// </summary>
 public sealed class DataCatalog
 {
     public const int LevelFileProbeLimit = 99;
+    /// <summary>Ranks in every upgrade line.</summary>
+    public int MaxRank => Rules.UpgradeRanks;
 
     public IReadOnlyDictionary<string, EnemyDef> Enemies { get; }
     public IReadOnlyDictionary<string, TowerDef> Towers { get; }
@@ -117,17 +119,17 @@ public sealed class DataCatalog
         return File.Exists(path) ? File.ReadAllText(path) : null;
     });
 
-    /// <summary>Finds game/data by walking upward from a starting directory (repo root layout).</summary>
+    /// <summary>Finds 002_SpellStoneGame/data by walking upward from a starting directory (repo root layout).</summary>
     public static string FindDataDirectory(string startDir)
     {
         // Climbs through each parent until the root, whose Parent is null, and takes the nearest
-        // game/data directory.
+        // 002_SpellStoneGame/data directory.
         for (var d = new DirectoryInfo(startDir); d != null; d = d.Parent)
         {
-            var candidate = Path.Combine(d.FullName, "game", "data");
+            var candidate = Path.Combine(d.FullName, "002_SpellStoneGame", "data");
             if (Directory.Exists(candidate)) return candidate;
         }
-        throw new DirectoryNotFoundException("Could not find game/data above " + startDir);
+        throw new DirectoryNotFoundException("Could not find 002_SpellStoneGame/data above " + startDir);
     }
 
     private void ValidateMissionTuning()

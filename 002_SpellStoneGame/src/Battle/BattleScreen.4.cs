@@ -5,7 +5,6 @@ using Godot;
 using SpellStone.Meta;
 using SpellStone.Sim.Battle;
 using SpellStone.Sim.Data;
-using SpellStone.Sim.Math;
 using SpellStone.Game.Story;
 using SpellStone.Game.Ui;
 using SpellStone.Game.WorldMap;

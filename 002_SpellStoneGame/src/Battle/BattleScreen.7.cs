@@ -5,7 +5,6 @@ using SpellStone.Game.Ui;
 using SpellStone.Sim;
 using SpellStone.Sim.Battle;
 using SpellStone.Sim.Data;
-using SpellStone.Sim.Types;
 
 namespace SpellStone.Game.Battle;
 
