@@ -61,7 +61,7 @@ public sealed class DevArgs
         // Visible, named CLI flags remain the only supported preview mechanics.
         if (d.Shot is "guardian" or "perfect-guardian")
             d.AchievementPreview = d.Shot == "guardian"
-                ? AchievementKind.GuardianReborn : AchievementKind.PerfectGuardian;
+                ? AchievementKind.Guardian : AchievementKind.PerfectGuardian;
         return d;
     }
 
@@ -74,7 +74,7 @@ public sealed class DevArgs
             case "--achievement":
                 AchievementPreview = v switch
                 {
-                    "guardian" => AchievementKind.GuardianReborn,
+                    "guardian" => AchievementKind.Guardian,
                     "perfect-guardian" => AchievementKind.PerfectGuardian,
                     _ => throw new ArgumentException("Use guardian or perfect-guardian") };
                 break;

@@ -76,7 +76,7 @@ public partial class FullGameStore : Node
     }
 
     public event Action Changed;
-    public bool CanPlay(int level, Mission mission = Mission.PowerOrb) => GameAccess.CanPlay(IsIos, Owned, level, App.I.Catalog.Levels.Count, mission);
+    public bool CanPlay(int level, Mission mission = Mission.Campaign) => GameAccess.CanPlay(IsIos, Owned, level, App.I.Catalog.Levels.Count, mission);
     public void Refresh() { if (available) RefreshNative(); }
     /// <summary>
     /// Busy is set locally before the native call so the UI locks at once; the next differing

@@ -58,16 +58,16 @@ public partial class AreaView : Node2D
             return;
         }
 
-        if (kind == AreaKind.Aura || kind == AreaKind.Icewind)
+        if (kind == AreaKind.Sanctuary || kind == AreaKind.Frost)
         {
             BuildAura(r, parent, ground);
             return;
         }
         // Falls through to the shader pool when the fire pit frames are missing.
-        if ((kind == AreaKind.Lava || kind == AreaKind.Conflagration) &&
+        if ((kind == AreaKind.BurningGround || kind == AreaKind.FlamePillar) &&
             BuildFirePit(r, parent, ground)) return;
 
-        var burst = kind == AreaKind.Conflagration;
+        var burst = kind == AreaKind.FlamePillar;
         // A flattened ellipse-like rect: r = 50 gives 105 x 63.
         var poolSize = new Vector2(r * 2.1f, r * 2.1f * 0.6f);
         poolMat = new ShaderMaterial { Shader = GD.Load<Shader>("res://shaders/lava_pool.gdshader") };
@@ -97,7 +97,7 @@ public partial class AreaView : Node2D
 
         if (burst)
         {
-            Fx.Explosion(parent, Position, r * 0.9f, DamageType.Magical);
+            Fx.Explosion(parent, Position, r * 0.9f, DamageType.Fire);
             particles = new CpuParticles2D
             {
                 Amount = 10,
@@ -128,7 +128,7 @@ public partial class AreaView : Node2D
         var frames = art.Frames("fx_fire_pit");
         if (frames is null) return false;
 
-        var burst = kind == AreaKind.Conflagration;
+        var burst = kind == AreaKind.FlamePillar;
         if (!burst)
             // A card's lava reference is small, 100-wide frames; 4-gem radii
             // (62/66) rendered it poolish and detached. Cap it.
@@ -184,7 +184,7 @@ public partial class AreaView : Node2D
             pit.Visible = false;
         };
 
-        if (burst) Fx.Explosion(parent, Position, r * 0.9f, DamageType.Magical);
+        if (burst) Fx.Explosion(parent, Position, r * 0.9f, DamageType.Fire);
 
         // Small ember drift so a patch that never reaches the lava set still
         // reads as smoldering.
@@ -208,7 +208,7 @@ public partial class AreaView : Node2D
 
     private void BuildAura(float r, Node parent, Node ground)
     {
-        var icy = kind == AreaKind.Icewind;
+        var icy = kind == AreaKind.Frost;
         var poolSize = new Vector2(r * 2.1f, r * 2.1f * 0.6f);
         // Heal pool keeps the shared sanctuary shader; ice gets its own
         // frost patch shader.
@@ -234,7 +234,7 @@ public partial class AreaView : Node2D
 
         if (icy)
         {
-            Fx.Explosion(parent, Position, r, DamageType.Phys);
+            Fx.Explosion(parent, Position, r, DamageType.Arrow);
             Fx.Burst(parent, Position, new Color("e8fbff"), 24, r * 2.6f, "splinter", 1.1f, 0.6f, 120, 180);
             // Drifting snow over the patch.
             particles = new CpuParticles2D
@@ -365,7 +365,7 @@ public partial class AreaView : Node2D
             // turns transparent.
             t.Parallel().TweenProperty(pit, "modulate:a", 0f, 0.3).SetDelay(0.25);
         }
-        else if ((kind == AreaKind.Aura || kind == AreaKind.Icewind) && poolMat != null)
+        else if ((kind == AreaKind.Sanctuary || kind == AreaKind.Frost) && poolMat != null)
         {
             // Both sanctuary and frost_patch shaders fade out through "fade".
             t.TweenMethod(Callable.From<float>(v => poolMat.SetShaderParameter("fade", v)), 0f, 1f, 0.7);

@@ -82,7 +82,7 @@ public partial class BattleHud : Control
         if (hero != null)
         {
             heroBox = UiKit.VBox(4);
-            heroButton = UiKit.IconButton(hero.Id, 100, ButtonStyle.Dark, () => HeroPressed?.Invoke(), hero.Name, true);
+            heroButton = UiKit.IconButton(hero.Id, 100, ButtonStyle.Ink, () => HeroPressed?.Invoke(), hero.Name, true);
             heroRing = new CooldownRing();
             heroRing.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
             heroButton.AddChild(heroRing);
@@ -93,14 +93,14 @@ public partial class BattleHud : Control
             {
                 HeroSpecialKind.Bulwark => "special_bulwark",
                 HeroSpecialKind.Volley => "special_volley",
-                HeroSpecialKind.Cataclysm => "special_leap",
-                HeroSpecialKind.Nova => "special_nova",
+                HeroSpecialKind.Leap => "special_leap",
+                HeroSpecialKind.FrostNova => "special_nova",
                 HeroSpecialKind.Sanctuary => "special_sanctuary",
                 HeroSpecialKind.Flurry => "special_flurry",
-                HeroSpecialKind.Grove => "special_grove",
+                HeroSpecialKind.Treants => "special_grove",
                 _ => "special_flame",
             };
-            var special = UiKit.IconButton(specialIcon, 92, ButtonStyle.Dark, onPressed: () => HeroSpecialPressed?.Invoke(), tooltip: hero.Special.Name);
+            var special = UiKit.IconButton(specialIcon, 92, ButtonStyle.Ink, onPressed: () => HeroSpecialPressed?.Invoke(), tooltip: hero.Special.Name);
             special.SizeFlagsVertical = SizeFlags.ShrinkEnd;
             // The special is kept in the powerup map under the reserved key "special", so a level
             // power-up with that id would overwrite it.
@@ -113,7 +113,7 @@ public partial class BattleHud : Control
         foreach (var id in sim.Level.Powerups)
         {
             var def = sim.Catalog.Powerups[id];
-            var b = UiKit.IconButton(id, 92, ButtonStyle.Dark, onPressed: () => PowerupPressed?.Invoke(id), tooltip: def.Name);
+            var b = UiKit.IconButton(id, 92, ButtonStyle.Ink, onPressed: () => PowerupPressed?.Invoke(id), tooltip: def.Name);
             b.SizeFlagsVertical = SizeFlags.ShrinkEnd;
             powerups[id] = (b, AddRing(b));
             tray.AddChild(b);
@@ -133,7 +133,7 @@ public partial class BattleHud : Control
         {
             if (sim.ConsumableCount(def.Id) <= 0)
                 continue;
-            var b = UiKit.IconButton(def.Id, 80, ButtonStyle.Dark, onPressed: () => ConsumablePressed?.Invoke(def.Id), tooltip: def.Name);
+            var b = UiKit.IconButton(def.Id, 80, ButtonStyle.Ink, onPressed: () => ConsumablePressed?.Invoke(def.Id), tooltip: def.Name);
             var count = UiKit.HudLabel("", 24, UiKit.Gold);
             count.Position = new Vector2(b.CustomMinimumSize.X - 26, b.CustomMinimumSize.Y - 32);
             b.AddChild(count);

@@ -95,7 +95,7 @@ public partial class BattleScreen : Node2D, IBackHandler
             if (towerId == null || radial.Spot < 0)
             {
                 // Clearing the preview keeps the range circle up while troops are being rallied.
-                if (arm != ArmMode.Troops) range.Visible = false;  // mode permitting, keep the reach up
+                if (arm != ArmMode.Rally) range.Visible = false;  // mode permitting, keep the reach up
                 foreach (var s in spotViews) s.Selected = false;
                 return;
             }
@@ -103,7 +103,7 @@ public partial class BattleScreen : Node2D, IBackHandler
             range.Position = SimExt.V(sim.SpotPositions[radial.Spot]);
             // Tier is clamped to the last defined tier so the preview never indexes past the list.
             range.Radius = sim.RangeOf(def, Math.Min(tier, def.Tiers.Count - 1));
-            range.Tint = def.Category == TowerCategory.Magic
+            range.Tint = def.Category == TowerCategory.Mage
                 ? new Color(0.7f, 0.85f, 1f, 1f) : new Color(1f, 0.95f, 0.7f, 1f);
             range.Visible = true;
             range.QueueRedraw();
@@ -135,7 +135,7 @@ public partial class BattleScreen : Node2D, IBackHandler
             tutorial.Init(this);
         }
         else
-            hud.Toast(mission == Mission.Absolute ? level.Name : $"{Missions.Name(mission)} · {level.Name}", 2.0f);
+            hud.Toast(mission == Mission.Campaign ? level.Name : $"{Missions.Name(mission)} · {level.Name}", 2.0f);
 
         VillainIntro(Briefing());
     }
@@ -174,7 +174,7 @@ public partial class BattleScreen : Node2D, IBackHandler
         if (lines.Length == 0 || tutorial != null || demoBot != null
             || App.I.Dev.Shot is not null and not "briefing")
             return null;
-        if (Progression.IsCompleted(profile, level.Index) || mission != Mission.Absolute)
+        if (Progression.IsCompleted(profile, level.Index) || mission != Mission.Campaign)
             return null;   // the story is told once, to whoever is meeting it first
         return SageSpeech.Show(hudLayer, lines, 1.6f, 112f);
     }
@@ -278,7 +278,7 @@ public partial class BattleScreen : Node2D, IBackHandler
                     if (en.Def.Villain) VillainFireball(v, SimExt.V(en.BlockedBy.Pos));
                     else
                     {
-                        v.Attack(SimExt.V(en.BlockedBy.Pos));
+                        v.Attack(SimExt.V(en.BlockedBy.Pos), false);
                         if (en.Def.Size >= 1.25f) App.I.Audio.Play("heavy_punch", -9f, 0.06f, 0.18f, 2);
                     }
                 }
@@ -304,7 +304,7 @@ public partial class BattleScreen : Node2D, IBackHandler
                 v = new CharacterView();
                 bool hero = u.Kind == UnitKind.Hero;
                 v.Build(u.Visual, hero ? 0.8f : 0.7f, false, true, null, hero ? 70 : 44);
-                if (hero) { v.Bar.AlwaysVisible = true; v.Heroic = true; v.Caster = u.Ranged && u.DamageType != DamageType.Physical; v.Accent = new Color(u.Hero.Color); }
+                if (hero) { v.Bar.AlwaysVisible = true; v.Heroic = true; v.Caster = u.Ranged && u.DamageType != DamageType.Arrow; v.Accent = new Color(u.Hero.Color); }
                 sorted.AddChild(v);
                 unitViews[u.Id] = v;
             }
@@ -357,7 +357,7 @@ public partial class BattleScreen : Node2D, IBackHandler
             if (bulwark != null) bulwark.Visible = false;
             // With no living hero, no hero or troop order can be carried out, so those modes are
             // cleared.
-            if (arm is ArmMode.Hero or ArmMode.Troops) SetArm(ArmMode.None);
+            if (arm is ArmMode.Hero or ArmMode.Rally) SetArm(ArmMode.None);
         }
         SyncSquadRings();
 
@@ -524,7 +524,7 @@ public partial class BattleScreen : Node2D, IBackHandler
                 if (sim.UseConsumable(armId, SimExt.S(worldPos))) App.I.Audio.Play("throw");
                 SetArm(ArmMode.None);
                 return;
-            case ArmMode.Troops:
+            case ArmMode.Rally:
                 Squad tapped = SquadAt(worldPos);
                 // Tapping the selected squad again deselects it. Because of the order of these
                 // checks, that happens before any rally is placed.
@@ -543,13 +543,13 @@ public partial class BattleScreen : Node2D, IBackHandler
                 bool ok; Vector2 at;
                 // A tower squad (Spot >= 0) is rallied through its tower, with the point snapped
                 // by the sim. Otherwise the squad is a group of summons moved together, and the
-                // snapped point is returned by ref.
+                // snapped point is returned through out.
                 if (selected.Spot >= 0)
                 {
                     at = SimExt.V(sim.RallyPoint(selected.Spot, SimExt.S(worldPos)));  // snapped onto the ground
                     ok = sim.SetRally(selected.Spot, SimExt.S(at));
                 }
-                else { Vec2 snapped = default; ok = sim.MoveSummons(selected.Summons, SimExt.S(worldPos), ref snapped); at = SimExt.V(snapped); }
+                else { Vec2 snapped = default; ok = sim.MoveSummons(selected.Summons, SimExt.S(worldPos), out snapped); at = SimExt.V(snapped); }
                 if (ok) { App.I.Audio.Play("rally"); MarkerAt(at, "rally"); }
                 return;
 
@@ -622,7 +622,7 @@ public partial class BattleScreen : Node2D, IBackHandler
     // trying to control, so they are dropped when something else takes over.
     private void DropUnitSelection()
     {
-        if (arm is ArmMode.Hero or ArmMode.Troops) SetArm(ArmMode.None);
+        if (arm is ArmMode.Hero or ArmMode.Rally) SetArm(ArmMode.None);
     }
 
     // Any control added while a unit is selected may be a modal; once it has settled,
@@ -631,7 +631,7 @@ public partial class BattleScreen : Node2D, IBackHandler
     {
         // The check is deferred because the new Control may not be in the "modal" group yet when
         // it is added.
-        if (node is Control && arm is ArmMode.Hero or ArmMode.Troops)
+        if (node is Control && arm is ArmMode.Hero or ArmMode.Rally)
             CallDeferred(MethodName.DropSelectionUnderModal);
     }
 
@@ -647,7 +647,7 @@ public partial class BattleScreen : Node2D, IBackHandler
         heroPending = false;
         // Only the Troops mode keeps a squad selected. The range circle is left up only while the
         // radial menu is showing it.
-        if (mode != ArmMode.Troops)
+        if (mode != ArmMode.Rally)
         {
             selected = Squad.None;
             if (!radial.IsOpen) range.Visible = false;

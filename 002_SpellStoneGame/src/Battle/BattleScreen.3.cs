@@ -114,7 +114,7 @@ namespace SpellStone.Game.Battle
         private void SelectSquad(Squad squad)
         {
             radial.Close();
-            SetArm(ArmMode.Troops, "");
+            SetArm(ArmMode.Rally, "");
             selected = squad;
             // Sending is two steps: this arms troop mode, and the next tap chooses the rally
             // point.
@@ -137,7 +137,7 @@ namespace SpellStone.Game.Battle
         private void SyncSquadRings()
         {
             var shown = 0;
-            if (arm == ArmMode.Troops)
+            if (arm == ArmMode.Rally)
             {
                 foreach (var unit in sim.Units)
                 {
@@ -185,10 +185,10 @@ namespace SpellStone.Game.Battle
             // other refusals stay silent.
             if (sim.UseConsumable(id, default(Vec2)))
             {
-                App.I.Audio.Play(def.Kind == ConsumableKind.Gold ? "coins" : "power");
+                App.I.Audio.Play(def.Kind == ConsumableKind.WarChest ? "coins" : "power");
                 return;
             }
-            if (def.Kind == ConsumableKind.Gold)
+            if (def.Kind == ConsumableKind.WarChest)
                 hud.Toast("Only before the first wave", 1.4f);
         }
 
@@ -275,7 +275,7 @@ namespace SpellStone.Game.Battle
             var pos = new Vector2(e.X, e.Y);
             switch (e.Type)
             {
-                case BattleEventType.Spawn:
+                case BattleEventType.EnemySpawned:
                 {
                     var ne = EnemyById(e.Id);
                     // Bosses are recorded at spawn so their death can get the boss sound and bark
@@ -284,7 +284,7 @@ namespace SpellStone.Game.Battle
                     if (ne != null && !VillainArrives(ne)) IntroduceEnemy(ne.Def);
                     break;
                 }
-                case BattleEventType.Damage:
+                case BattleEventType.EnemyHit:
                     // Crits always show their label, but plain numbers need the setting and a
                     // value of at least 1, so chip damage below 1 never shows a number.
                     if (enemyViews.TryGetValue(e.Id, out var ev)) ev.Flash();
@@ -294,7 +294,7 @@ namespace SpellStone.Game.Battle
                     else if (App.I.Settings.DamageNumbers && e.Value >= 1)
                         Fx.FloatText(fx, pos + Torso(ed), $"{e.Value:0}", UiKit.Cream, 20);
                     break;
-                case BattleEventType.Death:
+                case BattleEventType.EnemyDied:
                     Fx.CoinPop(overlay, pos, (int)e.Value);
                     // The villain is taken out of the boss set first, so its death plays only the
                     // villain ending and not the boss death too.
@@ -306,37 +306,37 @@ namespace SpellStone.Game.Battle
                     }
                     else App.I.Audio.Play("death", -4);
                     break;
-                case BattleEventType.Summoned:
+                case BattleEventType.EnemySummoned:
                     OnSummoned(e, pos);
                     break;
-                case BattleEventType.Hexed:
+                case BattleEventType.TowerHexed:
                     OnHexed(e);
                     break;
-                case BattleEventType.Vaporized:
+                case BattleEventType.TowerVaporized:
                     OnVaporized(e);
                     break;
-                case BattleEventType.Chilled:
+                case BattleEventType.TowerChilled:
                     OnChilled(e);
                     break;
-                case BattleEventType.ChillTapped:
+                case BattleEventType.TowerTapped:
                     OnChillTapped(e);
                     break;
-                case BattleEventType.Unchilled:
+                case BattleEventType.TowerUnchilled:
                     OnUnchilled(e);
                     break;
-                case BattleEventType.Frozen:
+                case BattleEventType.TowerFrozen:
                     OnFrozen(e);
                     break;
-                case BattleEventType.Thawed:
+                case BattleEventType.TowerThawed:
                     OnThawed(e);
                     break;
-                case BattleEventType.Leak:
+                case BattleEventType.EnemyLeaked:
                     leaked.Add(e.Id);
                     App.I.Audio.Play("leak");
                     App.I.Vibrate(60);
                     FlashScreen(new Color(0.9f, 0.1f, 0.1f, 0.25f));
                     break;
-                case BattleEventType.MonkHeal:
+                case BattleEventType.EnemyHealed:
                     var hally = App.I.Art.Sprite("ring", 1.5f);
                     hally.Position = pos;
                     hally.Modulate = new Color(0.5f, 1f, 0.45f, 0.8f);
@@ -354,14 +354,14 @@ namespace SpellStone.Game.Battle
                         10, 90, "spark", 0.4f, 0.6f, -80, 180);
                     App.I.Audio.Play("heal", -12, 0.06f);
                     break;
-                case BattleEventType.Stomp:
+                case BattleEventType.EnemyStomp:
                     Stomp(enemyViews.GetValueOrDefault(e.Id), pos, e.Value);
                     break;
                 case BattleEventType.TowerBuilt:
                     OnTowerBuilt(e, true);
                     App.I.Audio.Play("build");
                     break;
-                case BattleEventType.TowerUpgrade:
+                case BattleEventType.TowerUpgraded:
                     if (towerViews.TryGetValue(e.Id2, out var upTower))
                     {
                         upTower.SetTier((int)e.Value, true);
@@ -379,20 +379,20 @@ namespace SpellStone.Game.Battle
                     }
                     App.I.Audio.Play("coins");
                     break;
-                case BattleEventType.Fire:
+                case BattleEventType.TowerFired:
                     if (towerViews.TryGetValue(e.Id2, out var tv))
                     {
                         tv.Fired(pos);
                         // the storm tower zaps, every other magic tower gets the plain magic sound
                         App.I.Audio.Play(tv.Tower.Def.Category switch
                         {
-                            TowerCategory.Archery => "arrow",
-                            TowerCategory.Cannon => "catapult",
+                            TowerCategory.Ranged => "arrow",
+                            TowerCategory.Artillery => "catapult",
                             _ => tv.Tower.Def.Id == "storm" ? "zap" : "magic",
                         }, -6);
                     }
                     break;
-                case BattleEventType.Unsummon:
+                case BattleEventType.UnitRemoved:
                     // Only flagged unsummons free the view here; an unflagged one keeps its view.
                     if (e.Flag && unitViews.Remove(e.Id, out var gone))
                     {
@@ -400,7 +400,7 @@ namespace SpellStone.Game.Battle
                         gone.QueueFree();
                     }
                     break;
-                case BattleEventType.UnitDeath:
+                case BattleEventType.UnitDied:
                     Fx.Burst(fx, pos + new Vector2(0, -30), new Color(0.9f, 0.88f, 0.82f, 0.8f),
                         8, 90, "smoke", 0.7f, 0.5f, -60, 180);
                     if (e.Id == sim.Hero?.Id)
@@ -409,11 +409,11 @@ namespace SpellStone.Game.Battle
                         hud.Toast("Your hero has fallen!", 1.5f);
                     }
                     break;
-                case BattleEventType.Respawn:
+                case BattleEventType.HeroRespawned:
                     Bark(Voice?.Respawn, true);
                     Fx.Burst(fx, pos + new Vector2(0, -40), UiKit.Gold, 20, 200, "spark", 0.6f, 0.6f, 0, 180);
                     break;
-                case BattleEventType.Attack:
+                case BattleEventType.UnitAttack:
                     if (!unitViews.TryGetValue(e.Id, out var striker)) break;
                     striker.Attack(pos, e.Flag);
                     // Flagged attacks animate with no sound. Heavy art ids always thud, heroes
@@ -425,24 +425,24 @@ namespace SpellStone.Game.Battle
                     else if (striker.Heroic || rng.Randf() < 0.25f)
                         App.I.Audio.Play("sword", striker.Heroic ? -6 : -10);
                     break;
-                case BattleEventType.Impact:
+                case BattleEventType.ProjectileImpact:
                 {
                     // Bombs and boulders count as heavy whatever their damage type. Zero-radius
                     // impacts skip the visuals but still play the heavy or fire sound.
-                    var heavy = e.DamageType == DamageType.Explosive
-                        || (ProjectileKind)e.Id2 is ProjectileKind.Bomb or ProjectileKind.Boulder;
+                    var heavy = e.DamageType == DamageType.Blast
+                        || (ProjectileKind)e.Id2 == ProjectileKind.Shell;
                     if (e.Value > 0f)
                     {
                         if (heavy) Fx.Blast(fx, flat, pos, e.Value * 0.9f);
                         else if (e.DamageType == DamageType.Fire)
                             Fx.KitEffect(fx, "fx_fire", pos, e.Value * 0.9f, 0.15f, 4);
-                        else if (e.DamageType == DamageType.Ice)
+                        else if (e.DamageType == DamageType.Frost)
                             Fx.KitEffect(fx, "fx_freeze", pos, e.Value * 0.9f, 0.15f, 4);
                         Fx.Explosion(fx, pos, e.Value, e.DamageType);
                         // A radius of 150 or more counts as a big hit: it shakes the camera and
                         // raises the volume.
                         if (e.Value >= 150f) cam.Shake(0.45f);
-                        if (e.DamageType == DamageType.Ice)
+                        if (e.DamageType == DamageType.Frost)
                             App.I.Audio.Play("freeze", e.Value >= 150f ? 0 : -5);
                         else if (!heavy && e.DamageType != DamageType.Fire)
                             App.I.Audio.Play("explosion", e.Value >= 150f ? 0 : -5);
@@ -453,7 +453,7 @@ namespace SpellStone.Game.Battle
                         App.I.Audio.Play("flame_burst", -12, 0.06f, 0.25f, 1);
                     break;
                 }
-                case BattleEventType.Chain:
+                case BattleEventType.Lightning:
                 {
                     var struck = EnemyById(e.Id);
                     var end = new Vector2(e.X2, e.Y2);
@@ -461,20 +461,20 @@ namespace SpellStone.Game.Battle
                     Fx.KitEffect(fx, "fx_zip", end, 75f, 0f, 4);
                     break;
                 }
-                case BattleEventType.Special:
+                case BattleEventType.HeroSpecial:
                     if (unitViews.TryGetValue(e.Id, out var caster)) caster.Special();
                     if (e.Id == sim.Hero?.Id) Bark(Voice?.Special, true);
                     SpecialFx(e, pos);
                     if (e.Flag)
                     {
                         cam.Shake(0.4f);
-                        Fx.Explosion(fx, pos, e.Value, DamageType.Explosive);
+                        Fx.Explosion(fx, pos, e.Value, DamageType.Blast);
                     }
                     break;
-                case BattleEventType.Slash:
+                case BattleEventType.HeroSlash:
                     Fx.Slash(fx, pos + new Vector2(0, -40), new Color("c9a8ff"), e.Value * 0.07f, rng);
                     break;
-                case BattleEventType.Slam:
+                case BattleEventType.HeroLanded:
                     if (unitViews.TryGetValue(e.Id, out var slammer)) slammer.Flash();
                     // The ground crack is capped at 100 so large slams do not cover the map. Three
                     // spikes sit 120 degrees apart on an ellipse that is flatter in height.
@@ -484,12 +484,12 @@ namespace SpellStone.Game.Battle
                             pos + Vector2.FromAngle(k * MathF.Tau / 3f + 0.4f) * new Vector2(e.Value * 0.55f, e.Value * 0.3f),
                             e.Value * 0.45f, 0.3f, 4);
                     cam.Shake(0.5f);
-                    Fx.Explosion(fx, pos, e.Value, DamageType.Explosive);
+                    Fx.Explosion(fx, pos, e.Value, DamageType.Blast);
                     Fx.Explosion(fx, pos, e.Value * 0.7f, DamageType.Lightning);
                     Fx.Lightning(fx, pos + new Vector2(rng.RandfRange(-30f, 30f), -520f), pos, rng);
                     App.I.Audio.Play("heavy_punch", -5, 0.06f, 0.18f, 2);
                     break;
-                case BattleEventType.Powerup:
+                case BattleEventType.PowerupCast:
                     if (level.Powerups[e.Id] == "meteor") cam.Shake(0.2f);
                     break;
                 case BattleEventType.Cataclysm:
@@ -509,10 +509,10 @@ namespace SpellStone.Game.Battle
                         Fx.KitEffect(fx, "fx_freeze", SimExt.V(chilled.Pos), 45f, 1.5f, 0);
                     App.I.Audio.Play("freeze");
                     break;
-                case BattleEventType.AreaStart:
+                case BattleEventType.AreaStarted:
                 {
                     var kind = (AreaKind)e.Id2;
-                    if (kind is AreaKind.Fire or AreaKind.Lava)
+                    if (kind is AreaKind.FlamePillar or AreaKind.BurningGround)
                         App.I.Audio.Play("flame_burst", -10, 0.06f, 0.25f, 1);
                     if (kind == AreaKind.Frost)
                         Fx.KitEffect(fx, "fx_freeze", pos, e.Value, 1.2f, 0);
@@ -522,15 +522,15 @@ namespace SpellStone.Game.Battle
                     areaViews[e.Id] = area;
                     break;
                 }
-                case BattleEventType.AreaEnd:
+                case BattleEventType.AreaEnded:
                     if (areaViews.Remove(e.Id, out var ended)) ended.End();
                     break;
-                case BattleEventType.WaveStart:
-                case BattleEventType.StageStart:
+                case BattleEventType.WaveStarted:
+                case BattleEventType.AssaultStageStarted:
                 {
                     // Wave 1 starts the music and the opening bark and closes any open sage
                     // speech. Music tracks cycle through 7: level 8 reuses track 01.
-                    if (e.Type == BattleEventType.WaveStart && e.Value == 1f)
+                    if (e.Type == BattleEventType.WaveStarted && e.Value == 1f)
                     {
                         App.I.Audio.Music($"battle_{(level.Index - 1) % 7 + 1:00}", 1.2f, true);
                         Bark(Voice?.Start, true);
@@ -563,14 +563,14 @@ namespace SpellStone.Game.Battle
                     if (boss != null) App.I.Vibrate(80);
                     break;
                 }
-                case BattleEventType.GoldBonus:
+                case BattleEventType.WaveCalledEarly:
                     Fx.FloatText(overlay, cam.ScreenToWorld(GetViewportRect().Size / 2f), $"+{e.Value} gold", UiKit.Gold, 34);
                     App.I.Audio.Play("coins");
                     break;
-                case BattleEventType.Coins:
+                case BattleEventType.GoldGained:
                     App.I.Audio.Play("coins");
                     break;
-                case BattleEventType.Healed:
+                case BattleEventType.LivesGained:
                     App.I.Audio.Play("heal");
                     break;
                 case BattleEventType.Victory:

@@ -19,7 +19,7 @@ public partial class BattleScreen : Node2D, IBackHandler
 	{
 		switch (sim.Hero?.Hero?.Special.Kind)
 		{
-			case HeroSpecialKind.DashVanish:
+			case HeroSpecialKind.Flurry:
 				// The smoke and sparks play at both the start point (X2, Y2) and the landing
 				// point.
 				foreach (var p in new[] { new Vector2(ev.X2, ev.Y2), pos })
@@ -28,7 +28,7 @@ public partial class BattleScreen : Node2D, IBackHandler
 					Fx.Burst(fx, p + new Vector2(0, -40), new Color("c9a8ff"), 10, 220, "spark", 0.45f, 0.4f, 0);
 				}
 				App.I.Audio.Play("sword"); break;
-			case HeroSpecialKind.FixedCircle:
+			case HeroSpecialKind.Treants:
 				Fx.Dust(fx, pos, 2.2f);
 				Fx.Burst(fx, pos + new Vector2(0, -30), new Color("8ad06a"), 22, 260f, "splinter", 0.9f, 0.8f, 400f);
 				cam.Shake(0.25f); break;
@@ -59,19 +59,19 @@ public partial class BattleScreen : Node2D, IBackHandler
 		// unpausing.
 		holdSpot = -1;
 		GetTree().Paused = true;
-		var m = Modal.Create(hudLayer, "Paused", dismissible: false);
+		var m = Modal.Create(hudLayer, "Paused", dismissOnBackdrop: false);
 		var settings = App.I.Settings;
 		var toggles = HBox(18);
-		toggles.AddChild(SettingToggle("music", () => settings.Music, v => { settings.Music = v; App.I.ApplyAudioSettings(); }));
-		toggles.AddChild(SettingToggle("sfx", () => settings.Sfx, v => { settings.Sfx = v; App.I.ApplyAudioSettings(); App.I.Audio.Play("click"); }));
-		toggles.AddChild(IconButton("gear", 88, ButtonStyle.Wood, () => App.I.Router.Go(Scenes.Options), "Settings"));
+		toggles.AddChild(SettingToggle("music", () => settings.Music, v => { settings.Music = v; App.I.SaveSettings(); }));
+		toggles.AddChild(SettingToggle("sfx", () => settings.Sfx, v => { settings.Sfx = v; App.I.SaveSettings(); App.I.Audio.Play("click"); }));
+		toggles.AddChild(IconButton("gear", 88, ButtonStyle.Wood, () => SettingsPanel.Open(hudLayer, true), "Settings"));
 		m.Content.AddChild(toggles);
 		// Every exit from the pause menu has to unpause the tree itself, because the modal does
 		// not.
 		m.OnCancel = () => { m.Close(); GetTree().Paused = false; };
 		var resume = Button("Resume", ButtonStyle.Green, new Vector2(320, 76), () => { m.Close(); GetTree().Paused = false; });
-		var restart = Button("Restart", ButtonStyle.Stone, new Vector2(320, 76), () => { m.Close(); GetTree().Paused = false; App.I.Router.Go(Scenes.Battle); });
-		var quit = Button("World Map", ButtonStyle.Red, new Vector2(320, 76), () => { m.Close(); GetTree().Paused = false; App.I.Router.Go(Scenes.WorldMap); });
+		var restart = Button("Restart", ButtonStyle.Stone, new Vector2(320, 76), () => { m.Close(); GetTree().Paused = false; App.I.Router.Go(SceneRouter.Battle); });
+		var quit = Button("World Map", ButtonStyle.Red, new Vector2(320, 76), () => { m.Close(); GetTree().Paused = false; App.I.Router.Go(SceneRouter.WorldMap); });
 		foreach (var b in new[] { resume, restart, quit })
 		{
 			var row = HBox(0);
@@ -140,7 +140,7 @@ public partial class BattleScreen : Node2D, IBackHandler
 		// Clearing holdSpot and pausing stops any held placement from carrying on under the card.
 		holdSpot = -1;
 		GetTree().Paused = true;
-		introModal = Modal.Create(hudLayer, null, PanelStyle.Parchment, 720, dismissible: false);
+		introModal = Modal.Create(hudLayer, null, PanelStyle.Parchment, 720, dismissOnBackdrop: false);
 		ShowNextIntroCard();
 	}
 
@@ -175,7 +175,7 @@ public partial class BattleScreen : Node2D, IBackHandler
 		text.AddChild(flavor);
 		if (enemy is not null)
 		{
-			text.AddChild(Encyclopedia.ResistanceRow(enemy));
+			text.AddChild(Encyclopedia.ResistanceRow(enemy, 40));
 			var hint = HBox(10);
 			hint.AddChild(SageSpeech.Bust(56));
 			var tip = Label($"“{enemy.Tip}”", 22, SageSpeech.Ink, HeavyFont);
@@ -191,6 +191,19 @@ public partial class BattleScreen : Node2D, IBackHandler
 		m.OnCancel = DismissIntroCard;
 		m.ButtonRow(Button("Got it!", ButtonStyle.Gold, new Vector2(240, 72), DismissIntroCard));
 		App.I.Audio.Play("discover");
+	}
+
+	/// <summary>Shows the next queued card in the same modal, or closes it and resumes play.</summary>
+	void DismissIntroCard()
+	{
+		if (introCards.Count > 0)
+		{
+			ShowNextIntroCard();
+			return;
+		}
+		introModal?.Close();
+		introModal = null;
+		GetTree().Paused = false;
 	}
 
 	async void EndBattle(bool won)
@@ -261,7 +274,7 @@ public partial class BattleScreen : Node2D, IBackHandler
 	void ShowVictory(RewardSummary reward, BattleResult result)
 	{
 		var m = Modal.Create(hudLayer, mission == Mission.Campaign ? "Victory!" : Missions.Name(mission) + " Victory!",
-			PanelStyle.Parchment, 640, dismissible: false);
+			PanelStyle.Parchment, 640, dismissOnBackdrop: false);
 		// Cancel leads to the world map, the same as Continue.
 		m.OnCancel = () => App.I.Router.Go("res://scenes/WorldMap.tscn");
 

@@ -16,7 +16,7 @@ public partial class BattleScreen : Node2D, IBackHandler
 {
 	void ShowDefeat(Meta.RewardSummary reward, BattleResult result)
 	{
-		var modal = Modal.Create(hudLayer, "Defeat", PanelStyle.Parchment, 640, closeable: false);
+		var modal = Modal.Create(hudLayer, "Defeat", PanelStyle.Parchment, 640, closeButton: false);
 		modal.OnCancel = () => App.I.Router.Go("res://scenes/WorldMap.tscn");
 		// The wave number is one past the waves cleared, capped at the wave count so a loss after
 		// the last clear cannot read "wave 6 of 5".
@@ -111,7 +111,7 @@ public partial class BattleScreen : Node2D, IBackHandler
 		cam.Shake(0.5f);
 		Fx.KitEffect(flat, "fx_fissure", pos, MathF.Min(radius * 0.45f, 65), 0.8f, 0);
 		App.I.Vibrate(30);
-		Fx.Explosion(fx, pos, radius, DamageType.Blunt);
+		Fx.Explosion(fx, pos, radius, DamageType.Blast);
 		App.I.Audio.Play("heavy_punch", -6f, 0.06f, 0.18f, 2);
 	}
 
@@ -278,7 +278,7 @@ public partial class BattleScreen : Node2D, IBackHandler
 		cam.Shake(1.1f);
 		FlashScreen(new Color(1f, 0.55f, 0.2f, 0.55f));
 		if (enemyViews.TryGetValue(e.Id, out var view2)) view2.Flash();
-		Fx.Explosion(fx, SimExt.V(e.Pos), 220, DamageType.Spell);
+		Fx.Explosion(fx, SimExt.V(e.Pos), 220, DamageType.Fire);
 		Fx.Burst(fx, SimExt.V(e.Pos) + new Vector2(0, -80), new Color(1, 0.55f, 0.15f), 40, 420, "spark", 0.9f, 1.2f, gravity: -120f);
 		// Pivoting at the view centre makes the 2.2x title scale down onto the middle of the
 		// screen.
@@ -368,7 +368,7 @@ public partial class BattleScreen : Node2D, IBackHandler
 		Vector2 at = pos + new Vector2(0, -20);
 		// The flag marks a phase summon; it gets larger effects, shake and a speech, while plain
 		// summons get a small puff and sound.
-		Fx.Explosion(fx, at, ev.Flag ? 200 : 110, DamageType.Spell);
+		Fx.Explosion(fx, at, ev.Flag ? 200 : 110, DamageType.Fire);
 		Fx.Burst(fx, at, new Color(0.25f, 0.08f, 0.06f, 0.9f), ev.Flag ? 30 : 14, 200, "smoke", 1.1f, 0.9f, gravity: -80f);
 		Fx.Burst(fx, at + new Vector2(0, -30), new Color(1f, 0.5f, 0.15f), ev.Flag ? 34 : 14, 300, "spark", 0.7f, 0.7f, gravity: -100f);
 		if (enemyViews.TryGetValue(ev.Id, out var view))
@@ -393,7 +393,7 @@ public partial class BattleScreen : Node2D, IBackHandler
 	{
 		// An id of -2 means the demo king cast the hex rather than an enemy.
 		var caster = ev.Id == -2 ? demoKing : enemyViews.GetValueOrDefault(ev.Id);
-		HexBeam(caster, new Vector2(ev.X, ev.Y), new Vector2(ev.X2, ev.Y2), resisted: false);
+		HexBeam(caster, new Vector2(ev.X, ev.Y), new Vector2(ev.X2, ev.Y2), vaporize: false);
 		App.I.Audio.Play("freeze", -6f);
 		RefreshRadial(ev.Id2);
 	}

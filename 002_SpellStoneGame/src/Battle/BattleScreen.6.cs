@@ -249,6 +249,43 @@ public partial class BattleScreen : Node2D, IBackHandler
         villainDeath = PlayVillainDeath(pos, fallen);
     }
 
+    /// He goes down through his death poses, each held DeathPoseSeconds with
+    /// DeathPosePause between, while his death lines land one per pose, the last
+    /// with the last pose; the play stands still meanwhile.
+    private async Task PlayVillainDeath(Vector2 pos, CharacterView? fallen)
+    {
+        cinematic = true;
+        radial.Close();
+        SetArm(ArmMode.None, "");
+        var lines = App.I.Story.BattleDeath;
+        int poses = fallen?.DeathPoseCount ?? 1;
+        int steps = Math.Max(poses, lines.Count);
+        // The bubble is pinned over the top of his art box, where his health bar sat.
+        deathHead = fallen?.Bar.GlobalPosition ?? pos + new Vector2(0f, -200f);
+        // Die's fade is timed to the same holds and pauses; the poses are stepped from here.
+        fallen?.Die(secondsPerFrame: DeathPoseSeconds, pauseBetweenFrames: DeathPosePause, manualPoses: true);
+        for (int i = 0; i < steps; i++)
+        {
+            if (fallen != null && GodotObject.IsInstanceValid(fallen)) fallen.ShowDeathPose(i - (steps - poses));
+            int line = i - (steps - lines.Count);
+            if (line >= 0)
+            {
+                await ToSignal(GetTree().CreateTimer(DeathSoundLead), SceneTreeTimer.SignalName.Timeout);
+                if (!GodotObject.IsInstanceValid(this)) return;
+                ShowDeathLine(lines[line]);
+                App.I.Audio.Play("cataclysm", -16, .06f);
+            }
+            await ToSignal(GetTree().CreateTimer(DeathPoseSeconds - (line >= 0 ? DeathSoundLead : 0f)), SceneTreeTimer.SignalName.Timeout);
+            if (!GodotObject.IsInstanceValid(this)) return;
+            if (i < steps - 1 || deathBubble != null)
+                await ToSignal(GetTree().CreateTimer(DeathPosePause), SceneTreeTimer.SignalName.Timeout);
+            if (!GodotObject.IsInstanceValid(this)) return;
+        }
+        deathBubble?.QueueFree();
+        deathBubble = null;
+        cinematic = false;
+    }
+
     private void ShowDeathLine(string line)
     {
         if (deathBubble == null)
@@ -358,7 +395,7 @@ public partial class BattleScreen : Node2D, IBackHandler
         // He runs for 3s, then stands.
         bool running = demoClock < 3f;
         PlaceDemoKing(running ? dt : 0f);
-        demoKing.Animate(dt, running, 40f, 1f);
+        demoKing.Animate(dt, running, 40f, 1f, false, false, false, false);
         // During a cinematic the camera is left alone.
         if (!cinematic)
             cam.Position = demoKing.Position + new Vector2(0f, -110f);

@@ -59,5 +59,16 @@ public partial class BattleScreen : Node2D, IBackHandler
     /// </summary>
     private readonly Dictionary<int, ulong> menuLockedUntil = new();
 
-    private readonly partial record struct Squad(int Spot, int Summons);
+    private readonly partial record struct Squad(int Spot, int Summons)
+    {
+        /// <summary>No squad: no tower spot and no summon squad number.</summary>
+        public static Squad None => new(-1, 0);
+        public bool IsNone => Spot < 0 && Summons <= 0;
+
+        /// <summary>A barracks squad holds its tower's soldiers; a summon squad, the summons
+        /// carrying its number.</summary>
+        public bool Has(Unit unit) => Summons > 0
+            ? unit.Kind == UnitKind.Summon && unit.Squad == Summons
+            : Spot >= 0 && unit.Kind == UnitKind.Soldier && unit.Owner?.Spot == Spot;
+    }
 }

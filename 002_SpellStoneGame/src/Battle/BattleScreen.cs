@@ -108,7 +108,7 @@ public partial class BattleScreen : Node2D, IBackHandler
 
     // --- interaction -------------------------------------------------------
     /// <summary>What the next tap should do: place a tower here, rally there, call a hero, or run a power-up.</summary>
-    public enum ArmMode { None, Rally, HeroSpecial, Powerup }
+    public enum ArmMode { None, Rally, HeroSpecial, Powerup, Hero, Consumable }
     ArmMode arm;
     bool rallyPending, heroPending;
     ulong ignoreTapsUntil;
@@ -168,7 +168,7 @@ public partial class BattleScreen : Node2D, IBackHandler
         level = app.Catalog.Level(app.PendingLevel) ?? app.Catalog.Levels[0];
         // Challenge missions apply only on levels that have them and only when no dev map override
         // is set; every other case runs the standard mission.
-        mission = Missions.HasChallenges(level) && app.Dev.Map == 0 ? app.PendingMission : Mission.Standard;
+        mission = Missions.HasChallenges(level) && app.Dev.Map == 0 ? app.PendingMission : Mission.Campaign;
         level = Missions.Build(level, mission, app.Catalog);
         var shot = app.Dev.Shot;
         // The villain shot uses a fixed seed so its scripted run, and the screenshot taken from
@@ -197,7 +197,7 @@ public partial class BattleScreen : Node2D, IBackHandler
         var shot2 = app.Dev.Shot;
         if (shot2 is "battle" or "troops" or "summons" or "special" or "villain")
         {
-            demoBot = new AutoPlayer(sim);
+            demoBot = new AutoPlayer(sim, BotStrategy.Sensible);
             // The fixture shots fast-forward the sim before the first frame: BattleSeconds at 60
             // ticks a second, so 5 s is 300 steps. The loop stops early if the battle ends.
             int ticks = (int)(app.Dev.BattleSeconds * 60);
@@ -210,9 +210,9 @@ public partial class BattleScreen : Node2D, IBackHandler
                     // villain spawn events are replayed to keep towers and the boss bar in line
                     // with the sim.
                     if (e.Type == BattleEventType.TowerBuilt) OnTowerBuilt(e, false);
-                    if (e.Type == BattleEventType.Upgrade && towerViews.TryGetValue(e.Id2, out var tv)) tv.SetTier((int)e.Value, false);
-                    if (e.Type == BattleEventType.Sold && towerViews.Remove(e.Id2, out var tvv)) tvv.QueueFree();
-                    if (e.Type == BattleEventType.EnemySpawn)
+                    if (e.Type == BattleEventType.TowerUpgraded && towerViews.TryGetValue(e.Id2, out var tv)) tv.SetTier((int)e.Value, false);
+                    if (e.Type == BattleEventType.TowerSold && towerViews.Remove(e.Id2, out var tvv)) tvv.QueueFree();
+                    if (e.Type == BattleEventType.EnemySpawned)
                     {
                         var x = EnemyById(e.Id); if (x?.Def != null && x.Def.Villain)
                         {
@@ -226,7 +226,7 @@ public partial class BattleScreen : Node2D, IBackHandler
             }
             // When the battle ended during the fast-forward, the result screen opens deferred,
             // outside _Ready, and capture waits 4.5 s for it to show.
-            if (sim.State != BattleState.Running) { CallDeferred(MethodName.EndBattle, sim.State == BattleState.Victory); Screenshot.CaptureAfter(this, 4.5f); return; }
+            if (sim.State != BattleState.Running) { CallDeferred(MethodName.EndBattle, sim.State == BattleState.Won); Screenshot.CaptureAfter(this, 4.5f); return; }
             if (app.Dev.Frames > 0) { followHero = true; cam.SetZoom(cam.MinZoom * cam.MaxZoomFactor); Screenshot.CaptureSequence(this, 0.6f, app.Dev.Frames, 0.06f); return; }
             if (app.Dev.Shot == "villain") { followHero = true; Screenshot.CaptureAfter(this, app.Dev.After); return; }
             if (app.Dev.Shot == "special") { CallDeferred(MethodName.ShotSpecial); Screenshot.CaptureAfter(this, 1.6f); return; }
@@ -254,13 +254,13 @@ public partial class BattleScreen : Node2D, IBackHandler
                 Fx.KitEffect(flat, "fx_fissure", c + new Vector2(-380, 0), 110, 5, 0);  // radial trail burst
                 Fx.KitEffect(fx, "fx_spike", c, 80, 5, 4);  // shell: the fx_spike burst, anchored
                 var zone = new AreaView { Position = c + new Vector2(-560, 260) }; fx.AddChild(zone);
-                zone.Build(AreaKind.BarbsKit, 115, fx, flat);
+                zone.Build(AreaKind.ArrowRain, 115, fx, flat);
                 var shock = c + new Vector2(380, 0);
                 foreach (var (off, r) in new[] { (new Vector2(0, 0), 160f), (new Vector2(-95, -40), 88f), (new Vector2(70, -75), 88f),
                      (new Vector2(105, 40), 88f), (new Vector2(-40, 85), 88f), (new Vector2(-110, 50), 88f) })
                 {
                     var bolt = new AreaView { Position = shock + off }; fx.AddChild(bolt);
-                    bolt.Build(AreaKind.Bolt, r, fx, flat);
+                    bolt.Build(AreaKind.FlamePillar, r, fx, flat);
                 }
                 var meteor = Fx.KitLoop(fx, "fx_meteor_fly", c + new Vector2(760, -200), 1.5f);  // flies up-right
                 if (meteor != null) { var v = new Vector2(320, 1150); meteor.Rotation = v.Angle(); } // trail behind
@@ -338,7 +338,7 @@ public partial class BattleScreen : Node2D, IBackHandler
 
     void ShotTroops()
     {
-        var troop = sim.Units.FirstOrDefault(u => u.Kind == UnitKind.TowerMelee && u.Active && !u.Dead && u.Owner != null);
+        var troop = sim.Units.FirstOrDefault(u => u.Kind == UnitKind.Soldier && u.Active && !u.Dead && u.Owner != null);
         if (troop == null) return;
         var tp = SimExt.V(troop.Pos) + new Vector2(0, -25);
         OnTap(tp, cam.WorldToScreen(tp));
@@ -356,7 +356,7 @@ public partial class BattleScreen : Node2D, IBackHandler
         var pos = SimExt.V(sim.SpotPositions[si]);
         OnTap(pos, cam.WorldToScreen(pos));
         await ToSignal(GetTree().CreateTimer(0.4), SceneTreeTimer.SignalName.Timeout);
-        radial.OpenCategoryForShot(TowerCategory.Support);
+        radial.OpenCategoryForShot(TowerCategory.Mage);
     }
 
     /// <summary>A fresh profile for dev launches: every earlier level cleared with three stars.</summary>
@@ -366,7 +366,7 @@ public partial class BattleScreen : Node2D, IBackHandler
         // Levels before the pending one are all recorded as three-star wins, so unlock state
         // matches a player who reached it.
         for (int lvl = 1; lvl < App.I.PendingLevel; lvl++)
-            Progression.ApplyBattleResult(p, App.I.Catalog, lvl, new BattleResult { Won = true, LivesLeft = 20, Stars = 3 }, p.SelectedHero, Mission.Standard);
+            Progression.ApplyBattleResult(p, App.I.Catalog, lvl, new BattleResult { Won = true, LivesLeft = 20, Stars = 3 }, p.SelectedHero, Mission.Campaign);
         if (App.I.Dev.Hero != null) p.SelectedHero = App.I.Dev.Hero;
         if (Showcase) PrepareShowcaseProfile(p);
         // For these shots every power-up intro is flagged as seen, so no intro popup covers the

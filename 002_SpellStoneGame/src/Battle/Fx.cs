@@ -15,12 +15,12 @@ public static class Fx
 {
     public static Color ColorOf(DamageType type) => type switch
     {
-        DamageType.Earth => new Color("e8d6a8"),
-        DamageType.Shock => new Color("f4f1ea"),
-        DamageType.Fire => new Color("d8b27a"),
-        DamageType.Heat => new Color("ff8a2a"),
-        DamageType.Cold => new Color("9fe2ff"),
-        DamageType.Vocal => new Color("d6b8ff"),
+        DamageType.Arrow => new Color("e8d6a8"),
+        DamageType.Lightning => new Color("f4f1ea"),
+        DamageType.Blast => new Color("d8b27a"),
+        DamageType.Fire => new Color("ff8a2a"),
+        DamageType.Frost => new Color("9fe2ff"),
+        DamageType.Pure => new Color("d6b8ff"),
         _ => new Color("ffffff"),
     };
 
@@ -72,18 +72,18 @@ public static class Fx
         var c = ColorOf(type);
         switch (type)
         {
-            case DamageType.Heat:
-                // Negative gravity makes heat sparks float upward. Only Heat and Cold scale their
+            case DamageType.Fire:
+                // Negative gravity makes heat sparks float upward. Only Fire and Frost scale their
                 // count with big.
                 Burst(parent, pos, c, big ? 22 : 10, 160, "spark", 0.45f, 0.45f, gravity: -120);
                 break;
-            case DamageType.Cold:
+            case DamageType.Frost:
                 Burst(parent, pos, c, big ? 18 : 9, 200, "splinter", 0.9f, 0.5f, gravity: 260);
                 break;
-            case DamageType.Vocal:
+            case DamageType.Pure:
                 Burst(parent, pos, c, 8, 240, "spark", 0.5f, 0.25f, gravity: 0);
                 break;
-            case DamageType.Earth:
+            case DamageType.Arrow:
                 Burst(parent, pos, c, 5, 120, "splinter", 0.5f, 0.3f, gravity: 400);
                 break;
             default:
@@ -183,11 +183,11 @@ public static class Fx
         t.Chain().TweenCallback(Callable.From(ring.QueueFree));
 
         Burst(parent, pos, new Color(0.85f, 0.8f, 0.72f, 0.8f), 10, radius * 1.4f, "smoke", 1f, 0.7f, gravity: -40);
-        if (type == DamageType.Heat || type == DamageType.Fire)
+        if (type == DamageType.Fire || type == DamageType.Blast)
             Burst(parent, pos, new Color("ffb347"), 16, radius * 2.2f, "spark", 0.5f, 0.5f, gravity: 300);
-        if (type == DamageType.Fire)
+        if (type == DamageType.Blast)
             Burst(parent, pos, new Color("8a7a66"), 10, radius * 2.4f, "splinter", 0.9f, 0.6f, gravity: 700);
-        if (type == DamageType.Cold)
+        if (type == DamageType.Frost)
             Burst(parent, pos, new Color("bfeeff"), 22, radius * 2f, "splinter", 1f, 0.7f, gravity: 200);
     }
 
@@ -422,7 +422,7 @@ public partial class HealthBar : Node2D
         box = new StyleBoxFlat { BgColor = color, AntiAliasing = true };
         // Corner radius is rounded up to whole pixels, so 3.5 becomes 4 and 2.5 becomes 3. The key
         // still keeps the float, so 2.5 and 3 get separate boxes that look the same.
-        box.SetCornerRadiusAll((int)Mathf.Ceiling(radius));
+        box.SetCornerRadiusAll((int)Mathf.Ceil(radius));
         return pills[(color, radius)] = box;
     }
 }

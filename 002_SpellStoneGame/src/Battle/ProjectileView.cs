@@ -20,18 +20,18 @@ public partial class ProjectileView : Node2D
         kind = p.Kind;
         string tex = p.Kind switch
         {
-            ProjectileKind.Arrow or ProjectileKind.Thorn => p.Visual == "briar" ? "thorn" : "arrow",
-            ProjectileKind.Spear => "spear",
+            ProjectileKind.Arrow or ProjectileKind.HeroArrow => p.Visual == "briar" ? "thorn" : "arrow",
+            ProjectileKind.ThrownSpear => "spear",
             ProjectileKind.Bolt => p.Visual == "frost" ? "bolt_frost" : "bolt_fire",
             ProjectileKind.HeroBolt => p.DamageType == DamageType.Frost ? "hero_bolt_frost"
-                : p.DamageType == DamageType.Holy ? "hero_bolt_holy" : "hero_bolt",
-            ProjectileKind.Rock => p.Visual == "slab" ? "tower_thrower_4_ammo" : "boulder_shot",
-            ProjectileKind.Meteor or ProjectileKind.StarDrop => "meteor",
-            ProjectileKind.RuneCharge => p.Visual == "frost_charge" ? "charge_frost" : "charge_blast",
+                : p.DamageType == DamageType.Fire ? "hero_bolt_holy" : "hero_bolt",
+            ProjectileKind.Shell => p.Visual == "slab" ? "tower_thrower_4_ammo" : "boulder_shot",
+            ProjectileKind.Meteor or ProjectileKind.GiantMeteor => "meteor",
+            ProjectileKind.Charge => p.Visual == "frost_charge" ? "charge_frost" : "charge_blast",
             _ => "arrow",
         };
         sprite = App.I.Art.Sprite(tex);
-        if (p.Kind == ProjectileKind.StarDrop)
+        if (p.Kind == ProjectileKind.GiantMeteor)
             sprite.Scale *= 2.2f;
         else if (p.Kind == ProjectileKind.Meteor)
             sprite.Scale *= 1.2f;
@@ -41,10 +41,10 @@ public partial class ProjectileView : Node2D
             sprite.Scale *= 0.75f;
         AddChild(sprite);
 
-        if (p.Kind is ProjectileKind.Meteor or ProjectileKind.StarDrop)
+        if (p.Kind is ProjectileKind.Meteor or ProjectileKind.GiantMeteor)
         {
             var flame = Fx.KitLoop(this, "fx_meteor_fly", Vector2.Zero,
-                p.Kind == ProjectileKind.StarDrop ? 2.6f : 1.5f);
+                p.Kind == ProjectileKind.GiantMeteor ? 2.6f : 1.5f);
             // When the looping flame effect is available it replaces the sprite; otherwise the
             // plain sprite still shows.
             if (flame != null)
@@ -54,13 +54,13 @@ public partial class ProjectileView : Node2D
             }
         }
         // Energy projectiles (bolts, hero bolts, meteors) carry trails.
-        if (p.Kind is ProjectileKind.Bolt or ProjectileKind.HeroBolt or ProjectileKind.Meteor or ProjectileKind.StarDrop)
+        if (p.Kind is ProjectileKind.Bolt or ProjectileKind.HeroBolt or ProjectileKind.Meteor or ProjectileKind.GiantMeteor)
         {
             Color tint = p.Kind == ProjectileKind.Bolt ? Fx.ColorOf(p.DamageType)
-                : p.Kind == ProjectileKind.HeroBolt && p.DamageType != DamageType.Holy ? new Color("ffd56a")
-                : p.Kind == ProjectileKind.Meteor || p.Kind == ProjectileKind.StarDrop ? new Color("ff8a2a")
+                : p.Kind == ProjectileKind.HeroBolt && p.DamageType != DamageType.Fire ? new Color("ffd56a")
+                : p.Kind == ProjectileKind.Meteor || p.Kind == ProjectileKind.GiantMeteor ? new Color("ff8a2a")
                 : new Color("ff5a3d");
-            bool big = p.Kind is ProjectileKind.Meteor or ProjectileKind.StarDrop;
+            bool big = p.Kind is ProjectileKind.Meteor or ProjectileKind.GiantMeteor;
             trail = new CpuParticles2D
             {
                 Amount = big ? 30 : 16, Lifetime = big ? 0.5f : 0.3f, LocalCoords = false,
@@ -112,7 +112,7 @@ public partial class ProjectileView : Node2D
         Position = drawPos;
         // Rocks and rune charges tumble at a steady 9 radians per second instead of facing their
         // travel.
-        if (kind is ProjectileKind.Rock or ProjectileKind.RuneCharge)
+        if (kind is ProjectileKind.Shell or ProjectileKind.Charge)
         {
             spin += dt * 9f;
             sprite.Rotation = spin;

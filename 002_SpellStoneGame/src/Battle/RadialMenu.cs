@@ -318,7 +318,7 @@ public partial class RadialMenu : Control
                 if (sim.Mods.RangedCritChance > 0) lines.Add($"{sim.Mods.RangedCritChance * 100:0}% chance of double damage");
                 if (sim.Mods.RangedVolley) lines.Add("Every eighth shot fires two extra arrows");
             }
-            if (def.Category == TowerCategory.Mages && sim.Mods.MageDoubleCast > 0)
+            if (def.Category == TowerCategory.Mage && sim.Mods.MageDoubleCast > 0)
                 lines.Add($"{sim.Mods.MageDoubleCast * 100:0}% chance to cast twice");
             if (def.Category == TowerCategory.Artillery && sim.Mods.ArtilleryStunChance > 0)
                 lines.Add($"{sim.Mods.ArtilleryStunChance * 100:0}% chance to stun for 0.5s");
@@ -352,7 +352,7 @@ public partial class RadialMenu : Control
     {
         (TowerCategory.Ranged, "cat_ranged", -135),
         (TowerCategory.Troops, "cat_troops", -45),
-        (TowerCategory.Mages, "cat_mage", 45),
+        (TowerCategory.Mage, "cat_mage", 45),
         (TowerCategory.Artillery, "cat_artillery", 135),
     };
 

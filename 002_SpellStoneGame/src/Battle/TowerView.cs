@@ -38,7 +38,7 @@ public partial class TowerView : Node2D
 
     /// <summary>kits whose art splits into base + boulder (catapult): the turret is the
     /// ammo pile, the hull is part of the base art</summary>
-    bool KitAmmo => Tower.Def.Category == TowerCategory.Kit && App.I.Art.HasOrnament(Art(Tower));
+    bool KitAmmo => Tower.Def.Category == TowerCategory.Artillery && App.I.Art.HasOrnament(Art(Tower));
 
     public void Bind(Tower tower)
     {
@@ -56,7 +56,7 @@ public partial class TowerView : Node2D
 
     /// <summary>how deep into the grass square the ground plane sits: deeper for
     /// archers and kits, shallower for the rest</summary>
-    static float SeatDepth(TowerDef def) => def.Category is TowerCategory.Archer or TowerCategory.Kit ? 20 : 10;
+    static float SeatDepth(TowerDef def) => def.Category is TowerCategory.Ranged or TowerCategory.Artillery ? 20 : 10;
 
     /// <summary>swaps the base art and turret for the new tier; plays the upgrade
     /// entrance when the animate flag is set</summary>
@@ -78,14 +78,14 @@ public partial class TowerView : Node2D
         Vector2 mount = App.I.Art.Mount(id);
         switch (Tower.Def.Category)
         {
-            case TowerCategory.Archer:
+            case TowerCategory.Ranged:
                 if (!App.I.Art.HasOrnament(id))
                 {
                     turret = App.I.Art.Sprite("archer_unit");
                     turret.Position = mount;
                 }
                 break;
-            case TowerCategory.Spell:
+            case TowerCategory.Mage:
                 Color spark = Fx.ColorOf(Tower.Def.DamageType);
                 // the glow glyph rides under the crystal as a charge halo, in the kind's color
                 var focus = new Node2D { Position = mount };
@@ -123,7 +123,7 @@ public partial class TowerView : Node2D
                 }
                 turret = focus;
                 break;
-            case TowerCategory.Kit:
+            case TowerCategory.Artillery:
                 // ornamented kits: base art + a boulder pile layered and hidden while the
                 // catapult reloads — kits without the ornament fall back to the arm rig.
                 // The pile carries its own scale, so it keeps it.
@@ -173,7 +173,7 @@ public partial class TowerView : Node2D
     {
         fireKick = 1f;
         // archers & kits: face the target side
-        if (Tower.Def.Category is TowerCategory.Archer or TowerCategory.Kit) facing = aim.X >= Position.X ? 1 : -1;
+        if (Tower.Def.Category is TowerCategory.Ranged or TowerCategory.Artillery) facing = aim.X >= Position.X ? 1 : -1;
         // kit with ornament layering: fire hides the ammo cue and reveals it on cooldown
         // (a cue toggle, NOT a rebuild — the hull under it must stay on screen)
         if (KitAmmo && turret != null)
@@ -186,7 +186,7 @@ public partial class TowerView : Node2D
             t.TweenInterval(0.45);
             t.TweenProperty(turret, "scale", ammoScale, 0.35f).SetTrans(Tween.TransitionType.Back).SetEase(Tween.EaseType.Out);
         }
-        else if (Tower.Def.Category == TowerCategory.Kit && turret != null)
+        else if (Tower.Def.Category == TowerCategory.Artillery && turret != null)
         {
             Tween t = turret.CreateTween();
             t.TweenProperty(turret, "rotation", 0.25f, 0.12f).SetTrans(Tween.TransitionType.Sine);
@@ -367,7 +367,7 @@ public partial class TowerView : Node2D
             body.Scale = BaseScale * new Vector2(1 + 0.035f * fireKick, 1 - 0.04f * fireKick);
         switch (Tower.Def.Category)
         {
-            case TowerCategory.Archer:
+            case TowerCategory.Ranged:
                 if (turret != null)
                 {
                     float sway = Mathf.Sin(time * 2.4f);
@@ -378,7 +378,7 @@ public partial class TowerView : Node2D
                     turret.Rotation = facing * (-0.18f * fireKick + Mathf.Sin(time * 0.9f) * 0.03f);
                 }
                 break;
-            case TowerCategory.Spell:
+            case TowerCategory.Mage:
                 if (turret != null)
                 {
                     turret.Position = mount + new Vector2(0, Mathf.Sin(time * 2.2f) * 5 - fireKick * 6);
@@ -394,7 +394,7 @@ public partial class TowerView : Node2D
                     }
                 }
                 break;
-            case TowerCategory.Kit:
+            case TowerCategory.Artillery:
                 // the boulder pile is a cue layered over the fixed catapult base, not a separately aimed gun
                 if (KitAmmo)
                 {

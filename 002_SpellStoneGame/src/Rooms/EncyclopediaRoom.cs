@@ -114,7 +114,7 @@ public partial class EncyclopediaRoom : RoomPanel
     /// </summary>
     private void AddEntry(string name, string? icon, System.Action show, bool showNow)
     {
-        var b = UiKit.Button(name, icon is null ? ButtonStyle.Disabled : ButtonStyle.Wood,
+        var b = UiKit.Button(name, ButtonStyle.Wood,
             new Vector2(310, 68), icon is null ? null : show, 24);
         b.Alignment = HorizontalAlignment.Left;
         if (icon is not null)
@@ -170,7 +170,7 @@ public partial class EncyclopediaRoom : RoomPanel
 
     private void AddStoryEntry(string name, bool open, System.Action show, bool showNow, bool villain = false)
     {
-        var b = UiKit.Button(name, open ? (villain ? ButtonStyle.Stone : ButtonStyle.Wood) : ButtonStyle.Disabled,
+        var b = UiKit.Button(name, villain ? ButtonStyle.Stone : ButtonStyle.Wood,
             new Vector2(310, 60), open ? show : null, 22);
         b.Alignment = HorizontalAlignment.Left;
         b.Disabled = !open;
@@ -218,7 +218,7 @@ public partial class EncyclopediaRoom : RoomPanel
         foreach (string line in interlude.Lines)
             page.AddChild(StoryText($"“{line}”", 24));
         var again = UiKit.Button("Watch again", ButtonStyle.Gold, new Vector2(240, 64),
-            () => VillainCard.Show(this, interlude, null, tutorial: false));
+            () => VillainCard.Show(this, interlude, null, preview: false));
         // Keeps the button at its own width instead of stretching across the page.
         again.SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin;
         page.AddChild(again);
@@ -277,7 +277,7 @@ public partial class EncyclopediaRoom : RoomPanel
         top.AddChild(info);
         page.AddChild(top);
         page.AddChild(UiKit.Label("Resistances", 28, UiKit.Brown, UiKit.HeavyFont));
-        page.AddChild(Encyclopedia.ResistanceRow(e, 48, showImmunities: true));
+        page.AddChild(Encyclopedia.ResistanceRow(e, 48, labels: true));
         var tip = UiKit.Label("Tip: " + e.Tip, 24, UiKit.Ink, UiKit.HeavyFont);
         tip.AutowrapMode = TextServer.AutowrapMode.WordSmart;
         tip.CustomMinimumSize = new Vector2(600, 0);
@@ -319,7 +319,7 @@ public partial class EncyclopediaRoom : RoomPanel
             var tier = t.Tiers[i];
             // Soldier towers list their troops' stats instead of the tower's own damage, rate and
             // range.
-            string stats = t.Category == TowerCategory.Soldiers
+            string stats = t.Category == TowerCategory.Troops
                 ? $"Tier {i + 1} · {tier.Name}: {tier.Cost} gold · soldiers {tier.SoldierHp:0} hp, {tier.SoldierDamage:0} dmg, {tier.SoldierArmor * 100:0}% armour"
                 : $"Tier {i + 1} · {tier.Name}: {tier.Cost} gold · {tier.Damage:0} dmg every {tier.Interval:0.##}s, range {tier.Range:0}";
             page.AddChild(UiKit.Label(stats, 22));

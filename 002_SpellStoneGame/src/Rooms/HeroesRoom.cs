@@ -18,12 +18,12 @@ public partial class HeroesRoom : RoomPanel {
 
     private static readonly (HeroAttribute Attr, string Icon, string Name)[] Attributes = {
         (HeroAttribute.Attack, "hero_attack", "Attack"), (HeroAttribute.Defense, "hero_defense", "Defense"),
-        (HeroAttribute.Health, "hero_health", "Health"), (HeroAttribute.Speed, "hero_speed", "Speed"),
+        (HeroAttribute.Hp, "hero_health", "Health"), (HeroAttribute.Speed, "hero_speed", "Speed"),
         (HeroAttribute.Range, "hero_range", "Range"), (HeroAttribute.Special, "hero_special", "Special"),
     };
 
     private void ShowLore(HeroDef hero, StoryData.HeroVoice voice) {
-        var modal = Ui.Modal.Create(this, null, PanelStyle.Parchment, 820, wide: true);
+        var modal = Ui.Modal.Create(this, null, PanelStyle.Parchment, 820, closeButton: true);
         var row = UiKit.HBox(24, BoxContainer.AlignmentMode.Begin);
         var pic = new CenterContainer { CustomMinimumSize = new Vector2(220, 240) };
         pic.AddChild(UiKit.Picture(hero.Id, 220));
@@ -164,7 +164,7 @@ public partial class HeroesRoom : RoomPanel {
 
         var portraitFrame = new Control { CustomMinimumSize = new Vector2(220, unlockedHero ? 220 : 270) };
         var glow = UiKit.Icon("glow", 220);
-        glow.Modulate = hero.Color with { A = 0.6f };
+        glow.Modulate = new Color(hero.Color) with { A = 0.6f };
         portraitFrame.AddChild(glow);
         // Centre the visible part of the sprite rather than its padded frame.
         portrait = UiKit.Picture(hero.Id, unlockedHero ? 200 : 240);
@@ -295,8 +295,8 @@ public partial class HeroesRoom : RoomPanel {
             var row = UiKit.HBox(6);
             // The health icon is drawn smaller and centred in a 40 box so its row lines up with
             // the 40-sized icons beside it.
-            var iconBox = UiKit.Icon(ic, attr == HeroAttribute.Health ? 34 : 40);
-            if (attr == HeroAttribute.Health) {
+            var iconBox = UiKit.Icon(ic, attr == HeroAttribute.Hp ? 34 : 40);
+            if (attr == HeroAttribute.Hp) {
                 var holder = new CenterContainer { CustomMinimumSize = new Vector2(40, 40) };
                 holder.AddChild(iconBox);
                 row.AddChild(holder);
@@ -360,7 +360,7 @@ public partial class HeroesRoom : RoomPanel {
     private static string TrainingHint(HeroDef hero, HeroAttribute attr) => attr switch {
         HeroAttribute.Attack => "Damage per second. Each rank: +8% damage.",
         HeroAttribute.Defense => "Share of each hit blocked by armour. Each rank: +5% (up to 85%).",
-        HeroAttribute.Health => "Health. Each rank: +10%.",
+        HeroAttribute.Hp => "Health. Each rank: +10%.",
         HeroAttribute.Speed => "Walking speed. Each rank: +6%.",
         HeroAttribute.Range => hero.Ranged ? "Attack range. Each rank: +6%." : "How far they charge out to meet enemies. Each rank: +6%.",
         _ => "Special power. Each rank: +15% power and a 5% shorter cooldown.",

@@ -80,7 +80,7 @@ public partial class RoomPanel : Control
 	protected static HBoxContainer UpgradePointCounter(int n, out Label label)
 	{
 		var pill = UiKit.Panel(PanelStyle.Dark);
-		var hb = UiKit.Counter("star", n.ToString(), out label, iconSize: 30, iconColor: UiKit.Gold);
+		var hb = UiKit.Counter("star", n.ToString(), out label, size: 30, color: UiKit.Gold);
 		pill.AddChild(hb);
 		var row = UiKit.HBox(12);
 		row.AddChild(pill);
@@ -92,7 +92,7 @@ public partial class RoomPanel : Control
 	{
 		var pill = UiKit.Panel(PanelStyle.Dark);
 		// Gems use thousands formatting, while upgrade points show the raw number.
-		var hb = UiKit.Counter("gem", UiKit.Thousands(n), out label, iconSize: 30, iconColor: UiKit.Gem);
+		var hb = UiKit.Counter("gem", UiKit.Thousands(n), out label, size: 30, color: UiKit.Gem);
 		pill.AddChild(hb);
 		var row = UiKit.HBox(12);
 		row.AddChild(pill);

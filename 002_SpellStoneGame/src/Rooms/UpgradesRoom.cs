@@ -19,8 +19,8 @@ public partial class UpgradesRoom : RoomPanel
     UpgradeLine selected;
     int selectedRank;
 
-    static string Key(UpgradeLine line) => line switch { UpgradeLine.RangedAttack => "ranged", UpgradeLine.TroopsAttack => "troops",
-        UpgradeLine.MageAttack => "mage", UpgradeLine.ArtilleryAttack => "artillery", UpgradeLine.MeteorAttack => "meteor", _ => "call_to_arms" };
+    static string Key(UpgradeLine line) => line switch { UpgradeLine.Ranged => "ranged", UpgradeLine.Troops => "troops",
+        UpgradeLine.Mage => "mage", UpgradeLine.Artillery => "artillery", UpgradeLine.Meteor => "meteor", _ => "call_to_arms" };
     static string IconFor(UpgradeLine line) => $"upgrade_{Key(line)}";
     static string SkillIcon(UpgradeLine line, int rank) =>
         App.I.Art.Has($"icon_skill_{Key(line)}_{rank + 1}") ? $"skill_{Key(line)}_{rank + 1}" : IconFor(line);
@@ -39,7 +39,7 @@ public partial class UpgradesRoom : RoomPanel
 
         var split = UiKit.HBox(18);
         split.SizeFlagsVertical = SizeFlags.ExpandFill;
-        rows = UiKit.VBox(8, alignment: BoxContainer.AlignmentMode.Center);
+        rows = UiKit.VBox(8, align: BoxContainer.AlignmentMode.Center);
         rows.SizeFlagsHorizontal = SizeFlags.Fill;
         split.AddChild(rows, false, Node.InternalMode.Disabled);
 
@@ -52,7 +52,7 @@ public partial class UpgradesRoom : RoomPanel
         // 500 gives 564.
         disc.CustomMinimumSize = new((float)Math.Max(470, maxName + 64), 0);
         disc.SizeFlagsHorizontal = SizeFlags.ExpandFill;
-        var detail = UiKit.VBox(6, alignment: BoxContainer.AlignmentMode.Center);
+        var detail = UiKit.VBox(6, align: BoxContainer.AlignmentMode.Center);
         var iconCenter = new CenterContainer { CustomMinimumSize = new Vector2(0, 150) };
         detailIcon = new Control { CustomMinimumSize = new Vector2(140, 140) };
         iconCenter.AddChild(detailIcon, false, Node.InternalMode.Disabled);
@@ -206,7 +206,7 @@ public partial class UpgradesRoom : RoomPanel
             mark.SizeFlagsVertical = SizeFlags.ShrinkCenter;
             if (locked) mark.Material = Grey(0.9f, 0.35f);
             lineLabel.AddChild(mark, false, Node.InternalMode.Disabled);
-            var text = UiKit.VBox(alignment: BoxContainer.AlignmentMode.Center);
+            var text = UiKit.VBox(align: BoxContainer.AlignmentMode.Center);
             text.AddChild(UiKit.Label(line.Name, 26, locked ? UiKit.Dim : UiKit.Ink, UiKit.HeavyFont, 0, null, HorizontalAlignment.Left), false, Node.InternalMode.Disabled);
             text.AddChild(UiKit.Label(locked ? $"Unlocks at map {line.IntroducedAtLevel}" : rank >= Catalog.MaxRank ? "Mastered" : $"{rank} / {Catalog.MaxRank} learned",
                 18, rank >= Catalog.MaxRank ? UiKit.GoldDark : UiKit.Dim, UiKit.HeavyFont, 0, null, HorizontalAlignment.Left), false, Node.InternalMode.Disabled);
@@ -253,7 +253,7 @@ public partial class UpgradesRoom : RoomPanel
         var b = new Button { CustomMinimumSize = new Vector2(size, size), SizeFlagsVertical = SizeFlags.ShrinkCenter, TooltipText = line.Ranks[rank].Name };
         foreach (var themeState in new[] { "normal", "hover", "pressed", "focus", "disabled" })
             b.AddThemeStyleboxOverride(themeState, new StyleBoxEmpty());
-        KeyboardFocus.Enable(b, size / 2, circle: false);
+        KeyboardFocus.Enable(b, size / 2, drawOver: false);
         if (state == SkillState.Available)
         {
             var affordable = UiKit.Icon("glow", iconSize * 1.7f);

@@ -10,7 +10,7 @@ namespace SpellStone.Game.Screens;
 
 /// <summary>First scene of the game. Painted loading screen while the art library preloads, then
 /// straight to the Home Village.</summary>
-[Godot.ScriptPath("res://scripts/Screens/BootScreen.cs")]
+[Godot.ScriptPath("res://src/Screens/BootScreen.cs")]
 public partial class BootScreen : Control
 {
 	private ProgressBar bar;
@@ -148,8 +148,8 @@ public partial class BootScreen : Control
 		{
 			// Seeds save slot 0 with a fresh profile that has won level 1 with three stars, so the
 			// slots capture shows a used slot.
-			var demo = Progression.NewProfile(App.I.Catalog, Difficulty.Standard);
-			Progression.ApplyBattleResult(demo, App.I.Catalog, 1, new BattleResult { Won = true, LivesLeft = 19, Stars = 3 }, demo.SelectedHero, Mission.None);
+			var demo = Progression.NewProfile(App.I.Catalog, Difficulty.Normal);
+			Progression.ApplyBattleResult(demo, App.I.Catalog, 1, new BattleResult { Won = true, LivesLeft = 19, Stars = 3 }, demo.SelectedHero, Mission.Campaign);
 			App.I.Slots.Save(0, demo);
 		}
 		// Shots route through ShowShot for capture; normal starts go through the router.

@@ -30,7 +30,7 @@ public partial class AchievementCrest : Control
 	{
 		// All shapes are laid out on a 240-unit square centred on the origin; unit maps it onto
 		// the smaller side, e.g. a 48 px crest gives 0.2.
-		bool firstMoonveil=Kind==AchievementKind.FirstActOfAllActs;float unit=Mathf.Min(Size.X,Size.Y)/240f;
+		bool firstMoonveil=Kind==AchievementKind.PerfectGuardian;float unit=Mathf.Min(Size.X,Size.Y)/240f;
 		DrawSetTransform(Size/2,0,Vector2.One*unit);var gold=new Color("#e8b957");var light=new Color(firstMoonveil?"#fff0ba":"#ffe1a0");
 		DrawCircle(Vector2.Zero,108,new Color(gold,.07f));DrawArc(Vector2.Zero,100,0,Mathf.Tau,96,new Color(gold,.30f),1.5f,true);
 		for(int side=-1;side<=1;side+=2)

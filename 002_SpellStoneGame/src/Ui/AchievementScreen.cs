@@ -43,7 +43,7 @@ public partial class AchievementScreen : Control, IBackHandler
 
     private void Build(Profile profile, AchievementKind kind, bool celebration)
     {
-        bool realm = kind == AchievementKind.RealmSecured;
+        bool realm = kind == AchievementKind.PerfectGuardian;
         // Viewports whose safe area is under 710 px tall get a smaller title and crest, e.g. 36 pt
         // and 128 px instead of 42 pt and 176 px.
         bool compact = SafeArea.Rect(GetViewport()).Size.Y < 710f;
@@ -64,7 +64,7 @@ public partial class AchievementScreen : Control, IBackHandler
         column.CustomMinimumSize = new Vector2(880f, 0f);
         center.AddChild(column);
         column.AddChild(UiKit.Label(celebration ? "ACHIEVEMENT UNLOCKED" : "COMPLETION HONOUR",
-            17, accent, UiKit.HeavyFont, alignment: HorizontalAlignment.Center));
+            17, accent, UiKit.HeavyFont, align: HorizontalAlignment.Center));
         column.AddChild(UiKit.Title(realm ? "A Perfect Legacy" : "Realm Secured", compact ? 36 : 42, UiKit.Cream));
 
         var crestHolder = new CenterContainer();
@@ -79,9 +79,9 @@ public partial class AchievementScreen : Control, IBackHandler
         column.AddChild(UiKit.Label(realm
             ? "Every campaign star earned. Every challenge conquered.\nYour legend is written in gold."
             : "Every road defended. Every challenge conquered.\nThe realm stands because you stood for it.",
-            23, new Color("dfd5c4"), alignment: HorizontalAlignment.Center));
+            23, new Color("dfd5c4"), align: HorizontalAlignment.Center));
         column.AddChild(UiKit.Label($"{profile.Difficulty}  ·  Spell & Stone",
-            19, accent, UiKit.HeavyFont, alignment: HorizontalAlignment.Center));
+            19, accent, UiKit.HeavyFont, align: HorizontalAlignment.Center));
         column.AddChild(UiKit.Spacer(0, 4));
         var d = App.I.Catalog;
         var stats = UiKit.HBox(12, BoxContainer.AlignmentMode.Center);
@@ -111,7 +111,7 @@ public partial class AchievementScreen : Control, IBackHandler
             23, accent, UiKit.HeavyFont));
         column.AddChild(reward);
         column.AddChild(UiKit.Label("Your crest is displayed on this save slot and the world map.",
-            19, new Color("b8ada1"), alignment: HorizontalAlignment.Center));
+            19, new Color("b8ada1"), align: HorizontalAlignment.Center));
         var footer = new CenterContainer();
         var ok = UiKit.Button("Continue", ButtonStyle.Gold, new Vector2(270, 60),
             Back, 26, "click");
@@ -160,8 +160,8 @@ public partial class AchievementScreen : Control, IBackHandler
         var panel = new PanelContainer { CustomMinimumSize = new Vector2(205, 58) };
         panel.AddThemeStyleboxOverride("panel", UiKit.Flat(new Color(0, 0, 0, 0.16f), new Color(accent, 0.3f), 1, 8, 0));
         var box = UiKit.VBox(0, BoxContainer.AlignmentMode.Begin);
-        box.AddChild(UiKit.Label(number, 25, UiKit.Cream, UiKit.HeavyFont, alignment: HorizontalAlignment.Center));
-        box.AddChild(UiKit.Label(caption, 14, accent, UiKit.HeavyFont, alignment: HorizontalAlignment.Center));
+        box.AddChild(UiKit.Label(number, 25, UiKit.Cream, UiKit.HeavyFont, align: HorizontalAlignment.Center));
+        box.AddChild(UiKit.Label(caption, 14, accent, UiKit.HeavyFont, align: HorizontalAlignment.Center));
         panel.AddChild(box);
         return panel;
     }

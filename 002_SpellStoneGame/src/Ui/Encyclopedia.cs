@@ -17,7 +17,7 @@ public static class Encyclopedia
         var row = UiKit.HBox((int)(iconSize * 0.30f), BoxContainer.AlignmentMode.Begin);
         foreach (var t in DamageTypes.All)
         {
-            if (t == DamageType.True) continue;   // not a resistance dimension — no column
+            if (t == DamageType.Pure) continue;   // not a resistance dimension — no column
             // Positive values reduce damage, shown as red "-r%"; negative values are a weakness,
             // shown as green "+%".
             float r = DefExtensions.Get(e.Resist, t);
@@ -33,9 +33,9 @@ public static class Encyclopedia
             if (labels)
                 col.AddChild(UiKit.Label(Mathf.Abs(r) < 0.01f ? "—" : (r > 0 ? $"-{r * 100:0}%" : $"+{-r * 100:0}%"),
                     18, Mathf.Abs(r) < 0.01f ? UiKit.Dim : (r > 0 ? UiKit.Red : new Color("3f8a3a")),
-                    UiKit.HeavyFont, alignment: HorizontalAlignment.Center));
+                    UiKit.HeavyFont, align: HorizontalAlignment.Center));
             // The glyph is a child of the icon, so it is drawn over the icon, inset by 10%.
-            if (e.Flying && t is DamageType.Arcane or DamageType.Psychic)
+            if (e.Flying && t is DamageType.Melee or DamageType.Blast)
             {
                 var wings = UiKit.Icon("off", iconSize * 0.8f);
                 wings.Position = new Vector2(iconSize * 0.1f, iconSize * 0.1f);

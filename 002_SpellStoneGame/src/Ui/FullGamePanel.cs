@@ -47,9 +47,9 @@ public static class FullGamePanel
 		copy.AddChild(buy);
 
 		HBoxContainer actions = UiKit.HBox(12, BoxContainer.AlignmentMode.Center);
-		Button restore = UiKit.Button("Restore Purchases", ButtonStyle.Dark, new Vector2(214, 56), () => store.Restore(), 22);
+		Button restore = UiKit.Button("Restore Purchases", ButtonStyle.Ink, new Vector2(214, 56), () => store.Restore(), 22);
 		actions.AddChild(restore);
-		actions.AddChild(UiKit.Button("Not Now", ButtonStyle.Dark, new Vector2(214, 56), modal.Close, 22));
+		actions.AddChild(UiKit.Button("Not Now", ButtonStyle.Ink, new Vector2(214, 56), modal.Close, 22));
 		copy.AddChild(actions);
 
 		void Refresh()

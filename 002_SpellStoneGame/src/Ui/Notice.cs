@@ -18,13 +18,13 @@ public partial class Notice : CanvasLayer
 		// during pause.
 		Notice n = new() { Layer = 110, ProcessMode = ProcessModeEnum.Always };
 		current = n;
-		MarginContainer margin = new() { MouseFilter = MouseFilterEnum.Ignore, Theme = UiKit.Theme };
-		margin.SetAnchorsAndOffsetsPreset(LayoutPreset.TopWide);
+		MarginContainer margin = new() { MouseFilter = Control.MouseFilterEnum.Ignore, Theme = UiKit.Theme };
+		margin.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.TopWide);
 		margin.AddThemeConstantOverride("margin_top", 24);
-		CenterContainer center = new() { MouseFilter = MouseFilterEnum.Ignore };
+		CenterContainer center = new() { MouseFilter = Control.MouseFilterEnum.Ignore };
 		margin.AddChild(center);
 		PanelContainer panel = UiKit.Panel(PanelStyle.Dark);
-		panel.MouseFilter = MouseFilterEnum.Ignore;
+		panel.MouseFilter = Control.MouseFilterEnum.Ignore;
 		Label label = UiKit.Label(text, 24, UiKit.Cream, UiKit.HeavyFont,
 			align: HorizontalAlignment.Center);
 		label.AutowrapMode = TextServer.AutowrapMode.WordSmart;

@@ -11,7 +11,7 @@ public static partial class SettingsPanel
 	public static Modal Open(Node parent, bool inBattle, params Button[] extra)
 	{
 		var s = App.I.Settings;
-		var modal = Modal.Create(parent, "Settings", PanelStyle.Parchment, 640);
+		var modal = Modal.Create(parent, "Settings", PanelStyle.Parchment, 640, closeButton: true);
 		// Settings are saved once on close; slider drags change them live without saving each
 		// step.
 		modal.Closing += App.I.SaveSettings;
@@ -192,6 +192,24 @@ public static partial class SettingsPanel
 		return s;
 	}
 
+	/// <summary>The sliders' grabber: a gold disc with an ink rim, drawn once and shared.</summary>
+	private static Texture2D Knob()
+	{
+		if (knob != null) return knob;
+		const int size = 32;
+		const float radius = size / 2f - 1f, rim = 3f;
+		var image = Image.CreateEmpty(size, size, false, Image.Format.Rgba8);
+		for (int y = 0; y < size; y++)
+			for (int x = 0; x < size; x++)
+			{
+				float d = new Vector2(x + 0.5f - size / 2f, y + 0.5f - size / 2f).Length();
+				// One pixel of falloff at the outer edge keeps the disc smooth.
+				var c = d < radius - rim ? UiKit.Gold : UiKit.Ink;
+				image.SetPixel(x, y, c with { A = Mathf.Clamp(radius - d + 0.5f, 0f, 1f) });
+			}
+		return knob = ImageTexture.CreateFromImage(image);
+	}
+
 	private static Button Toggle(System.Func<bool> get, System.Action<bool> set)
 	{
 		// Declared before assignment so the press callback can refer back to its own button.
@@ -214,7 +232,7 @@ public static partial class SettingsPanel
 
 	public static void OpenCredits(Node parent)
 	{
-		var modal = Modal.Create(parent, "Credits", PanelStyle.Parchment, 560);
+		var modal = Modal.Create(parent, "Credits", PanelStyle.Parchment, 560, closeButton: true);
 		foreach (var credit in App.I.Story.Credits)
 		{
 			// Roles with no names are skipped so no empty heading appears.

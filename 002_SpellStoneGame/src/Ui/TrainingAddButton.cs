@@ -14,7 +14,7 @@ public partial class TrainingAddButton : Button
     /// touch-scaled minimum keeps the 48 px face centred with margin.
     /// </summary>
     public TrainingAddButton() { CustomMinimumSize = Vector2.One * UiKit.Touch(64); SizeFlagsVertical = SizeFlags.ShrinkCenter; FocusMode = FocusModeEnum.All; foreach (var n in new[] { "normal", "hover", "pressed", "disabled", "focus" }) AddThemeStyleboxOverride(n, new StyleBoxEmpty()); }
-    public override void _Ready() { MouseDefaultCursorShape = Disabled ? CursorShape.Arrow : CursorShape.PointingHand; Resized += QueueRedraw; MouseEntered += QueueRedraw; MouseExited += QueueRedraw; FocusEntered += QueueRedraw; FocusExited += QueueRedraw; ButtonDown += () => { App.I.Audio.Play("click", pitchLow: 0.06f); QueueRedraw(); }; ButtonUp += QueueRedraw; }
+    public override void _Ready() { MouseDefaultCursorShape = Disabled ? CursorShape.Arrow : CursorShape.PointingHand; Resized += QueueRedraw; MouseEntered += QueueRedraw; MouseExited += QueueRedraw; FocusEntered += QueueRedraw; FocusExited += QueueRedraw; ButtonDown += () => { App.I.Audio.Play("click", pitchVariance: 0.06f); QueueRedraw(); }; ButtonUp += QueueRedraw; }
     static StyleBoxFlat Face(Color fill, bool down = false, bool muted = false) => UiKit.Flat(fill, new(muted ? "766b59" : "68431f"), 3, 11, down ? 1 : 4, new(0.15f, 0.1f, 0.04f, muted ? .12f : .22f), 3, new(0, 2));
     /// <summary>
     /// Pressed state counts only when enabled; the plus drops 1.5 px when pressed and rises 1 px

@@ -25,16 +25,16 @@ public partial class MapPin : Node2D
         hoverTween?.Kill();
         hoverTween = CreateTween().SetParallel(true);
         // Locked pins only tint on hover and never grow, so they read as not clickable.
-        bool grow = on && State != PinState.Locked;
+        bool grow = on && State != PinState.Revealed;
         hoverTween.TweenProperty(body, "scale", grow ? Vector2.One * 1.07f : Vector2.One, 0.15).SetTrans(Tween.TransitionType.Back).SetEase(Tween.EaseType.Out);
         hoverTween.TweenProperty(body, "modulate", on ? new Color(1.15f, 1.12f, 1.05f, 1) : Colors.White, 0.15);
     }
 
-    public void Build(int level, PinState state, int stars, Mission won = Mission.Main)
+    public void Build(int level, PinState state, int stars, Mission won = Mission.Campaign)
     {
         Level = level; State = state;
         body = new Node2D(); AddChild(body);
-        if (state == PinState.Active)
+        if (state == PinState.Locked)
         {
             // pulsing amber halo behind the base
             var glow = App.I.Art.Sprite("glow", 0.6f); glow.Modulate = new Color(1f, 0.85f, 0.4f, 0.75f); glow.Scale *= new Vector2(1.6f, 0.7f); AddChild(glow); MoveChild(glow, 0);
@@ -42,10 +42,10 @@ public partial class MapPin : Node2D
         }
         // Stars only count once a level is cleared; any other state shows none, and out-of-range
         // counts are clamped to 0..3.
-        int filled = state == PinState.Cleared ? Math.Clamp(stars, 0, 3) : 0;
+        int filled = state == PinState.Completed ? Math.Clamp(stars, 0, 3) : 0;
         // Mission variants win over the star count, so a cleared Heroic or Onslaught pin shows its
         // own art even with fewer than 3 stars.
-        string art = state != PinState.Cleared ? "pin_staff_empty"
+        string art = state != PinState.Completed ? "pin_staff_empty"
             : won == Mission.Onslaught ? "pin_staff_onslaught"
             : won == Mission.Heroic ? "pin_staff_heroic"
             : filled == 3 ? "pin_staff_filled"
@@ -61,19 +61,19 @@ public partial class MapPin : Node2D
             starShader.SetShaderParameter("stars", filled);
             pin.Material = starShader;
         }
-        if (state == PinState.Locked) pin.Modulate = new Color(.7f, .7f, .7f, 1f);
+        if (state == PinState.Revealed) pin.Modulate = new Color(.7f, .7f, .7f, 1f);
         body.AddChild(pin);
-        var lbl = UiKit.Title(state == PinState.Locked ? "?" : level.ToString(), 34);
+        var lbl = UiKit.Title(state == PinState.Revealed ? "?" : level.ToString(), 34);
         lbl.Size = new Vector2(80, 48); lbl.Position = new Vector2(-40, -286);
         body.AddChild(lbl);
-        if (state == PinState.Locked)
+        if (state == PinState.Revealed)
         {
             var soon = UiKit.Label("Coming soon", 26, UiKit.Cream, UiKit.HeavyFont, 8, UiKit.Ink, HorizontalAlignment.Center);
             // Added to the pin rather than the body so hover scaling and the drop-in offset leave
             // it in place.
             soon.Size = new Vector2(200, 36); soon.Position = new Vector2(-100, 18); AddChild(soon);
         }
-        else if (state == PinState.Active)
+        else if (state == PinState.Locked)
         {
             // The Active bob loops on body position, which DropIn also tweens; both write
             // position:y at once if dropped while active.

@@ -342,7 +342,7 @@ public partial class WorldMapScreen : Node2D, IBackHandler
             preview.Levels[level.Index] = new LevelProgress
             {
                 Completed = true,
-                Stars = kind == AchievementKind.Route && level.Index < 1 ? 2 : 3,
+                Stars = kind == AchievementKind.Guardian && level.Index < 1 ? 2 : 3,
                 HeroicWon = level.HasChallenges(),
                 OnslaughtWon = level.HasChallenges()
             };
@@ -350,9 +350,9 @@ public partial class WorldMapScreen : Node2D, IBackHandler
         preview.Flags.Add("map_intro");
         preview.Flags.Add("chronicle");
         Achievements.AwardEligible(preview, App.I.Catalog);
-        if (kind == AchievementKind.Menagerist)
+        if (kind == AchievementKind.PerfectGuardian)
         {
-            Achievements.Acknowledge(preview, AchievementKind.Route);
+            Achievements.Acknowledge(preview, AchievementKind.Guardian);
         }
         return preview;
     }
@@ -479,7 +479,7 @@ public partial class WorldMapScreen : Node2D, IBackHandler
     private void ShotLevelPanel()
     {
         int next = Math.Max(1, Progression.NextLevel(profile, App.I.Catalog));
-        if (App.I.Dev.Mission != Mission.Default)
+        if (App.I.Dev.Mission != Mission.Campaign)
         {
             next = Math.Clamp(App.I.Dev.Level, 1, App.I.Catalog.Levels.Count);
             profile.Levels[next] = new LevelProgress
@@ -521,7 +521,7 @@ public partial class WorldMapScreen : Node2D, IBackHandler
                 LivesLeft = mastered ? 20 : 20 - i * 3,
                 Stars = mastered ? 3 : Rules.StarsFor(20 - i * 3),
                 EnemiesSeen = new() { "goblin", "orc", "bat", "imp" }
-            }, p.SelectedHero, Mission.Default);
+            }, p.SelectedHero, Mission.Campaign);
         }
         // ApplyBattleResult may queue reveals; these are cleared so the dev map opens without one.
         p.PendingReveal = 0;
@@ -694,10 +694,16 @@ public partial class WorldMapScreen : Node2D, IBackHandler
         pinLayer.AddChild(pin);
         LevelProgress progress = profile.Level(level);
         pin.Build(level, state, progress.Stars,
-            progress.OnslaughtWon ? Mission.Onslaught : progress.HeroicWon ? Mission.Heroic : Mission.Default);
+            progress.OnslaughtWon ? Mission.Onslaught : progress.HeroicWon ? Mission.Heroic : Mission.Campaign);
         pins[level] = pin;
         return pin;
     }
+
+    /// <summary>The pin whose hit area holds the world point, the nearest one where areas
+    /// overlap; null when none does.</summary>
+    private MapPin? PinAt(Vector2 world) =>
+        pins.Values.Where(p => MapPin.HitRect.HasPoint(p.ToLocal(world)))
+            .OrderBy(p => p.GlobalPosition.DistanceSquaredTo(world)).FirstOrDefault();
 
     private List<Node2D> DrawTrail(int level, bool instant)
     {
@@ -1037,7 +1043,7 @@ public partial class WorldMapScreen : Node2D, IBackHandler
         int step = ev.IsActionPressed("ui_right") ? 1 : ev.IsActionPressed("ui_left") ? -1 : 0;
         if (step != 0)
         {
-            List<MapPin> open = pins.Values.Where(p => p.State != PinState.Locked).OrderBy(p => p.Level).ToList();
+            List<MapPin> open = pins.Values.Where(p => p.State != PinState.Revealed).OrderBy(p => p.Level).ToList();
             if (open.Count == 0)
             {
                 return false;
@@ -1045,7 +1051,7 @@ public partial class WorldMapScreen : Node2D, IBackHandler
             int at = hovered == null ? -1 : open.IndexOf(hovered);
             // With no hovered pin, the first step picks the front pin, or the last open pin when
             // none is at the front. After that, steps are clamped at both ends.
-            MapPin next = at < 0 ? open.FirstOrDefault(p => p.State == PinState.Front) ?? open[^1]
+            MapPin next = at < 0 ? open.FirstOrDefault(p => p.State == PinState.Locked) ?? open[^1]
                 : open[Math.Clamp(at + step, 0, open.Count - 1)];
             hovered?.SetHover(false);
             hovered = next;
@@ -1054,7 +1060,7 @@ public partial class WorldMapScreen : Node2D, IBackHandler
             App.I.Audio.Play("click", 0, 0.06f);
             return true;
         }
-        if (ev.IsActionPressed("ui_accept") && hovered != null && hovered.State != PinState.Locked)
+        if (ev.IsActionPressed("ui_accept") && hovered != null && hovered.State != PinState.Revealed)
         {
             OpenLevel(hovered.Level);
             return true;
@@ -1074,7 +1080,7 @@ public partial class WorldMapScreen : Node2D, IBackHandler
         hovered?.SetHover(false);
         hovered = pin;
         hovered?.SetHover(true);
-        Input.SetDefaultCursorShape(pin != null && pin.State != PinState.Locked ? Input.CursorShape.PointingHand : Input.CursorShape.Arrow);
+        Input.SetDefaultCursorShape(pin != null && pin.State != PinState.Revealed ? Input.CursorShape.PointingHand : Input.CursorShape.Arrow);
     }
 
     /// <summary>
@@ -1092,7 +1098,7 @@ public partial class WorldMapScreen : Node2D, IBackHandler
         MapPin? pin = PinAt(world);
         if (pin != null)
         {
-            App.I.Audio.Play(pin.State == PinState.Locked ? "error" : "book_close", 0, 0.06f);
+            App.I.Audio.Play(pin.State == PinState.Revealed ? "error" : "book_close", 0, 0.06f);
         }
     }
 
@@ -1107,7 +1113,7 @@ public partial class WorldMapScreen : Node2D, IBackHandler
         {
             return;
         }
-        if (pin.State == PinState.Locked)
+        if (pin.State == PinState.Revealed)
         {
             pin.Wiggle();
             return;
@@ -1119,7 +1125,7 @@ public partial class WorldMapScreen : Node2D, IBackHandler
     {
         // Plain play is checked before the panel is built, so levels the store locks show the
         // full-game panel instead.
-        if (!App.I.Store.CanPlay(levelIndex, Mission.Default))
+        if (!App.I.Store.CanPlay(levelIndex, Mission.Campaign))
         {
             FullGamePanel.Show(hud);
             return;
@@ -1148,18 +1154,18 @@ public partial class WorldMapScreen : Node2D, IBackHandler
         // A suggested challenge the store does not allow falls back to the default mission.
         if (!App.I.Store.CanPlay(levelIndex, mission))
         {
-            mission = Mission.Default;
+            mission = Mission.Campaign;
         }
         var tabs = UiKit.HBox(26, BoxContainer.AlignmentMode.Center);
         var body = UiKit.VBox(14);
         Dictionary<Mission, Button> tabButtons = new();
         if (level.HasChallenges())
         {
-            foreach (Mission tab in new[] { Mission.Default, Mission.Heroic, Mission.Onslaught })
+            foreach (Mission tab in new[] { Mission.Campaign, Mission.Heroic, Mission.Onslaught })
             {
                 bool open = Progression.IsMissionOpen(profile, catalog, levelIndex, tab);
                 // A default-mission win only shows a check at three stars.
-                bool won = Progression.IsMissionWon(profile, levelIndex, tab) && (tab != Mission.Default || progress.Stars >= 3);
+                bool won = Progression.IsMissionWon(profile, levelIndex, tab) && (tab != Mission.Campaign || progress.Stars >= 3);
                 var button = UiKit.Button(Missions.Name(tab), ButtonStyle.Stone, new Vector2(210, 60), () =>
                 {
                     if (!App.I.Store.CanPlay(levelIndex, tab))
@@ -1283,7 +1289,7 @@ public partial class WorldMapScreen : Node2D, IBackHandler
 
     private void FillMission(VBoxContainer body, LevelDef def, Mission mission, int levelIndex, LevelProgress progress)
     {
-        if (mission == Mission.Default)
+        if (mission == Mission.Campaign)
         {
             var stars = UiKit.HBox(6, BoxContainer.AlignmentMode.Center);
             for (int i = 0; i < 3; i++)
@@ -1297,7 +1303,7 @@ public partial class WorldMapScreen : Node2D, IBackHandler
             bool won = Progression.IsMissionWon(profile, levelIndex, mission);
             int purse = Progression.MissionGems(mission, first: !won);
             var tally = UiKit.HBox(10, BoxContainer.AlignmentMode.Center);
-            tally.AddChild(UiKit.Label(won ? "✓ Won" : "Not yet won", 24, won ? UiKit.Green : UiKit.Brown, UiKit.HeavyFont, shadow: 4, shadowColor: won ? UiKit.Ink : Colors.Transparent));
+            tally.AddChild(UiKit.Label(won ? "✓ Won" : "Not yet won", 24, won ? UiKit.Green : UiKit.Brown, UiKit.HeavyFont, outline: 4, outlineColor: won ? UiKit.Ink : Colors.Transparent));
             tally.AddChild(UiKit.Label("·", 24, UiKit.Brown, UiKit.HeavyFont));
             tally.AddChild(UiKit.Icon("gem", 32));
             tally.AddChild(UiKit.Label(won ? $"{purse} per win" : $"{purse} for the first win", 22, UiKit.Brown, UiKit.HeavyFont));
