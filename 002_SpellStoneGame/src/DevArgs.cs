@@ -9,12 +9,12 @@ using SpellStone.Sim.Data;
 namespace SpellStone.Game;
 
 /// Command-line options, so the visible state can be reproduced without clicking.
-///   godot -- --level 8 --seconds 40 --shot user://shot.png --size 1270x720 --ppt 3
-///   godot -- --level 8 --saves user://_dev/solo
-///   godot -- --map 8a
-///   godot -- --map start-bare
-///   godot -- --map 12B
-///   godot -- --map final --villain-demo
+///   godot -- --level=8 --seconds=40 --shot=user://shot.png --size=1270x720 --ppt=3
+///   godot -- --level=8 --saves=user://_dev/solo
+///   godot -- --map=8a
+///   godot -- --map=start-bare
+///   godot -- --map=12B
+///   godot -- --map=final --villain-demo
 ///   godot -- --malgrim-cutscenes
 public sealed class DevArgs
 {

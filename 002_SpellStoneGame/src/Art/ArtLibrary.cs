@@ -15,8 +15,8 @@ namespace SpellStone.Game.Art;
 /// <c>mount</c> [x, y] from the anchor to where a turret or weapon sits (default top centre),
 /// <c>ornament</c> and <c>front</c> flags, and for animated art <c>clips</c>
 /// {name: {frames, fps, loop, file}} (a clip's file defaults to res://art/KEY_CLIP.webp, a
-/// horizontal strip of its frames), <c>frame</c> [w, h] (a frame's pixel size, default the
-/// size), <c>animScale</c> and <c>animOffset</c>.
+/// horizontal strip of its frames), <c>frame</c> [w, h] (a frame's pixel size, default cut from the
+/// first strip, else the size), <c>animScale</c> and <c>animOffset</c>.
 /// Textures are made at the asked resolution (pixels per canvas unit) from the file; a key whose
 /// file is missing gets a blank placeholder of its size, so the game runs without the art.
 /// </summary>
@@ -122,10 +122,16 @@ public sealed class ArtLibrary
     public string? AnimFile(string key, string clip) => Get(key).Clips.TryGetValue(clip, out var c) ? c.File : null;
 
     /// Canvas units per frame pixel.
-    public float AnimScale(string key)
+    public float AnimScale(string key) => Get(key).AnimScale ?? Size(key).Y / FrameSize(key).Y;
+
+    // A frame's pixel size: as given, else cut from the first clip's strip, else the size.
+    Vector2 FrameSize(string key)
     {
         var e = Get(key);
-        return e.AnimScale ?? Size(key).Y / (e.Frame ?? Size(key)).Y;
+        if (e.Frame is { } frame) return frame;
+        var clip = e.Clips.Values.FirstOrDefault();
+        return clip != null && Load(clip.File) is { } strip
+            ? new Vector2((float)strip.GetWidth() / clip.Frames, strip.GetHeight()) : Size(key);
     }
 
     /// The frame's offset that puts the anchor on the origin (for Centered = false).
@@ -144,17 +150,18 @@ public sealed class ArtLibrary
     public Texture2D UiTexture(string key) => Texture(key, UiScale);
 
     /// A still figure of the art at <paramref name="scale"/> pixels per canvas unit; animated art
-    /// with no still file shows the first frame of its first clip.
+    /// with no still file shows the first frame of its idle clip (else of its first clip).
     public Texture2D Figure(string key, float scale)
     {
         var e = Get(key);
         if (!IsAnimated(key) || ResourceLoader.Exists(e.File)) return Texture(key, scale);
         var size = Size(key);
         var px = new Vector2I(Math.Max(1, Mathf.RoundToInt(size.X * scale)), Math.Max(1, Mathf.RoundToInt(size.Y * scale)));
-        if (textures.TryGetValue((key, px), out var cached)) return cached;
+        // Kept apart from the key's own placeholder, which Texture caches under the key.
+        if (textures.TryGetValue(("figure:" + key, px), out var cached)) return cached;
         var sf = Frames(key)!;
-        var first = sf.GetAnimationNames()[0];
-        return textures[(key, px)] = Resized(sf.GetFrameTexture(first, 0), px);
+        string clip = sf.HasAnimation("idle") ? "idle" : sf.GetAnimationNames()[0];
+        return textures[("figure:" + key, px)] = Resized(sf.GetFrameTexture(clip, 0), px);
     }
 
     // The source resized to the pixel size, or a blank placeholder of that size.
@@ -204,7 +211,7 @@ public sealed class ArtLibrary
             sf.SetAnimationSpeed(name, clip.Fps);
             sf.SetAnimationLoop(name, clip.Loop);
             var strip = Load(clip.File);
-            var framePx = (Vector2I)(e.Frame ?? Size(key));
+            var framePx = (Vector2I)FrameSize(key);
             var blank = strip == null ? Resized(null, framePx) : null;
             for (int i = 0; i < clip.Frames; i++)
             {

@@ -24,7 +24,8 @@ public partial class MapPin : Node2D
         // fighting over scale and modulate.
         hoverTween?.Kill();
         hoverTween = CreateTween().SetParallel(true);
-        // Locked pins only tint on hover and never grow, so they read as not clickable.
+        // Coming-soon (Revealed) pins only tint on hover and never grow, so they read as not
+        // clickable.
         bool grow = on && State != PinState.Revealed;
         hoverTween.TweenProperty(body, "scale", grow ? Vector2.One * 1.07f : Vector2.One, 0.15).SetTrans(Tween.TransitionType.Back).SetEase(Tween.EaseType.Out);
         hoverTween.TweenProperty(body, "modulate", on ? new Color(1.15f, 1.12f, 1.05f, 1) : Colors.White, 0.15);
@@ -75,8 +76,8 @@ public partial class MapPin : Node2D
         }
         else if (state == PinState.Locked)
         {
-            // The Active bob loops on body position, which DropIn also tweens; both write
-            // position:y at once if dropped while active.
+            // The next-to-play (Locked) bob loops on body position, which DropIn also tweens;
+            // both write position:y at once if dropped while active.
             var t = body.CreateTween().SetLoops();
             t.TweenProperty(body, "position:y", -12f, 0.5).SetTrans(Tween.TransitionType.Sine);
             t.TweenProperty(body, "position:y", 0f, 0.5).SetTrans(Tween.TransitionType.Sine);

@@ -342,7 +342,7 @@ public partial class WorldMapScreen : Node2D, IBackHandler
             preview.Levels[level.Index] = new LevelProgress
             {
                 Completed = true,
-                Stars = kind == AchievementKind.Guardian && level.Index < 1 ? 2 : 3,
+                Stars = kind == AchievementKind.Guardian && level.Index <= 1 ? 2 : 3,
                 HeroicWon = level.HasChallenges(),
                 OnslaughtWon = level.HasChallenges()
             };
