@@ -85,7 +85,7 @@ public sealed class WarRecord
     public int ConsumablesUsed { get; set; }
     public long GoldEarned { get; set; }
     public int LivesLost { get; set; }
-    /// <summary>Fewest life points lost in any victory; int.MaxValue until one is won.</summary>
+    /// <summary>Fewest lives left in any victory; int.MaxValue until one is won.</summary>
     public int ClosestCallLives { get; set; } = int.MaxValue;
     public int ClosestCallLevel { get; set; }
     public double LongestBattle { get; set; }
