@@ -142,7 +142,7 @@ public sealed class ArtLibrary
     {
         if (resolution <= 0) resolution = WorldScale;
         var size = Size(key);
-        var px = new Vector2I(Math.Max(1, Mathf.RoundToInt(size.X * resolution)), Math.Max(1, Mathf.RoundToInt(size.Y * resolution)));
+        var px = Pixels(size, resolution);
         if (textures.TryGetValue((key, px), out var cached)) return cached;
         return textures[(key, px)] = Resized(Load(Get(key).File), px);
     }
@@ -156,13 +156,17 @@ public sealed class ArtLibrary
         var e = Get(key);
         if (!IsAnimated(key) || ResourceLoader.Exists(e.File)) return Texture(key, scale);
         var size = Size(key);
-        var px = new Vector2I(Math.Max(1, Mathf.RoundToInt(size.X * scale)), Math.Max(1, Mathf.RoundToInt(size.Y * scale)));
+        var px = Pixels(size, scale);
         // Kept apart from the key's own placeholder, which Texture caches under the key.
         if (textures.TryGetValue(("figure:" + key, px), out var cached)) return cached;
         var sf = Frames(key)!;
         string clip = sf.HasAnimation("idle") ? "idle" : sf.GetAnimationNames()[0];
         return textures[("figure:" + key, px)] = Resized(sf.GetFrameTexture(clip, 0), px);
     }
+
+    // A canvas size in whole pixels at a resolution, never below one pixel.
+    static Vector2I Pixels(Vector2 size, float resolution) =>
+        new(Math.Max(1, Mathf.RoundToInt(size.X * resolution)), Math.Max(1, Mathf.RoundToInt(size.Y * resolution)));
 
     // The source resized to the pixel size, or a blank placeholder of that size.
     static Texture2D Resized(Texture2D? source, Vector2I px)
