@@ -9,7 +9,7 @@ using SpellStone.Sim.Data;
 namespace SpellStone.Game;
 
 /// Command-line options, so the visible state can be reproduced without clicking.
-///   godot -- --level=8 --seconds=40 --shot=user://shot.png --size=1270x720 --ppt=3
+///   godot -- --level=8 --seconds=40 --shot=summons --out=user://shot.png --size=1270x720 --ppt=3
 ///   godot -- --level=8 --saves=user://_dev/solo
 ///   godot -- --map=8a
 ///   godot -- --map=start-bare

@@ -148,13 +148,13 @@ public static class Progression
         _ => p.Level(levelIndex).Completed,
     };
 
-    /// <summary>The next challenge offered — Heroic, then Onslaught; <c>Standard</c> once both
+    /// <summary>The next challenge offered — Heroic, then Onslaught; <c>Campaign</c> once both
     /// are won (or none is open yet).</summary>
     public static Mission NextMission(Profile p, DataCatalog catalog, int levelIndex)
     {
         if (!IsMissionOpen(p, catalog, levelIndex, Mission.Heroic)) return Mission.Campaign;
         var prog = p.Level(levelIndex);
-        // Heroic is offered until won, then Onslaught until won, then Standard.
+        // Heroic is offered until won, then Onslaught until won, then Campaign.
         return prog.HeroicWon ? prog.OnslaughtWon ? Mission.Campaign : Mission.Onslaught : Mission.Heroic;
     }
 

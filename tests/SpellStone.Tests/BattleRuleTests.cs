@@ -131,7 +131,7 @@ public class BattleRuleTests
             ["levels/level_03.json"] = ("\"path\": \"sky\"", "\"path\": \"causeway\""),
             ["levels/level_01.json"] = ("{ \"x\": 700, \"y\": 1120 }", "{ \"x\": 300, \"y\": 1120 }"),
             ["heroes.json"] = ("\"unlock\": { \"totalStars\": 15 }", "\"unlock\": { \"afterLevel\": 9 }"),
-            ["upgrades.json"] = ("\"costs\": [1, 1, 1, 2, 2]", "\"costs\": [1, 1, 1, 2]"),
+            ["upgrades.json"] = ("\"costs\": [0, 0, 1, 1, 1]", "\"costs\": [0, 0, 1, 1]"),
         };
         var error = Assert.Throws<InvalidDataException>(() => DataCatalog.Load(rel =>
         {

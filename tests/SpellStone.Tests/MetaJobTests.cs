@@ -154,10 +154,10 @@ public class MetaJobTests : IDisposable
         var profile = Play.New();
         Play.Clear(profile, 1);
         Assert.Equal(3, Progression.UpgradePointsAvailable(profile, Catalog));
-        Assert.True(Progression.BuyUpgrade(profile, Catalog, UpgradeLine.Ranged));
-        Assert.True(Progression.BuyUpgrade(profile, Catalog, UpgradeLine.Mage));
+        for (int rank = 1; rank <= 3; rank++) Assert.True(Progression.BuyUpgrade(profile, Catalog, UpgradeLine.Ranged));
+        for (int rank = 1; rank <= 3; rank++) Assert.True(Progression.BuyUpgrade(profile, Catalog, UpgradeLine.Mage));
         Assert.Equal(1, Progression.UpgradePointsAvailable(profile, Catalog));
-        Assert.Equal(new[] { 1, 0, 1, 0, 0, 0 }, Progression.Loadout(profile, Catalog, seed: 1).UpgradeRanks);
+        Assert.Equal(new[] { 3, 0, 3, 0, 0, 0 }, Progression.Loadout(profile, Catalog, seed: 1).UpgradeRanks);
 
         Progression.RespecUpgrades(profile);
         Assert.Equal(3, Progression.UpgradePointsAvailable(profile, Catalog));

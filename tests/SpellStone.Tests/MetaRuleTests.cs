@@ -85,23 +85,21 @@ public class MetaRuleTests : IDisposable
     }
 
     [Fact]
-    public void UpgradesWaitForTheirLineAndThePointsAndStopAtRankFive()
+    public void UpgradesWaitForTheirLineAndThePointsStopAtRankFiveAndThreeStarsEverywhereBuyThemAll()
     {
         var profile = Play.New();
-        Assert.False(Progression.BuyUpgrade(profile, Catalog, UpgradeLine.Ranged));   // no points yet
         Play.Clear(profile, 1);
         Assert.False(Progression.BuyUpgrade(profile, Catalog, UpgradeLine.CallToArms));   // its line opens with map 3
-        for (int rank = 1; rank <= 3; rank++) Assert.True(Progression.BuyUpgrade(profile, Catalog, UpgradeLine.Ranged));
-        Assert.False(Progression.BuyUpgrade(profile, Catalog, UpgradeLine.Ranged));   // rank 4 costs 2, none left
-
-        Play.Clear(profile, 2);
-        Play.Clear(profile, 3);
-        Assert.True(Progression.BuyUpgrade(profile, Catalog, UpgradeLine.CallToArms));
-        Assert.True(Progression.BuyUpgrade(profile, Catalog, UpgradeLine.Ranged));
-        Assert.True(Progression.BuyUpgrade(profile, Catalog, UpgradeLine.Ranged));
-        Assert.Equal(1, Progression.UpgradePointsAvailable(profile, Catalog));
-        Assert.False(Progression.BuyUpgrade(profile, Catalog, UpgradeLine.Ranged));
+        for (int rank = 1; rank <= 5; rank++) Assert.True(Progression.BuyUpgrade(profile, Catalog, UpgradeLine.Ranged));
         Assert.Null(Progression.NextUpgradeCost(profile, Catalog, UpgradeLine.Ranged));
+        Assert.False(Progression.BuyUpgrade(profile, Catalog, UpgradeLine.Ranged));
+        Assert.True(Progression.BuyUpgrade(profile, Catalog, UpgradeLine.Troops));
+        Assert.True(Progression.BuyUpgrade(profile, Catalog, UpgradeLine.Troops));
+        Assert.False(Progression.BuyUpgrade(profile, Catalog, UpgradeLine.Troops));   // rank 3 costs 1, none left
+
+        foreach (var level in Catalog.Levels.Skip(1)) Play.Clear(profile, level.Index);
+        foreach (var line in Catalog.UpgradeLines) while (Progression.BuyUpgrade(profile, Catalog, line.Id)) { }
+        Assert.True(Progression.AllUpgradesMastered(profile, Catalog));
     }
 
     [Fact]

@@ -618,7 +618,7 @@ public partial class BattleScreen : Node2D, IBackHandler
         SetArm(ArmMode.None);
     }
 
-    // Persistent troop-order modes (Hero and Troops) belong to a unit the player is
+    // Persistent troop-order modes (Hero and Rally) belong to a unit the player is
     // trying to control, so they are dropped when something else takes over.
     private void DropUnitSelection()
     {
@@ -645,7 +645,7 @@ public partial class BattleScreen : Node2D, IBackHandler
         arm = mode;
         armId = id;
         heroPending = false;
-        // Only the Troops mode keeps a squad selected. The range circle is left up only while the
+        // Only the Rally mode keeps a squad selected. The range circle is left up only while the
         // radial menu is showing it.
         if (mode != ArmMode.Rally)
         {

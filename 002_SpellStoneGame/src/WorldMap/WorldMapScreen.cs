@@ -338,7 +338,7 @@ public partial class WorldMapScreen : Node2D, IBackHandler
         Profile preview = Progression.NewProfile(App.I.Catalog, App.I.Dev.Difficulty);
         foreach (LevelDef level in App.I.Catalog.Levels)
         {
-            // The route preview misses a star on the first map.
+            // The Guardian preview misses a star on the first map.
             preview.Levels[level.Index] = new LevelProgress
             {
                 Completed = true,
