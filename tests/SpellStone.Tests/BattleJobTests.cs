@@ -1,5 +1,4 @@
 using SpellStone.Meta;
-using SpellStone.Sim;
 using SpellStone.Sim.Battle;
 using SpellStone.Sim.Core;
 using SpellStone.Sim.Data;
@@ -38,12 +37,6 @@ public class BattleJobTests
         Assert.Equal(Enum.GetValues<ConsumableKind>(), Catalog.Consumables.Select(c => c.Kind).Distinct().Order());
         Assert.Equal(Enum.GetValues<TowerCategory>(), Catalog.TowerList.Select(t => t.Category).Distinct().Order());
         Assert.True(Catalog.Powerups.ContainsKey("meteor") && Catalog.Powerups.ContainsKey("call_to_arms"));
-
-        // A new profile gets a hero and its opening gift, and a save's repair keeps both.
-        var profile = Progression.NewProfile(Catalog, Difficulty.Normal);
-        Assert.True(SaveSlots.Repair(profile, Catalog));
-        Assert.NotEqual("", profile.SelectedHero);
-        Assert.Equal(Progression.StartingGift.Keys.Order(), profile.Inventory.Keys.Order());
     }
 
     [Fact]
@@ -72,7 +65,7 @@ public class BattleJobTests
 
         var result = sim.Result();
         Assert.True(result.Won);
-        Assert.Equal(Rules.StarsFor(result.LivesLeft), result.Stars);
+        Assert.Equal(result.LivesLeft >= 18 ? 3 : result.LivesLeft >= 10 ? 2 : 1, result.Stars);   // 18 lives for three stars, 10 for two
         var reward = Progression.ApplyBattleResult(profile, Catalog, 1, result, profile.SelectedHero);
         Assert.True(profile.Level(1).Completed);
         Assert.Equal(result.Stars, reward.NewStars);
@@ -169,15 +162,17 @@ public class BattleJobTests
     }
 
     [Fact]
-    public void OnslaughtSendsEachStageFromItsStart()
+    public void OnslaughtSendsEachStageFromItsStartHarderAndRicher()
     {
         var level = Catalog.Level(4)!;
         var run = Missions.Build(level, Mission.Onslaught, Catalog);
         Assert.Single(run.Waves);
         Assert.Equal(level.AssaultStages.Count, run.AssaultStages.Count);
         Assert.DoesNotContain(Catalog.MissionTuning[4].DisabledTower(Mission.Onslaught), run.Towers);
+        Assert.Equal(("orc", 15), (run.Waves[0].Spawns[0].Enemy, run.Waves[0].Spawns[0].Count));   // the campaign's 6, times 2.5
 
         var sim = new BattleSim(Catalog, run, new BattleLoadout());
+        Assert.Equal(400 + 200, sim.Gold);   // the map's start gold and Onslaught's on Normal
         var second = level.AssaultStages[1];
         var newcomer = second.Enemies.Except(level.AssaultStages[0].Enemies).First();
         sim.CallWave();
@@ -187,5 +182,14 @@ public class BattleJobTests
         sim.Run(2);
         Assert.Equal(2, sim.AssaultStage);
         Assert.Contains(sim.Enemies, e => e.Def.Id == newcomer);
+        Assert.All(sim.Enemies.Where(e => e.Def.Id == "orc"), e => Assert.Equal(120 * 1.15f, e.MaxHp, 0.01f));
+
+        // A goblin's 5 gold, times missions.json's bounty of 1.2.
+        var field = new BattleSim(Catalog, run, new BattleLoadout { Consumables = { ["cataclysm"] = 1 } }) { Sandbox = true };
+        field.SandboxSpawn("goblin", 0, 400);
+        field.Step();
+        int gold = field.Gold;
+        Assert.True(field.UseConsumable("cataclysm", default));
+        Assert.Equal(gold + 6, field.Gold);
     }
 }

@@ -130,6 +130,8 @@ public class BattleRuleTests
         {
             ["levels/level_03.json"] = ("\"path\": \"sky\"", "\"path\": \"causeway\""),
             ["levels/level_01.json"] = ("{ \"x\": 700, \"y\": 1120 }", "{ \"x\": 300, \"y\": 1120 }"),
+            ["levels/level_02.json"] = ("\"enemy\": \"goblin\"", "\"enemy\": \"ghoul\""),
+            ["levels/level_04.json"] = ("{ \"x\": 1900, \"y\": 820 }", "{ \"x\": 1600, \"y\": 820 }"),
             ["heroes.json"] = ("\"unlock\": { \"totalStars\": 15 }", "\"unlock\": { \"afterLevel\": 9 }"),
             ["upgrades.json"] = ("\"costs\": [0, 0, 1, 1, 1]", "\"costs\": [0, 0, 1, 1]"),
         };
@@ -143,6 +145,8 @@ public class BattleRuleTests
 
         Assert.Contains("flying enemy 'bat' on ground path 'causeway'", error.Message);
         Assert.Contains("build spot (300,1120) outside the gameplay rect", error.Message);
+        Assert.Contains("old_forest wave 1: unknown enemy 'ghoul'", error.Message);
+        Assert.Contains("old_quarry: build spots 3 and 5 are 100 wu apart", error.Message);
         Assert.Contains("hero oakheart: unlock level 9 does not exist", error.Message);
         Assert.Contains("upgrade line Ranged: needs 5 costs and ranks", error.Message);
     }

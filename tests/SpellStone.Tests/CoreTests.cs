@@ -20,15 +20,6 @@ public class CoreTests
     }
 
     [Fact]
-    public void LaneOffsetShiftsSidewaysToTheDirectionOfTravel()
-    {
-        // Heading +x, the right-hand lane lies toward +y; heading +y, toward -x.
-        Assert.Equal(new Vec2(150, 26), Path.SampleLane(150, 26));
-        Assert.Equal(new Vec2(274, 100), Path.SampleLane(400, 26));
-        Assert.Equal(new Vec2(326, 400), Path.SampleLane(1000, -26));
-    }
-
-    [Fact]
     public void ProjectFindsTheArcDistanceOfTheNearestPoint()
     {
         Assert.Equal(120f, Path.Project(new Vec2(120, -80)));

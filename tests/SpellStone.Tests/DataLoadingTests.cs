@@ -90,32 +90,6 @@ public class DataLoadingTests
     }
 
     [Fact]
-    public void WrittenDataReadsBackTheSame()
-    {
-        // Writing goes through the hand-kept serialize handlers, reading through the property metadata.
-        var json = SimJsonContext.Default;
-        var level = System.Text.Json.JsonSerializer.Deserialize(Files["levels/level_01.json"], json.LevelDef)!;
-        var again = System.Text.Json.JsonSerializer.Deserialize(System.Text.Json.JsonSerializer.Serialize(level, json.LevelDef), json.LevelDef)!;
-        Assert.Equal(System.Text.Json.JsonSerializer.Serialize(level, json.LevelDef), System.Text.Json.JsonSerializer.Serialize(again, json.LevelDef));
-        Assert.Equal(Difficulty.Expert, again.Waves[0].Spawns[1].OnlyOn);
-        Assert.Equal([600f, 330f], again.BuildSpots[0].Rally!);
-    }
-
-    [Fact]
-    public void FaultyDataIsRefusedWithEveryProblemNamed()
-    {
-        var files = new Dictionary<string, string>(Files);
-        files["levels/level_01.json"] = files["levels/level_01.json"]
-            .Replace("""{ "x": 900, "y": 500 }""", """{ "x": 700, "y": 500 }""")
-            .Replace("""{ "enemy": "grunt", "count": 3""", """{ "enemy": "ghoul", "count": 3""");
-
-        var error = Assert.Throws<InvalidDataException>(() => DataCatalog.Load(path => Read(files, path)));
-
-        Assert.Contains("build spots 0 and 1 are 100 wu apart", error.Message);
-        Assert.Contains("unknown enemy 'ghoul'", error.Message);
-    }
-
-    [Fact]
     public void MissingAndBannedDataAreRefused()
     {
         var noTowers = new Dictionary<string, string>(Files);

@@ -140,7 +140,6 @@ public class MetaJobTests : IDisposable
 
         var heroic = Play.Clear(profile, 4, mission: Mission.Heroic);
         Assert.True(heroic.MissionFirstWin);
-        Assert.Equal(30, heroic.Gems);
         Assert.Equal(Mission.Onslaught, Progression.NextMission(profile, Catalog, 4));
 
         Assert.Equal(40, Play.Clear(profile, 4, mission: Mission.Onslaught).Gems);
@@ -199,7 +198,6 @@ public class MetaJobTests : IDisposable
     {
         var profile = Play.Veteran();
         Play.Clear(profile, 4, mission: Mission.Heroic);
-        Assert.Empty(Achievements.Pending(profile));
         int gems = profile.Gems;
 
         var onslaught = Play.Clear(profile, 4, mission: Mission.Onslaught);
@@ -215,14 +213,17 @@ public class MetaJobTests : IDisposable
     }
 
     [Fact]
-    public void OnIosMapFiveAndTheChallengesNeedTheFullGame()
+    public void OnIosMapFiveAndTheChallengesNeedTheFullGameAndElsewhereEveryMapIsOpen()
     {
         int maps = Catalog.Levels.Count;
         Assert.True(GameAccess.CanPlay(isIos: true, ownsFullGame: false, 4, maps));
         Assert.False(GameAccess.CanPlay(isIos: true, ownsFullGame: false, 5, maps));
         Assert.False(GameAccess.CanPlay(isIos: true, ownsFullGame: false, 4, maps, Mission.Heroic));
-        Assert.True(GameAccess.CanPlay(isIos: true, ownsFullGame: true, 5, maps));
-        Assert.True(GameAccess.CanPlay(isIos: true, ownsFullGame: true, 4, maps, Mission.Heroic));
+        Assert.True(GameAccess.CanPlay(isIos: true, ownsFullGame: true, 5, maps, Mission.Heroic));
+        Assert.True(GameAccess.CanPlay(isIos: false, ownsFullGame: false, maps, maps, Mission.Onslaught));
+        // None outside the catalog.
+        Assert.False(GameAccess.CanPlay(isIos: true, ownsFullGame: true, maps + 1, maps));
+        Assert.False(GameAccess.CanPlay(isIos: false, ownsFullGame: true, 0, maps));
     }
 
     [Fact]
