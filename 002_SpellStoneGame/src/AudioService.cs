@@ -18,6 +18,7 @@ public partial class AudioService : Node
     private readonly RandomNumberGenerator rng = new();
 
     private AudioStreamPlayer musicA = null!, musicB = null!;
+    private Tween? musicTween;
     private string? currentMusic;
     private int nextVoice;
     private bool introPlayed;
@@ -53,6 +54,8 @@ public partial class AudioService : Node
         // old audio.
         foreach (var p in pool.Concat(sceneCues).Append(musicA).Append(musicB))
         { p.Stop(); p.Stream = null; }
+        // A crossfade still running would stop the player the next Music call starts.
+        musicTween?.Kill();
         // Forgetting the current track lets the next Music call start even if it repeats the old
         // name.
         currentMusic = null;
@@ -177,7 +180,10 @@ public partial class AudioService : Node
         // If neither player is playing, B fades in and A is the source.
         var from = musicA.Playing ? musicA : musicB;
         var to = from == musicA ? musicB : musicA;
-        var tween = CreateTween().SetParallel();
+        // A crossfade still running is dropped, so its callback cannot stop the player this call
+        // starts; the fade below takes over from the volumes it reached.
+        musicTween?.Kill();
+        var tween = musicTween = CreateTween().SetParallel();
         if (from.Playing) tween.TweenProperty(from, "volume_db", -60f, fade);
         if (next != null)
         {

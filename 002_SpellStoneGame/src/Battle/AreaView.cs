@@ -291,8 +291,8 @@ public partial class AreaView : Node2D
         // SetColor on 0 and 1 recolours the gradient's two default end points; AddPoint inserts
         // the peak between them.
         g.SetColor(0, new Color(1f, 1f, 1f, 0));
-        g.AddPoint(0.3f, new Color(0.95f, 0.99f, 1f, 0.9f));
         g.SetColor(1, new Color(0.8f, 0.92f, 1f, 0));
+        g.AddPoint(0.3f, new Color(0.95f, 0.99f, 1f, 0.9f));
         return g;
     }
 
@@ -300,8 +300,8 @@ public partial class AreaView : Node2D
     {
         var g = new Gradient();
         g.SetColor(0, new Color(1f, 1f, 0.85f, 0));
-        g.AddPoint(0.25f, new Color(1f, 0.95f, 0.6f, 0.95f));
         g.SetColor(1, new Color(1f, 0.8f, 0.3f, 0));
+        g.AddPoint(0.25f, new Color(1f, 0.95f, 0.6f, 0.95f));
         return g;
     }
 
@@ -309,8 +309,8 @@ public partial class AreaView : Node2D
     {
         var g = new Gradient();
         g.SetColor(0, new Color(1f, 0.9f, 0.5f, 0.9f));
-        g.AddPoint(0.5f, new Color(1f, 0.45f, 0.1f, 0.6f));
         g.SetColor(1, new Color(0.6f, 0.15f, 0.05f, 0));
+        g.AddPoint(0.5f, new Color(1f, 0.45f, 0.1f, 0.6f));
         return g;
     }
 

@@ -355,9 +355,9 @@ public partial class BattleScreen : Node2D, IBackHandler
         {
             heroRing.Visible = false;
             if (bulwark != null) bulwark.Visible = false;
-            // With no living hero, no hero or troop order can be carried out, so those modes are
-            // cleared.
-            if (arm is ArmMode.Hero or ArmMode.Rally) SetArm(ArmMode.None);
+            // With no living hero, no hero order can be carried out, so that mode is cleared;
+            // rallying troops does not need the hero.
+            if (arm == ArmMode.Hero) SetArm(ArmMode.None);
         }
         SyncSquadRings();
 

@@ -67,8 +67,9 @@ public partial class BattleScreen : Node2D, IBackHandler
         {
             // Hysteresis: the hurt line fires once when HP drops below 30% and rearms only after
             // HP climbs back above 70%. With MaxHp 200 that is below 60 to fire and above 140 to
-            // rearm, so hovering near 60 cannot spam it.
-            if (!h.Dead && h.Hp < h.MaxHp * 0.3f && !hurtSaid) { hurtSaid = true; Bark(Voice?.Hurt); }
+            // rearm, so hovering near 60 cannot spam it. It waits out a running bark cooldown
+            // rather than being spent on a bark that the cooldown would drop.
+            if (!h.Dead && h.Hp < h.MaxHp * 0.3f && !hurtSaid && barkCooldown <= 0) { hurtSaid = true; Bark(Voice?.Hurt); }
             else if (h.Hp > h.MaxHp * 0.7f) hurtSaid = false;
         }
         if (bark == null) return;

@@ -56,9 +56,9 @@ public partial class EncyclopediaRoom : RoomPanel
         foreach (var (key, button) in tabs)
             UiKit.StyleButton(button, key == tab ? ButtonStyle.Gold : ButtonStyle.Stone, 22, 24);
         // QueueFree is deferred, so old children are freed at the end of the frame rather than
-        // here.
+        // here; the page's are taken out at once, so the hint check below does not count them.
         foreach (Node child in entries.GetChildren()) child.QueueFree();
-        foreach (Node child in page.GetChildren()) child.QueueFree();
+        foreach (Node child in page.GetChildren()) { page.RemoveChild(child); child.QueueFree(); }
         // Shared across the branch so that only the first unlocked entry opens its page. Locked
         // entries never clear it.
         bool first = true;

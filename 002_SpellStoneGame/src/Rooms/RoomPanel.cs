@@ -15,6 +15,7 @@ public partial class RoomPanel : Control
 	protected DataCatalog Catalog => App.Catalog;
 	protected VBoxContainer Body = null!;
 	protected HBoxContainer Header = null!;
+	private bool closing;
 
 	/// <summary>
 	/// Call once per room before filling Body; it sets Body and Header, which stay null until then.
@@ -63,6 +64,9 @@ public partial class RoomPanel : Control
 
 	public void Close()
 	{
+		// The close button still takes clicks during the fade, and a close runs only once.
+		if (closing) return;
+		closing = true;
 		App.Audio.Play("room_close", -3, 0.06f);
 		// The profile is saved at the start of every close, before any listener runs.
 		App.SaveProfile();

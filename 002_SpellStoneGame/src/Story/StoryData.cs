@@ -107,7 +107,7 @@ public sealed class StoryData
             VillainEnemy = Str(v, "enemy"),
             VillainName = Str(v, "name"),
             VillainTitle = Str(v, "title"),
-            SageArt = sg.ValueKind == JsonValueKind.Object ? Str(sg, "art") : "sage",
+            SageArt = sg.ValueKind == JsonValueKind.Object && Str(sg, "art") is { Length: > 0 } art ? art : "sage",
             SageName = sg.ValueKind == JsonValueKind.Object ? Str(sg, "name") : "",
             SageTitle = sg.ValueKind == JsonValueKind.Object ? Str(sg, "title") : "",
             Briefings = briefings,

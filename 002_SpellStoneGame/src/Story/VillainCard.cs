@@ -132,8 +132,8 @@ public partial class VillainCard : Control, IBackHandler
 		text.AddChild(l);
 		lineLabels.Add(l);
 		}
-		// ?? binds looser than +, so the dash and full name are used only when Speaker is null.
-		sig = UiKit.Label(interlude.Speaker ?? "— " + story.VillainFullName, 24, new Color(.85f, .6f, .45f),
+		// The dash signs every monologue; the full name stands in when Speaker is null.
+		sig = UiKit.Label("— " + (interlude.Speaker ?? story.VillainFullName), 24, new Color(.85f, .6f, .45f),
 			align: HorizontalAlignment.Right);
 		sig.Modulate = Colors.Transparent;
 		text.AddChild(sig);
