@@ -379,7 +379,8 @@ public sealed class AutoPlayer
         {
             string[] counters = new[] { ranged, First("storm", "fire", "frost"), ranged, air }
                 .Where(x => x is not null).Select(x => x!).ToArray();
-            // With every counter locked the array is empty and the modulo throws.
+            // With every counter locked, the level's whole tower list is cycled, as below.
+            if (counters.Length == 0) counters = sim.Level.Towers.ToArray();
             return Enumerable.Range(0, sim.Spots.Length).Select(i => counters[i % counters.Length]).ToArray();
         }
 
