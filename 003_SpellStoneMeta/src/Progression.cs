@@ -230,9 +230,10 @@ public static class Progression
         gems = (int)MathF.Round(gems * diff.GemMul);
         p.Gems += gems;
 
-        var hero = p.Hero(heroId);
+        // An empty hero id, as in Record, credits no hero: no entry is made and no XP is given.
+        var hero = heroId != "" ? p.Hero(heroId) : new HeroProgress();
         var lvBefore = HeroLevel(hero.Xp);
-        var xpGain = HeroXpFor(levelIndex, result);
+        var xpGain = heroId != "" ? HeroXpFor(levelIndex, result) : 0;
         hero.Xp += xpGain;
 
         var heroesOut = catalog.HeroList
