@@ -8,7 +8,7 @@
 namespace SpellStone.Sim.Data
 {
     // Context that maps the sim's definition types to and from JSON. The options declared in
-    // SimJsonContext.5.cs apply to every type listed there. Names are camel-cased (for example
+    // SimJsonContext.cs apply to every type listed there. Names are camel-cased (for example
     // "LivesCost" becomes "livesCost"), enums are read and written as their names, comments and
     // trailing commas in input are skipped instead of failing, and output is indented.
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Text.Json.SourceGeneration", "8.0.13.2707")]

@@ -6,7 +6,7 @@ using SpellStone.Sim.Core;
 namespace SpellStone.Sim.Data;
 
 /// <summary>
-/// All tunable game data, parsed from 002_SpellStoneGame/data/*.json (res://data in the game). Cross references are validated by Validate().
+/// All tunable game data, parsed from SpellStone.Game/data/*.json (res://data in the game). Cross references are validated by Validate().
 /// </summary>
 public sealed class DataCatalog
 {
@@ -119,17 +119,17 @@ public sealed class DataCatalog
         return File.Exists(path) ? File.ReadAllText(path) : null;
     });
 
-    /// <summary>Finds 002_SpellStoneGame/data by walking upward from a starting directory (repo root layout).</summary>
+    /// <summary>Finds SpellStone.Game/data by walking upward from a starting directory (repo root layout).</summary>
     public static string FindDataDirectory(string startDir)
     {
         // Climbs through each parent until the root, whose Parent is null, and takes the nearest
-        // 002_SpellStoneGame/data directory.
+        // SpellStone.Game/data directory.
         for (var d = new DirectoryInfo(startDir); d != null; d = d.Parent)
         {
-            var candidate = Path.Combine(d.FullName, "002_SpellStoneGame", "data");
+            var candidate = Path.Combine(d.FullName, "SpellStone.Game", "data");
             if (Directory.Exists(candidate)) return candidate;
         }
-        throw new DirectoryNotFoundException("Could not find 002_SpellStoneGame/data above " + startDir);
+        throw new DirectoryNotFoundException("Could not find SpellStone.Game/data above " + startDir);
     }
 
     private void ValidateMissionTuning()
