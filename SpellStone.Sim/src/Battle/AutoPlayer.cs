@@ -7,7 +7,7 @@ namespace SpellStone.Sim.Battle;
 public sealed class AutoPlayer
 {
     const float AirHeavy = 0.25f;   // share of enemy HP that arrives by air
-    const float Tick = 1f / 60;
+    const float Tick = Rules.TickDt;
     readonly BattleSim sim;
     readonly BotStrategy strategy;
     readonly int[] spotOrder;       // preferred build spots
@@ -131,7 +131,7 @@ public sealed class AutoPlayer
     public BattleResult PlayToEnd(float maxSeconds = 1800)
     {
         // Runs at 60 steps per simulated second, so the default 1800 seconds is 108000 steps.
-        int ticks = (int)(maxSeconds * 60);
+        int ticks = (int)(maxSeconds * Rules.TicksPerSecond);
         for (int i = 0; i < ticks && sim.State == BattleState.Running; i++)
         {
             Think();

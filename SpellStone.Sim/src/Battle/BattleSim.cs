@@ -41,7 +41,7 @@ public sealed partial class BattleSim
 
   // ---- Internals -------------------------------------------------------------
 
-  private const float Dt = 1f / 60f;
+  private const float Dt = Rules.TickDt;
   private const float BulwarkStun = 1.5f;
   private const float LeapSeconds = 0.55f;
 
@@ -211,7 +211,7 @@ public sealed partial class BattleSim
   {
     // Seconds round to whole ticks: 1.0 s is 60 steps and 0.01 s is 1 step; the loop also stops as
     // soon as the battle ends.
-    int n = (int)MathF.Round(seconds * 60f);
+    int n = (int)MathF.Round(seconds * Rules.TicksPerSecond);
     for (int i = 0; i < n && State == BattleState.Running; i++)
       Step();
   }
