@@ -100,7 +100,7 @@ public sealed partial class BattleSim
     t.Frozen = false;
     t.FrozenTime = 0f;
     // During the 8 s grace ChillAround skips the tower; HexNear does not check it.
-    t.ChillImmune = 8f;   // A grace period before the tower can be chilled again.
+    t.ChillImmune = Rules.ChillImmunity;   // A grace period before the tower can be chilled again.
     Emit(BattleEventType.TowerThawed, t.Id, t.Pos.X, t.Pos.Y, paid, flag: paid == 0, id2: t.Spot);
   }
 

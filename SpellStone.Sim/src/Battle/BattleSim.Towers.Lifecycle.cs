@@ -143,7 +143,7 @@ public sealed partial class BattleSim
 
     // Shattered: lift the chill now and start the grace period before the next one.
     t.ChillTime = 0f;
-    t.ChillImmune = 8f;
+    t.ChillImmune = Rules.ChillImmunity;
     Emit(BattleEventType.TowerUnchilled, t.Id, t.Pos.X, t.Pos.Y, id2: spot);
     return true;
   }
@@ -153,7 +153,7 @@ public sealed partial class BattleSim
   {
     var t = TowerAt(spot);
     // Rounded down to a multiple of 10, never below 10.
-    return t != null && t.Frozen ? Math.Max(10, (int)(t.Spent * 0.2f) / 10 * 10) : 0;
+    return t != null && t.Frozen ? Math.Max(10, (int)(t.Spent * Rules.ThawShare) / 10 * 10) : 0;
   }
 
   public bool Thaw(int spot)
@@ -191,7 +191,7 @@ public sealed partial class BattleSim
     }
     var clamped = best - center;
     // The chosen road point is pulled in to 320 of the spot if it is farther.
-    return clamped.Length > 320f ? center + clamped.Normalized() * 320f : best;
+    return clamped.Length > Rules.RallyMaxDistance ? center + clamped.Normalized() * Rules.RallyMaxDistance : best;
   }
 
   /// <summary>Where a tap would put a troop tower's rally point: kept on the field and within the tower's reach.</summary>
@@ -201,7 +201,7 @@ public sealed partial class BattleSim
     tap = InField(tap);
     if (t == null) return tap;
     var d = tap - t.Pos;
-    return d.Length > 320f ? t.Pos + d.Normalized() * 320f : tap;
+    return d.Length > Rules.RallyMaxDistance ? t.Pos + d.Normalized() * Rules.RallyMaxDistance : tap;
   }
 
   /// <summary>Keep a point where soldiers can stand.</summary>
@@ -258,7 +258,7 @@ public sealed partial class BattleSim
     if (t == null || t.Def.Category != Data.TowerCategory.Troops) return false;
     var d = pos - t.Pos;
     // The same 320 cap as RallyPoint, but without the field clamp.
-    if (d.Length > 320f) pos = t.Pos + d.Normalized() * 320f;
+    if (d.Length > Rules.RallyMaxDistance) pos = t.Pos + d.Normalized() * Rules.RallyMaxDistance;
     t.Rally = pos;
     foreach (var u in t.Soldiers)
     {
@@ -296,7 +296,7 @@ public sealed partial class BattleSim
   public bool HeroSpecialTargeted => Hero?.Hero is { } h && h.Special.Kind != HeroSpecialKind.Bulwark;
 
   /// <summary>A hero's search radius when there is no tap to aim with.</summary>
-  public float HeroSpecialReach => Hero == null ? 0f : MathF.Max(Hero.RangedRange, 150f) * 1.6f;
+  public float HeroSpecialReach => Hero == null ? 0f : MathF.Max(Hero.RangedRange, Rules.SoldierEngageRadius) * 1.6f;
 
   /// <summary>Cast the hero's signature. Targeted ones take a tap position; self-cast ones ignore it.</summary>
   public bool HeroSpecial(Vec2? target = null)

@@ -104,7 +104,7 @@ public sealed partial class BattleSim
     if (WaveNumber > 0)
     {
       // 3.2 s left pays 7 gold.
-      int bonus = (int)MathF.Ceiling(nextWaveTimer * 2f);
+      int bonus = (int)MathF.Ceiling(nextWaveTimer * Rules.CallEarlyGoldPerSecond);
       Gold += bonus;
       for (int i = 0; i < powerupCd.Length; i++)
         powerupCd[i] = MathF.Max(0f, powerupCd[i] - nextWaveTimer);

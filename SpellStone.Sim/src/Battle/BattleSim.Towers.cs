@@ -27,7 +27,7 @@ public sealed partial class BattleSim
     e.PathIndex = pathIndex;
     e.PathLength = line.Length;
     // Non-bosses take one of three lanes, -26, 0 or +26; this always uses one RNG draw.
-    e.LaneOffset = def.Boss ? 0f : (rng.Next(3) - 1) * 26f;
+    e.LaneOffset = def.Boss ? 0f : (rng.Next(3) - 1) * Rules.LaneOffset;
     e.Dist = 0f;
     e.Pos = e.PrevPos = line.SampleLane(0f, e.LaneOffset);
     // The ground HP multiplier skips flyers; bosses use the boss multiplier when one is set.

@@ -60,7 +60,7 @@ public sealed partial class BattleSim
     u.Hero = def;
     u.MaxHp = u.Hp = def.Hp * Mods.HeroHp;
     // Hero armor is capped at 85%, matching the troop and summon caps.
-    u.Armor = MathF.Min(0.85f, def.Armor + Mods.HeroArmorAdd);
+    u.Armor = MathF.Min(HeroTraining.MaxArmor, def.Armor + Mods.HeroArmorAdd);
     u.Speed = def.Speed * Mods.HeroSpeed;
     u.Interval = def.Interval;
     u.Ranged = def.Ranged;
@@ -155,7 +155,7 @@ public sealed partial class BattleSim
 
       var home = u.Home;
       // Heroes and summons reach a little further than soldiers.
-      float reach = 150f
+      float reach = Rules.SoldierEngageRadius
         * (u.Kind == UnitKind.Soldier ? Mods.RallyRange : u.Kind == UnitKind.Hero ? 1.2f * Mods.HeroRange : 1.2f);
 
       // Current melee target: drop it if dead, flying, or out of reach.
@@ -178,7 +178,7 @@ public sealed partial class BattleSim
         u.IdleTime = 0f;
         float d = Vec2.Distance(u.Pos, t.Pos);
         // 46 is the melee contact distance; the approach point stops at 36.8, inside it.
-        if (d > 46f)
+        if (d > Rules.MeleeReach)
         {
           // March on the enemy, keeping a little separation so several units can circle.
           var dir = (u.Pos - t.Pos).Normalized();

@@ -278,7 +278,7 @@ public sealed partial class BattleSim
       return 0;
     // A full refund holds until wave 1 starts; after that 60% is floored, so 125 spent sells for
     // 75.
-    return WaveNumber == 0 ? t.Spent : (int)MathF.Floor(t.Spent * 0.6f);
+    return WaveNumber == 0 ? t.Spent : (int)MathF.Floor(t.Spent * Rules.SellRefund);
   }
 
   public Tower? TowerAt(int spot) => spot >= 0 && spot < Spots.Length ? Spots[spot] : null;
@@ -291,7 +291,7 @@ public sealed partial class BattleSim
       case Data.TowerCategory.Ranged: return def.Tiers[tier].Range * Mods.RangedRange;
       case Data.TowerCategory.Artillery: return def.Tiers[tier].Range * Mods.ArtilleryRange;
       // Troop towers report a fixed 320, the same cap that SetRally and DefaultRally use.
-      case Data.TowerCategory.Troops: return 320f;
+      case Data.TowerCategory.Troops: return Rules.RallyMaxDistance;
       default: return def.Tiers[tier].Range;
     }
   }
