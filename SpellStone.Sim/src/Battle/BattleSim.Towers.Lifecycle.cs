@@ -189,9 +189,9 @@ public sealed partial class BattleSim
       float d = Vec2.Distance(onRoad, center);
       if (d < bestDist) { bestDist = d; best = onRoad; }
     }
-    var clamped = best - center;
+    var offset = best - center;
     // The chosen road point is pulled in to 320 of the spot if it is farther.
-    return clamped.Length > Rules.RallyMaxDistance ? center + clamped.Normalized() * Rules.RallyMaxDistance : best;
+    return offset.Length > Rules.RallyMaxDistance ? center + offset.Normalized() * Rules.RallyMaxDistance : best;
   }
 
   /// <summary>Where a tap would put a troop tower's rally point: kept on the field and within the tower's reach.</summary>
