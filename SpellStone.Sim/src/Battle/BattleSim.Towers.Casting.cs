@@ -14,7 +14,7 @@ public sealed partial class BattleSim
 
       UpdateFrost(t);
       // Frozen and troop towers skip firing, but their frost still ticks first.
-      if (t.Frozen || t.Def.Category == Data.TowerCategory.Troops)
+      if (t.Frozen || t.Def.Category == TowerCategory.Troops)
         continue;
 
       if (t.Cooldown > 0f)
@@ -27,7 +27,7 @@ public sealed partial class BattleSim
       var data = t.TierDef;
       switch (t.Def.Category)
       {
-        case Data.TowerCategory.Ranged:
+        case TowerCategory.Ranged:
         {
           var target = FindFirst(t.Pos, data.Range * Mods.RangedRange, t.Def.TargetsAir, ground: true);
           // With no target the cooldown stays at zero, so the tower checks again next tick.
@@ -56,7 +56,7 @@ public sealed partial class BattleSim
           break;
         }
 
-        case Data.TowerCategory.Mage:
+        case TowerCategory.Mage:
         {
           var target = FindFirst(t.Pos, data.Range, t.Def.TargetsAir, ground: true);
           if (target == null)
@@ -71,7 +71,7 @@ public sealed partial class BattleSim
           break;
         }
 
-        case Data.TowerCategory.Artillery:
+        case TowerCategory.Artillery:
         {
           // Ground only.
           var target = FindFirst(t.Pos, data.Range * Mods.ArtilleryRange, air: false, ground: true);

@@ -34,7 +34,7 @@ public sealed partial class BattleSim
     };
     Spots[spot] = t;
 
-    if (def.Category == Data.TowerCategory.Troops)
+    if (def.Category == TowerCategory.Troops)
     {
       t.Rally = DefaultRally(spot);
       SpawnSoldiers(t);
@@ -62,7 +62,7 @@ public sealed partial class BattleSim
     t.Tier++;
 
     // Troop towers replace their squad at the higher tier.
-    if (t.Def.Category == Data.TowerCategory.Troops)
+    if (t.Def.Category == TowerCategory.Troops)
     {
       // The old squad is removed outright and a fresh one spawns at full health.
       foreach (var u in t.Soldiers)
@@ -255,7 +255,7 @@ public sealed partial class BattleSim
   {
     if (!Accepting) return false;
     var t = TowerAt(spot);
-    if (t == null || t.Def.Category != Data.TowerCategory.Troops) return false;
+    if (t == null || t.Def.Category != TowerCategory.Troops) return false;
     var d = pos - t.Pos;
     // The same 320 cap as RallyPoint, but without the field clamp.
     if (d.Length > Rules.RallyMaxDistance) pos = t.Pos + d.Normalized() * Rules.RallyMaxDistance;

@@ -62,12 +62,12 @@ public sealed partial class BattleSim
   {
     var t = def.Tiers[tierIndex];
     float dmg = t.Damage *
-      (def.Category == Data.TowerCategory.Mage ? Mods.MageDamage :
-       def.Category == Data.TowerCategory.Artillery ? Mods.ArtilleryDamage : 1f);
-    bool art = def.Category == Data.TowerCategory.Artillery;
+      (def.Category == TowerCategory.Mage ? Mods.MageDamage :
+       def.Category == TowerCategory.Artillery ? Mods.ArtilleryDamage : 1f);
+    bool art = def.Category == TowerCategory.Artillery;
     return new TowerStats(
       dmg,
-      t.Interval * (def.Category == Data.TowerCategory.Ranged ? Mods.RangedInterval : 1f),
+      t.Interval * (def.Category == TowerCategory.Ranged ? Mods.RangedInterval : 1f),
       RangeOf(def, tierIndex),
       t.Splash * (art ? Mods.ArtillerySplash : 1f),
       art ? Mods.RubbleSlow : t.SlowFactor,

@@ -169,7 +169,7 @@ public sealed partial class BattleSim
     foreach (var t in Spots)
     {
       // Troop towers are never hexed; frozen towers are skipped so the hex goes to another tower.
-      if (t == null || t.Frozen || t.Def.Category == Data.TowerCategory.Troops)
+      if (t == null || t.Frozen || t.Def.Category == TowerCategory.Troops)
         continue;
       float d = Vec2.DistanceSquared(t.Pos, at);
       if (d > bestDist)

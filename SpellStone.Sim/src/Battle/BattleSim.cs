@@ -288,10 +288,10 @@ public sealed partial class BattleSim
   {
     switch (def.Category)
     {
-      case Data.TowerCategory.Ranged: return def.Tiers[tier].Range * Mods.RangedRange;
-      case Data.TowerCategory.Artillery: return def.Tiers[tier].Range * Mods.ArtilleryRange;
+      case TowerCategory.Ranged: return def.Tiers[tier].Range * Mods.RangedRange;
+      case TowerCategory.Artillery: return def.Tiers[tier].Range * Mods.ArtilleryRange;
       // Troop towers report a fixed 320, the same cap that SetRally and DefaultRally use.
-      case Data.TowerCategory.Troops: return Rules.RallyMaxDistance;
+      case TowerCategory.Troops: return Rules.RallyMaxDistance;
       default: return def.Tiers[tier].Range;
     }
   }
@@ -300,7 +300,7 @@ public sealed partial class BattleSim
   {
     int cost = def.Tiers[tier].Cost;
     // Only mage towers take the cost modifier, rounded to the nearest gold: 125 at 0.9 gives 113.
-    return def.Category == Data.TowerCategory.Mage ? (int)MathF.Round(cost * Mods.MageCost) : cost;
+    return def.Category == TowerCategory.Mage ? (int)MathF.Round(cost * Mods.MageCost) : cost;
   }
 
   // ---- Event helpers ---------------------------------------------------------
