@@ -181,7 +181,7 @@ public sealed class DataCatalog
                     // Every pair is compared once, so this is quadratic in the number of build
                     // spots. Example: spots at (0,0) and (120,160) are 200 apart and pass.
                     var d = MathF.Sqrt((s1.X - s2.X) * (s1.X - s2.X) + (s1.Y - s2.Y) * (s1.Y - s2.Y));
-                    if (d < 200f) errors.Add($"{level.Id}: build spots {a} and {b} are {d:0} wu apart (min {200f})");
+                    if (d < Rules.MinBuildSpotSpacing) errors.Add($"{level.Id}: build spots {a} and {b} are {d:0} wu apart (min {Rules.MinBuildSpotSpacing})");
                 }
             foreach (var s in level.BuildSpots)
                 // Every build spot must lie inside the gameplay rectangle.
@@ -191,7 +191,7 @@ public sealed class DataCatalog
         foreach (var h in HeroList)
             if (h.Unlock.AfterLevel > 0 && h.Unlock.AfterLevel > Levels.Count) errors.Add($"hero {h.Id}: unlock level {h.Unlock.AfterLevel} does not exist");
         // Every upgrade line needs exactly five costs and five ranks, one per rank.
-        foreach (var u in UpgradeLines) if (u.Costs.Count != 5 || u.Ranks.Count != 5) errors.Add($"upgrade line {u.Id}: needs {5} costs and ranks");
+        foreach (var u in UpgradeLines) if (u.Costs.Count != MaxRank || u.Ranks.Count != MaxRank) errors.Add($"upgrade line {u.Id}: needs {MaxRank} costs and ranks");
         if (errors.Count > 0) throw new InvalidDataException("Invalid game data:\n  " + string.Join("\n  ", errors));
     }
 }
@@ -470,7 +470,7 @@ public sealed class LevelDef
     public string Description { get; set; } = "";
     public int StartGold { get; set; }
     public float BountyMul { get; set; } = 1f;
-    public int Lives { get; set; } = 20;
+    public int Lives { get; set; } = Rules.StartingLives;
     public bool Tutorial { get; set; }
     /// <summary>
     /// The most tiers any tower on this map may be raised to, set by the map maker. Tower definitions keep their full
@@ -551,7 +551,7 @@ public static class DefExtensions
     /// <summary>
     /// Reads the first two elements as x and y; an array shorter than two throws.
     /// </summary>
-    public static SpellStone.Sim.Core.Vec2 ToVec2(this float[] p) => new(p[0], p[1]);
+    public static Vec2 ToVec2(this float[] p) => new(p[0], p[1]);
     /// <summary>
     /// A damage type missing from the table counts as zero resistance.
     /// </summary>
