@@ -72,9 +72,9 @@ public sealed class DataCatalog
         var json = SimJsonContext.Default;
         // Required files throw when absent; missions.json is read directly because it is optional.
         string Required(string path) => readFile(path) ?? throw new FileNotFoundException("Missing data file: " + path);
-        // Once rejects a file whose JSON is the literal null, which deserializes to null instead
+        // Parse rejects a file whose JSON is the literal null, which deserializes to null instead
         // of throwing.
-        T Once<T>(string path, JsonTypeInfo<T> info) => JsonSerializer.Deserialize(Required(path), info)
+        T Parse<T>(string path, JsonTypeInfo<T> info) => JsonSerializer.Deserialize(Required(path), info)
             ?? throw new InvalidDataException("Empty data file: " + path);
         var levels = new List<LevelDef>();
         for (var n = 1; n <= LevelFileProbeLimit; n++)
@@ -91,15 +91,15 @@ public sealed class DataCatalog
         // The constructor runs Validate, so cross-reference errors surface here. The level list is
         // already complete at this point.
         var catalog = new DataCatalog(
-            Once("enemies.json", json.ListEnemyDef),
-            Once("towers.json", json.ListTowerDef),
-            Once("heroes.json", json.ListHeroDef),
-            Once("powerups.json", json.ListPowerupDef),
-            Once("consumables.json", json.ListConsumableDef),
-            Once("upgrades.json", json.ListUpgradeLineDef),
-            Once("difficulty.json", json.ListDifficultyDef),
+            Parse("enemies.json", json.ListEnemyDef),
+            Parse("towers.json", json.ListTowerDef),
+            Parse("heroes.json", json.ListHeroDef),
+            Parse("powerups.json", json.ListPowerupDef),
+            Parse("consumables.json", json.ListConsumableDef),
+            Parse("upgrades.json", json.ListUpgradeLineDef),
+            Parse("difficulty.json", json.ListDifficultyDef),
             levels,
-            Once("worldmap.json", json.WorldMapDef));
+            Parse("worldmap.json", json.WorldMapDef));
         var missions = readFile("missions.json");
         if (missions is not null)
             catalog.MissionTuning = (JsonSerializer.Deserialize(missions, json.DictionaryStringMissionTuneDef)
