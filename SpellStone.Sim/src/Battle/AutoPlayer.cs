@@ -33,10 +33,10 @@ public sealed class AutoPlayer
             UpgradeLine.CallToArms, UpgradeLine.Troops, UpgradeLine.Artillery };
         // Repeat full passes over the lines while any rank was bought, spending points round-robin
         // by priority until nothing more is affordable.
-        bool criticalFirst = true;
-        while (criticalFirst)
+        bool bought = true;
+        while (bought)
         {
-            criticalFirst = false;
+            bought = false;
             // A Meteor or Call to Arms line sitting at rank 4 sorts to the front so its rank 5 is
             // bought first; OrderBy is stable, so the rest keep the priority order.
             foreach (var line in order.OrderBy(line => ranks[(int)line] == 4 &&
@@ -45,14 +45,14 @@ public sealed class AutoPlayer
                 int rank = ranks[(int)line];
                 // Rank 5 is the cap, and Costs[rank] below is only read for ranks 0 to 4; lines
                 // not yet introduced at this level stay at 0.
-                if (rank >= 5 || catalog.UpgradeLine(line).IntroducedAtLevel > levelIndex) continue;
+                if (rank >= Rules.UpgradeRanks || catalog.UpgradeLine(line).IntroducedAtLevel > levelIndex) continue;
                 int cost = catalog.UpgradeLine(line).Costs[rank];
                 // Skip rather than stop, so a cheaper line later in the order can still take the
                 // leftover points.
                 if (cost > points) continue;
                 points -= cost;
                 ranks[(int)line]++;
-                criticalFirst = true;
+                bought = true;
             }
         }
 
@@ -231,7 +231,7 @@ public sealed class AutoPlayer
     /// reserve 100 + 60 = 160.
     /// </summary>
     int ThawReserve() => strategy != BotStrategy.Sensible || !freezes ? 0 :
-        sim.Spots.Where(t => t is not null).Select(t => (int)(t!.Spent * 0.2f)).OrderDescending().Take(2).Sum();
+        sim.Spots.Where(t => t is not null).Select(t => (int)(t!.Spent * Rules.ThawShare)).OrderDescending().Take(2).Sum();
 
     void UsePowerups()
     {
@@ -319,7 +319,7 @@ public sealed class AutoPlayer
     float CounterCoverage(int spot, string towerId)
     {
         var tower = sim.Catalog.Towers[towerId];
-        float range = tower.Category == TowerCategory.Troops ? 320 :
+        float range = tower.Category == TowerCategory.Troops ? Rules.RallyMaxDistance :
             tower.Tiers[Math.Min(sim.Level.TiersOf(tower), 3) - 1].Range;
         float score = 0;
         for (int p = 0; p < sim.Paths.Length; p++)
@@ -366,8 +366,8 @@ public sealed class AutoPlayer
         string artillery = First("thrower");
         // Counts distinct flying enemy kinds; an id missing from the catalog throws here, unlike
         // AirShare.
-        int airHeavy = enemyIds.Count(e => sim.Catalog.Enemies[e].Flying);
-        if (airHeavy >= 3 || AirShare() >= AirHeavy)
+        int flyingKinds = enemyIds.Count(e => sim.Catalog.Enemies[e].Flying);
+        if (flyingKinds >= 3 || AirShare() >= AirHeavy)
         {
             artillery = First("archer");
             air = First("skirmisher", "militia");
