@@ -1,3 +1,4 @@
+using SpellStone.Sim;
 using SpellStone.Sim.Battle;
 using SpellStone.Sim.Data;
 
@@ -306,12 +307,12 @@ public static class Progression
     public static int HeroLevel(int xp)
     {
         var lv = 1;
-        while (lv < 10 && xp >= XpForLevel(lv + 1)) lv++;
+        while (lv < Rules.HeroMaxLevel && xp >= XpForLevel(lv + 1)) lv++;
         return lv;
     }
 
     /// <summary>Two per level above 1.</summary>
-    public static int TrainingPointsEarned(int xp) => (HeroLevel(xp) - 1) * 2;
+    public static int TrainingPointsEarned(int xp) => (HeroLevel(xp) - 1) * Rules.TrainingPointsPerLevel;
 
     public static int TrainingPointsSpent(HeroProgress h) => h.Training.Values.Sum();
     /// <summary>
@@ -320,7 +321,7 @@ public static class Progression
     public static int TrainingPointsAvailable(HeroProgress h) => TrainingPointsEarned(h.Xp) - TrainingPointsSpent(h);
 
     public static bool CanTrain(Profile p, string heroId, HeroAttribute attr)
-        => p.Heroes.TryGetValue(heroId, out var h) && h.Rank(attr) < 5
+        => p.Heroes.TryGetValue(heroId, out var h) && h.Rank(attr) < Rules.HeroAttributeRanks
            && TrainingPointsAvailable(h) > 0;
 
     public static bool Train(Profile p, string heroId, HeroAttribute attr)
@@ -376,7 +377,7 @@ public static class Progression
         var rank = UpgradeRank(p, line);
         // The cap of 5 is fixed here, apart from Ranks.Count in AllUpgradesMastered. Costs must
         // hold at least five entries.
-        return rank < 5 ? catalog.UpgradeLine(line).Costs[rank] : null;
+        return rank < Rules.UpgradeRanks ? catalog.UpgradeLine(line).Costs[rank] : null;
     }
 
     public static bool CanBuyUpgrade(Profile p, DataCatalog catalog, UpgradeLine line)

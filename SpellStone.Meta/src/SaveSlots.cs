@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using SpellStone.Sim;
 using SpellStone.Sim.Data;
 
 namespace SpellStone.Meta;
@@ -88,7 +89,7 @@ public sealed class SaveSlots
             });
             if (document.RootElement.ValueKind != JsonValueKind.Object) return (SlotState.Damaged, null);
             // A newer version is recognized, distinct from damage, so it cannot be overwritten or labeled corrupt.
-            if (document.RootElement.TryGetProperty("version", out JsonElement version) && version.TryGetInt32(out int declared) && declared > 2)
+            if (document.RootElement.TryGetProperty("version", out JsonElement version) && version.TryGetInt32(out int declared) && declared > Profile.CurrentVersion)
                 return (SlotState.Newer, null);
             profile = JsonSerializer.Deserialize(json!, MetaJsonContext.Default.Profile);
             // A save with no version field predates versioning and is marked 1, so Migrate
@@ -134,7 +135,7 @@ public sealed class SaveSlots
         foreach (var (line, level) in p.Upgrades!.ToList())
         {
             if (!Enum.IsDefined(line)) p.Upgrades.Remove(line);
-            else p.Upgrades[line] = Math.Clamp(level, 0, 5);
+            else p.Upgrades[line] = Math.Clamp(level, 0, Rules.UpgradeRanks);
         }
         foreach (var (id, hero) in p.Heroes!.ToList())
         {
@@ -144,7 +145,7 @@ public sealed class SaveSlots
             foreach (var (attribute, level) in hero.Training.ToList())
             {
                 if (!Enum.IsDefined(attribute)) hero.Training.Remove(attribute);
-                else hero.Training[attribute] = Math.Clamp(level, 0, 5);
+                else hero.Training[attribute] = Math.Clamp(level, 0, Rules.HeroAttributeRanks);
             }
         }
         foreach (var (id, count) in p.Inventory!.ToList())
