@@ -218,7 +218,7 @@ public partial class App : Node
             if (Dev.Shot == null) FocusLost?.Invoke();
     }
 
-    public event System.Action FocusLost;
+    public event Action FocusLost;
 
     // --- physical pixels ------------------------------------------------
 
@@ -327,7 +327,7 @@ public partial class App : Node
     public void StartSlot(int slot, Profile profile)
     {
         Slot = slot; Profile = profile;
-        Meta.Progression.RefreshDiscoveries(profile, Catalog);
+        Progression.RefreshDiscoveries(profile, Catalog);
         Achievements.AwardEligible(profile, Catalog);
         // The last slot is remembered in the settings, so it is saved along with them.
         Settings.LastSlot = slot;
@@ -346,12 +346,12 @@ public partial class App : Node
         return false;
     }
 
-    System.UInt64 lastSaveWarning;
+    ulong lastSaveWarning;
     void SaveFailed()
     {
         // Saves happen often, so one lasting failure must not toast
         // and log on every one of them.
-        var now = Godot.Time.GetTicksMsec();
+        var now = Time.GetTicksMsec();
         // A value of zero means no warning has been shown yet, so the first failure always
         // reports. After that, failures are silent for 30 seconds.
         if (lastSaveWarning != 0 && now - lastSaveWarning < 30000) return;

@@ -51,7 +51,7 @@ public static class Achievements
 
     /// <summary>Earned but not yet acknowledged.</summary>
     public static IEnumerable<AchievementKind> Pending(Profile profile) =>
-        System.Enum.GetValues<AchievementKind>()
+        Enum.GetValues<AchievementKind>()
             .Where(kind => IsEarned(profile, kind) && !profile.Flags.Contains(SeenFlag(kind)));
 
     public static void Acknowledge(Profile profile, AchievementKind kind)
@@ -86,10 +86,10 @@ public static class Achievements
                 Missions.HasChallenges(level) &&
                 (!profile.Level(level.Index).HeroicWon ||
                  !profile.Level(level.Index).OnslaughtWon)))
-            return System.Array.Empty<AchievementKind>();
+            return Array.Empty<AchievementKind>();
 
         var declared = new List<AchievementKind>();
-        foreach (var kind in System.Enum.GetValues<AchievementKind>())
+        foreach (var kind in Enum.GetValues<AchievementKind>())
         {
             // Perfect Guardian additionally needs three stars everywhere; the Guardian is still
             // declared in the same pass if missing.

@@ -98,8 +98,8 @@ public partial class BootScreen : Control
 		if (work == null) return;
 		// Time-slices preloading to roughly 24 ms per frame, so the screen keeps drawing and the
 		// bar visibly advances.
-		ulong end = Godot.Time.GetTicksMsec() + 24;
-		while (Godot.Time.GetTicksMsec() < end)
+		ulong end = Time.GetTicksMsec() + 24;
+		while (Time.GetTicksMsec() < end)
 		{
 			// When preloading ends, work is cleared before Continue runs, so later frames return
 			// early and Continue runs only once.
@@ -133,14 +133,14 @@ public partial class BootScreen : Control
 		if (dev.Shot != null)
 		{
 			// Dev level input is kept within the catalogue's valid range of 1 to the level count.
-			App.I.PendingLevel = System.Math.Clamp(dev.Level, 1, App.I.Catalog.Levels.Count);
+			App.I.PendingLevel = Math.Clamp(dev.Level, 1, App.I.Catalog.Levels.Count);
 			App.I.PendingMission = dev.Mission;
 		}
 		// A bare map argument jumps straight into that level's battle, but only when no shot or
 		// achievement preview is asked for.
 		if (dev.Map > 0 && dev.Shot == null && dev.AchievementPreview == null)
 		{
-			App.I.PendingLevel = System.Math.Clamp(dev.Map, 1, App.I.Catalog.Levels.Count);
+			App.I.PendingLevel = Math.Clamp(dev.Map, 1, App.I.Catalog.Levels.Count);
 			App.I.Router.Go("res://scenes/Battle.tscn");
 			return;
 		}
