@@ -27,7 +27,7 @@ public partial class App : Node
     public Profile Profile { get; private set; }
     public int Slot { get; private set; } = -1;
 
-    // Handoff to GameRun
+    // Handoff between scenes
     public int PendingLevel { get; set; } = 1;
     public Mission PendingMission { get; set; }
     public RewardSummary LastReward { get; set; }
