@@ -38,7 +38,7 @@ public partial class BattleScreen : Node2D, IBackHandler
     private static readonly float[] DemoFireballs = { 3.3f, 4.6f, 5.9f };
 
     // intro cards -- each new enemy's first appearance gets a card. One at a time.
-    private readonly Queue<(string title, string icon, string palette, string blurb, EnemyDef enemy, bool flier)> introCards = new();
+    private readonly Queue<(string kicker, string name, string description, string art, EnemyDef enemy, bool picture)> introCards = new();
     /// <summary>
     /// Lists the titles that have already had a card, so an enemy that comes back does not queue a
     /// second one.
