@@ -115,14 +115,14 @@ public partial class BattleScreen : Node2D, IBackHandler
     private void StartIntros()
     {
         // Each power is introduced the first time it's on offer.
-        foreach (string heroId in level.Powerups)
+        foreach (string powerupId in level.Powerups)
         {
-            string pid = $"intro:powerup:{heroId}";
-            if (!profile.Flags.Contains(pid))
+            string flag = $"intro:powerup:{powerupId}";
+            if (!profile.Flags.Contains(flag))
             {
-                profile.Flags.Add(pid);
-                var hero = App.I.Catalog.Powerups[heroId];
-                ShowIntroCard("New Power!", hero.Name, hero.Description, heroId, null, false);
+                profile.Flags.Add(flag);
+                var powerup = App.I.Catalog.Powerups[powerupId];
+                ShowIntroCard("New Power!", powerup.Name, powerup.Description, powerupId, null, false);
             }
         }
 
