@@ -533,11 +533,11 @@ public partial class BattleScreen : Node2D, IBackHandler
                 {
                     if (!tapped.IsNone) { SelectSquad(tapped); return; }
                     // On a tower or the hero: let go, and the tap goes on as an ordinary one.
-                    bool nearLayout = SpotAt(worldPos, out _) >= 0 || (sim.Hero is var h && h != null && !h.Dead
+                    bool onTowerOrHero = SpotAt(worldPos, out _) >= 0 || (sim.Hero is var h && h != null && !h.Dead
                         && SimExt.V(h.Pos).DistanceTo(worldPos + new Vector2(0, 30)) < TapRadius);
                     // break, not return: the mode is dropped, and the tap falls through to the
                     // ordinary tower handling below.
-                    if (nearLayout) { SetArm(ArmMode.None); break; }
+                    if (onTowerOrHero) { SetArm(ArmMode.None); break; }
                 }
                 rallyPending = false;
                 bool ok; Vector2 at;
