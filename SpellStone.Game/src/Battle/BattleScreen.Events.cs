@@ -337,19 +337,19 @@ namespace SpellStone.Game.Battle
                     FlashScreen(new Color(0.9f, 0.1f, 0.1f, 0.25f));
                     break;
                 case BattleEventType.EnemyHealed:
-                    var hally = App.I.Art.Sprite("ring", 1.5f);
-                    hally.Position = pos;
-                    hally.Modulate = new Color(0.5f, 1f, 0.45f, 0.8f);
-                    hally.Scale = Vector2.One * 0.1f;
-                    fx.AddChild(hally);
+                    var healRing = App.I.Art.Sprite("ring", 1.5f);
+                    healRing.Position = pos;
+                    healRing.Modulate = new Color(0.5f, 1f, 0.45f, 0.8f);
+                    healRing.Scale = Vector2.One * 0.1f;
+                    fx.AddChild(healRing);
                     // The ring's final scale is the heal radius over 64, squashed to 55 percent in
                     // height: a radius of 128 ends at 2 by 1.1.
                     var relscale = e.Value / 64f;
-                    var htw = hally.CreateTween().SetParallel();
-                    htw.TweenProperty(hally, "scale", new Vector2(relscale, relscale * 0.55f), 0.5)
+                    var htw = healRing.CreateTween().SetParallel();
+                    htw.TweenProperty(healRing, "scale", new Vector2(relscale, relscale * 0.55f), 0.5)
                         .SetTrans(Tween.TransitionType.Cubic).SetEase(Tween.EaseType.Out);
-                    htw.TweenProperty(hally, "modulate:a", 0f, 0.5);
-                    htw.Chain().TweenCallback(Callable.From(hally.QueueFree));
+                    htw.TweenProperty(healRing, "modulate:a", 0f, 0.5);
+                    htw.Chain().TweenCallback(Callable.From(healRing.QueueFree));
                     Fx.Burst(fx, pos + new Vector2(0, -40), new Color(0.6f, 1, 0.5f),
                         10, 90, "spark", 0.4f, 0.6f, -80, 180);
                     App.I.Audio.Play("heal", -12, 0.06f);
