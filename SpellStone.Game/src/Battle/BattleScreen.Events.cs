@@ -124,7 +124,7 @@ namespace SpellStone.Game.Battle
             if (squad.Spot >= 0)
             {
                 range.Position = SimExt.V(sim.SpotPositions[squad.Spot]);
-                range.Radius = 320f;
+                range.Radius = Rules.RallyMaxDistance;
                 range.Tint = new Color(0.7f, 0.85f, 1f);
                 range.Visible = true;
                 range.QueueRedraw();
