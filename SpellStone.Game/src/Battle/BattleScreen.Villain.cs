@@ -14,15 +14,15 @@ public partial class BattleScreen : Node2D, IBackHandler
 
     private void OnVaporized(BattleEvent ev)
     {
-        CharacterView? cast = ev.Id == -2 ? demoKing
+        CharacterView? caster = ev.Id == DemoKingId ? demoKing
             : enemyViews.GetValueOrDefault(ev.Id);
-        HexBeam(cast, new Vector2(ev.X, ev.Y), new Vector2(ev.X2, ev.Y2), vaporize: true);
+        HexBeam(caster, new Vector2(ev.X, ev.Y), new Vector2(ev.X2, ev.Y2), vaporize: true);
         // The tower view is removed from the map before it is freed, so no later event reaches a
         // view that is being destroyed.
-        if (towerViews.Remove(ev.Id2, out TowerView? winge))
+        if (towerViews.Remove(ev.Id2, out TowerView? view))
         {
-            winge.Hide();
-            winge.QueueFree();
+            view.Hide();
+            view.QueueFree();
         }
         // An open radial on the lost spot, or a held spot, would otherwise act on a tower that no
         // longer exists.
@@ -48,8 +48,8 @@ public partial class BattleScreen : Node2D, IBackHandler
 
     private void OnChillTapped(BattleEvent ev)
     {
-        if (towerViews.TryGetValue(ev.Id2, out TowerView? winge))
-            winge.ChillTapped();
+        if (towerViews.TryGetValue(ev.Id2, out TowerView? view))
+            view.ChillTapped();
         App.I.Audio.Play("pop", -8f, 0.06f, 0f, 0);
     }
 
@@ -65,8 +65,8 @@ public partial class BattleScreen : Node2D, IBackHandler
         // After a chill is shaken off, the tower menu stays shut for MenuLockMs, so a tap during
         // the shake doesn't open it.
         menuLockedUntil[ev.Id2] = Time.GetTicksMsec() + MenuLockMs;
-        if (towerViews.TryGetValue(ev.Id2, out TowerView? winge))
-            winge.ChillShaken();
+        if (towerViews.TryGetValue(ev.Id2, out TowerView? view))
+            view.ChillShaken();
         App.I.Audio.Play("freeze", -4f, 0.06f, 0f, 0);
         Fx.FloatText(overlay, new Vector2(ev.X, ev.Y - 150f), "Shaken off!", new Color("bff0ff"), 26);
     }
