@@ -392,7 +392,7 @@ public partial class BattleScreen : Node2D, IBackHandler
 	void OnHexed(BattleEvent ev)
 	{
 		// An id of -2 means the demo king cast the hex rather than an enemy.
-		var caster = ev.Id == -2 ? demoKing : enemyViews.GetValueOrDefault(ev.Id);
+		var caster = ev.Id == DemoKingId ? demoKing : enemyViews.GetValueOrDefault(ev.Id);
 		HexBeam(caster, new Vector2(ev.X, ev.Y), new Vector2(ev.X2, ev.Y2), vaporize: false);
 		App.I.Audio.Play("freeze", -6f);
 		RefreshRadial(ev.Id2);

@@ -388,12 +388,12 @@ public partial class BattleScreen : Node2D, IBackHandler
         {
             // With no king on the field the clock keeps running, and a new one spawns three
             // seconds short of the death mark.
-            if (demoClock >= DemoDeath - 3f)
+            if (demoClock >= DemoRespawn)
                 SpawnDemoKing();
             return;
         }
         // He runs for 3s, then stands.
-        bool running = demoClock < 3f;
+        bool running = demoClock < DemoWalk;
         PlaceDemoKing(running ? dt : 0f);
         demoKing.Animate(dt, running, 40f, 1f, false, false, false, false);
         // During a cinematic the camera is left alone.
@@ -403,14 +403,14 @@ public partial class BattleScreen : Node2D, IBackHandler
         EnemyDef def = App.I.Catalog.Enemies[App.I.Story.VillainEnemy];
         // The demo king is id -2, which OnVaporized maps back to demoKing so the beam starts at
         // his hand.
-        sim.ChillAround(pos.S(), def, -2);
+        sim.ChillAround(pos.S(), def, DemoKingId);
         foreach (float f in DemoFireballs)
             if (At(f))
                 VillainFireball(demoKing, pos + new Vector2(demoKing.FacingSign * 80f, 6f));
         if (At(DemoHex))
-            sim.HexNear(pos.S(), def, -2);
+            sim.HexNear(pos.S(), def, DemoKingId);
         if (At(DemoVaporize))
-            sim.VaporizeNear(pos.S(), def, -2);
+            sim.VaporizeNear(pos.S(), def, DemoKingId);
         if (At(DemoStomp))
             Stomp(demoKing, pos, 170f);
         if (At(DemoDeath))
