@@ -10,7 +10,7 @@ namespace SpellStone.Game.Battle;
 
 public partial class BattleScreen : Node2D, IBackHandler
 {
-    // ------------------------------------------------------------------ hand
+    // ------------------------------------------------------------------ vaporize
 
     private void OnVaporized(BattleEvent ev)
     {
