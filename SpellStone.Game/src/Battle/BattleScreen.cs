@@ -130,7 +130,7 @@ public partial class BattleScreen : Node2D, IBackHandler
     float holdTime;
 
     /// <summary>Where the last held-tap was played.</summary>
-    Godot.Vector2 holdFrom;
+    Vector2 holdFrom;
 
     Node2D bulwark;
     Modal introModal;
@@ -195,8 +195,7 @@ public partial class BattleScreen : Node2D, IBackHandler
         TreeExiting += () => app.FocusLost -= PauseOnFocusLoss;
         GetTree().NodeAdded += OnNodeAdded; TreeExiting += () => GetTree().NodeAdded -= OnNodeAdded;
 
-        var shot2 = app.Dev.Shot;
-        if (shot2 is "battle" or "troops" or "summons" or "special" or "villain")
+        if (shot is "battle" or "troops" or "summons" or "special" or "villain")
         {
             demoBot = new AutoPlayer(sim, BotStrategy.Sensible);
             // The fixture shots fast-forward the sim before the first frame: BattleSeconds at 60
