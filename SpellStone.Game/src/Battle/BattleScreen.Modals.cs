@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using SpellStone.Meta;
+using SpellStone.Sim;
 using SpellStone.Sim.Battle;
 using SpellStone.Sim.Data;
 using SpellStone.Game.Story;
@@ -341,7 +342,7 @@ public partial class BattleScreen : Node2D, IBackHandler
 			int lo = Progression.XpForLevel(reward.HeroLevelAfter);
 			// The next level is clamped to 10, so a hero at level 10 compares level 10 against
 			// itself.
-			int hi = Progression.XpForLevel(Math.Min(10, reward.HeroLevelAfter + 1));
+			int hi = Progression.XpForLevel(Math.Min(Rules.HeroMaxLevel, reward.HeroLevelAfter + 1));
 			// Fraction of the current level already earned, from 0 to 1. Example: lo 100, hi 250
 			// and Xp 175 give 75 / 150 = 0.5. When hi is not above lo, as at the level cap where
 			// both ends are level 10, the bar shows full.

@@ -7,6 +7,7 @@ using SpellStone.Game.Story;
 using SpellStone.Game.Ui;
 using SpellStone.Meta;
 using SpellStone.Game.Dev;
+using SpellStone.Sim;
 using SpellStone.Sim.Battle;
 using SpellStone.Sim.Core;
 using SpellStone.Sim.Data;
@@ -200,7 +201,7 @@ public partial class BattleScreen : Node2D, IBackHandler
             demoBot = new AutoPlayer(sim, BotStrategy.Sensible);
             // The fixture shots fast-forward the sim before the first frame: BattleSeconds at 60
             // ticks a second, so 5 s is 300 steps. The loop stops early if the battle ends.
-            int ticks = (int)(app.Dev.BattleSeconds * 60);
+            int ticks = (int)(app.Dev.BattleSeconds * Rules.TicksPerSecond);
             for (int i = 0; i < ticks && sim.State == BattleState.Running; i++)
             {
                 demoBot.Think(); sim.Step();
@@ -430,7 +431,7 @@ public partial class BattleScreen : Node2D, IBackHandler
             spotViews[i] = view;
         }
 
-        cam = new PanZoomCamera { Bounds = new Rect2(0, 0, size), Focus = new Rect2(384, 240, 2560, 1440), MaxZoomFactor = 2f };
+        cam = new PanZoomCamera { Bounds = new Rect2(0, 0, size), Focus = new Rect2(Rules.GameplayLeft, Rules.GameplayTop, Rules.GameplayWidth, Rules.GameplayHeight), MaxZoomFactor = 2f };
         AddChild(cam);
         cam.MakeCurrent();
         cam.Tapped += OnTap;
