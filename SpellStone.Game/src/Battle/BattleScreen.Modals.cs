@@ -338,7 +338,7 @@ public partial class BattleScreen : Node2D, IBackHandler
 			heroRow.AddChild(lvl);
 			bar.Set(0);
 			// Animate bar after a beat (and after any victory fanfare is heard).
-			int xpInLevel = profile.Hero(def.Id).Xp;
+			int xp = profile.Hero(def.Id).Xp;
 			int lo = Progression.XpForLevel(reward.HeroLevelAfter);
 			// The next level is clamped to 10, so a hero at level 10 compares level 10 against
 			// itself.
@@ -346,7 +346,7 @@ public partial class BattleScreen : Node2D, IBackHandler
 			// Fraction of the current level already earned, from 0 to 1. Example: lo 100, hi 250
 			// and Xp 175 give 75 / 150 = 0.5. When hi is not above lo, as at the level cap where
 			// both ends are level 10, the bar shows full.
-			float target = hi > lo ? (xpInLevel - lo) / (float)(hi - lo) : 1f;
+			float target = hi > lo ? (xp - lo) / (float)(hi - lo) : 1f;
 			var tw = bar.CreateTween();
 			// The bar has to animate even if the tree is still paused under the modal.
 			tw.SetPauseMode(Tween.TweenPauseMode.Process);
