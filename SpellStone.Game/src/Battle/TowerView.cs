@@ -207,9 +207,9 @@ public partial class TowerView : Node2D
     {
         // Chill progress runs 0 to 1 as ChillTime counts down; the 0.01 floor keeps a zero
         // ChillTotal from dividing by zero, e.g. ChillTime 3 of ChillTotal 4 gives 0.25.
-        float pos = Tower.Chilling ? 1 - Tower.ChillTime / MathF.Max(0.01f, Tower.ChillTotal) : 0;
+        float progress = Tower.Chilling ? 1 - Tower.ChillTime / MathF.Max(0.01f, Tower.ChillTotal) : 0;
         Color target = Tower.Frozen ? new Color(0.92f, 0.97f, 1.04f)
-            : Tower.Chilling ? Colors.White.Lerp(new Color(0.58f, 0.78f, 1.25f), 0.35f + 0.65f * pos)
+            : Tower.Chilling ? Colors.White.Lerp(new Color(0.58f, 0.78f, 1.25f), 0.35f + 0.65f * progress)
             : Colors.White;
         // The tint eases toward its target at a rate of dt × 6, capped at 1, so a long frame jumps
         // straight to the target rather than overshooting.
@@ -230,9 +230,9 @@ public partial class TowerView : Node2D
             {
                 hexIce.Pause();
                 // While chilling the frame is held one short of the last, so the final frame only
-                // shows once frozen; with 8 frames, pos 1 gives frame 6, not 7.
+                // shows once frozen; with 8 frames, progress 1 gives frame 6, not 7.
                 hexIce.Frame = Math.Min(hexIce.SpriteFrames.GetFrameCount("form") - 2,
-                    (int)(pos * (hexIce.SpriteFrames.GetFrameCount("form") - 1)));
+                    (int)(progress * (hexIce.SpriteFrames.GetFrameCount("form") - 1)));
             }
             else MeltIce();
         }
@@ -245,7 +245,7 @@ public partial class TowerView : Node2D
         {
             // The prompt is given the tap count, the taps needed and the chill progress; once
             // chilling ends it is dismissed and dropped, so the next chill makes a new one.
-            if (Tower.Chilling) tapPrompt.Set(Tower.ChillTaps, Tower.ChillTapsNeeded, pos);
+            if (Tower.Chilling) tapPrompt.Set(Tower.ChillTaps, Tower.ChillTapsNeeded, progress);
             else { tapPrompt.Dismiss(); tapPrompt = null; }
         }
     }
@@ -389,8 +389,8 @@ public partial class TowerView : Node2D
                     }
                     if (orbGlow != null)
                     {
-                        float gaze = 0.55f + Mathf.Sin(time * 3f) * 0.08f + fireKick * 0.5f;
-                        orbGlow.Modulate = orbGlow.Modulate with { A = Math.Clamp(gaze, 0f, 1f) };
+                        float glowAlpha = 0.55f + Mathf.Sin(time * 3f) * 0.08f + fireKick * 0.5f;
+                        orbGlow.Modulate = orbGlow.Modulate with { A = Math.Clamp(glowAlpha, 0f, 1f) };
                     }
                 }
                 break;
@@ -406,7 +406,7 @@ public partial class TowerView : Node2D
                 }
                 else
                 {
-                    (baseSprite as Node2D)!.Scale = new Vector2(MathF.Abs((baseSprite as Node2D)!.Scale.X) * facing, (baseSprite as Node2D)!.Scale.Y);
+                    baseSprite!.Scale = new Vector2(MathF.Abs(baseSprite.Scale.X) * facing, baseSprite.Scale.Y);
                     if (turret != null)
                     {
                         turret.Position = new Vector2(mount.X * facing, mount.Y);
