@@ -13,13 +13,13 @@ namespace SpellStone.Game.Battle;
 public static class LevelArt
 {
     // Decor that lies flat on the ground goes to the flat layer, the rest is depth-sorted.
-    static readonly System.Collections.Generic.HashSet<string> FlatDecor = new()
+    static readonly HashSet<string> FlatDecor = new()
     { "field", "quarry_pit", "flowers", "grass_tuft", "rubble", "bramble_patch" };
     static Texture2D white;
     /// <summary>Decor art variants per theme (data/kit_decor.json).</summary>
-    static System.Collections.Generic.Dictionary<string, System.Collections.Generic.Dictionary<string, string[]>> kitDecor;
+    static Dictionary<string, Dictionary<string, string[]>> kitDecor;
     /// <summary>Road skins by name (data/kit_roads.json).</summary>
-    static System.Collections.Generic.Dictionary<string, KitRoadStyle> kitRoads;
+    static Dictionary<string, KitRoadStyle> kitRoads;
 
     /// <summary>Ground and road colours of a theme.</summary>
     public sealed record Palette(
@@ -57,13 +57,13 @@ public static class LevelArt
     /// (<c>road.gdshader</c>) in three passes.
     /// </summary>
     public static Node2D BakeGround(
-        Vector2 size, Palette pal, System.Collections.Generic.IEnumerable<System.Collections.Generic.IReadOnlyList<Vector2>> roads,
+        Vector2 size, Palette pal, IEnumerable<IReadOnlyList<Vector2>> roads,
         float roadWidth = 120f,
-        System.Collections.Generic.IReadOnlyList<(Vector2 Center, Palette Pal)> regions = null,
+        IReadOnlyList<(Vector2 Center, Palette Pal)> regions = null,
         Texture2D roadTexture = null, Node2D overlay = null, KitRoadStyle kitRoad = null,
         Texture2D groundTexture = null,
-        System.Collections.Generic.IReadOnlyList<Texture2D> landTextures = null,
-        System.Collections.Generic.IReadOnlyList<int> regionTiles = null,
+        IReadOnlyList<Texture2D> landTextures = null,
+        IReadOnlyList<int> regionTiles = null,
         float relief = 0f)
     {
         // Ground and roads render once into a SubViewport, which is then shown as a texture.
@@ -196,7 +196,7 @@ public static class LevelArt
     }
 
     public static Node2D River(
-        System.Collections.Generic.List<float[]> points, bool lava = false,
+        List<float[]> points, bool lava = false,
         string theme = "meadow", bool? lake = null, Texture2D riverTexture = null)
     {
         // Widths live in p[2] and are normalised by the widest point, so the curve runs 0..1 and
@@ -220,7 +220,7 @@ public static class LevelArt
         var root = new Node2D { Name = "River" };
 
         // An explicit lake flag beats inference (a lake lies wholly on the canvas).
-        bool isLake = lake ?? points.All(p => p[0] >= 0 && p[1] >= 0 && p[0] <= 3328 && p[1] <= 1920);
+        bool isLake = lake ?? points.All(p => p[0] >= 0 && p[1] >= 0 && p[0] <= CanvasSize.X && p[1] <= CanvasSize.Y);
         // Painted texture on one thick strip: lava always, water only for open rivers.
         if (riverTexture is not null && (lava || !isLake))
         {
@@ -283,8 +283,8 @@ public static class LevelArt
             var s0 = smooth[0] - smooth[1];
             // s0 points backwards off the first segment and en forwards off the last, so the
             // padding extends each end straight along its chord.
-            var poly = smooth; Vector2 last = poly[^1];
-            var en = (last - poly[^2]).Normalized();
+            Vector2 last = smooth[^1];
+            var en = (last - smooth[^2]).Normalized();
             var endPts = new[] { smooth[0] + s0.Normalized() * 60f }
                 .Concat(smooth).Append(last + en * 60f).ToArray();
             const float pad = 60f, bank = 40f;
@@ -332,7 +332,7 @@ public static class LevelArt
 
         // Local helpers close over smooth, curve, root, maxW and the colours above, so they are
         // only valid inside this call.
-        Line2D Add(float width, Shader shader, System.Action<ShaderMaterial> setup, bool roundEnds)
+        Line2D Add(float width, Shader shader, Action<ShaderMaterial> setup, bool roundEnds)
         {
             var m = new ShaderMaterial { Shader = shader };
             setup(m);
@@ -367,7 +367,7 @@ public static class LevelArt
         }
     }
 
-    public static Node2D PaintedLavaLake(System.Collections.Generic.List<float[]> points, Texture2D texture)
+    public static Node2D PaintedLavaLake(List<float[]> points, Texture2D texture)
     {
         var a = new Vector2(points[0][0], points[0][1]);
         var b = new Vector2(points[^1][0], points[^1][1]);
@@ -387,7 +387,7 @@ public static class LevelArt
         // With fewer than three points there is nothing to smooth, and the same array comes back
         // rather than a copy.
         if (pts.Length < 3) return pts;
-        var outp = new System.Collections.Generic.List<Vector2>();
+        var outp = new List<Vector2>();
         for (int i = 0; i < pts.Length - 1; i++)
         {
             // Catmull-Rom segment from p1 to p2; the ends repeat the first or last point as the
@@ -462,7 +462,7 @@ public static class LevelArt
         kitDecor ??= Godot.FileAccess.FileExists("res://data/kit_decor.json")
             ? JsonSerializer.Deserialize(Godot.FileAccess.GetFileAsString("res://data/kit_decor.json"),
                 SimJsonContext.Default.DictionaryStringDictionaryStringStringArray)
-              ?? new System.Collections.Generic.Dictionary<string, System.Collections.Generic.Dictionary<string, string[]>>()
+              ?? new Dictionary<string, Dictionary<string, string[]>>()
             : new();
         if (!kitDecor.TryGetValue(d.Art, out var pools)) return d.Art;
         string[] pool;
@@ -478,14 +478,14 @@ public static class LevelArt
         return App.I.Art.Has(pick) ? pick : d.Art;
     }
 
-    public static void Decor(System.Collections.Generic.IEnumerable<DecorDef> decor, Node2D flatLayer,
+    public static void Decor(IEnumerable<DecorDef> decor, Node2D flatLayer,
         Node2D sortedLayer, string theme = null,
-        System.Collections.Generic.IReadOnlyList<Rect2> keepClear = null)
+        IReadOnlyList<Rect2> keepClear = null)
         => Decor(decor, flatLayer, sortedLayer, _ => theme, keepClear);
 
-    public static void Decor(System.Collections.Generic.IEnumerable<DecorDef> decor, Node2D flatLayer,
-        Node2D sortedLayer, System.Func<Vector2, string> themeAt,
-        System.Collections.Generic.IReadOnlyList<Rect2> keepClear = null)
+    public static void Decor(IEnumerable<DecorDef> decor, Node2D flatLayer,
+        Node2D sortedLayer, Func<Vector2, string> themeAt,
+        IReadOnlyList<Rect2> keepClear = null)
     {
         // With the kit's house art present, a village becomes a cluster of three small houses.
         if (App.I.Art.Has("kd_F1_decor_1@house_small"))
@@ -535,13 +535,13 @@ public static class LevelArt
 
     /// <summary>Goal markers: a pair of animated staffs flanking the last on-board point of each
     /// road, one pair per destination. Returns the staff positions.</summary>
-    public static System.Collections.Generic.List<Vector2> GoalPosts(LevelDef level, Node2D sortedLayer, float roadWidth = 120f)
+    public static List<Vector2> GoalPosts(LevelDef level, Node2D sortedLayer, float roadWidth = 120f)
     {
         // Only points inside this inner board box count as road ends.
         bool Inside(Vector2 q) => q.X >= 454 && q.X <= 2874 && q.Y >= 390 && q.Y <= 1450;
 
-        var ends = new System.Collections.Generic.List<Vector2>();
-        var posts = new System.Collections.Generic.List<Vector2>();
+        var ends = new List<Vector2>();
+        var posts = new List<Vector2>();
         foreach (var path in Roads(level))
         {
             int i = path.Count - 1;
@@ -596,7 +596,7 @@ public static class LevelArt
     {
         if (kitRoads is null)
         {
-            kitRoads = new System.Collections.Generic.Dictionary<string, KitRoadStyle>();
+            kitRoads = new Dictionary<string, KitRoadStyle>();
             if (Godot.FileAccess.FileExists("res://data/kit_roads.json"))
             {
                 using var doc = JsonDocument.Parse(Godot.FileAccess.GetFileAsString("res://data/kit_roads.json"));
@@ -657,7 +657,7 @@ public static class LevelArt
     };
 
     /// <summary>The level's ground paths as point lists (flying paths have no road).</summary>
-    public static System.Collections.Generic.IEnumerable<System.Collections.Generic.IReadOnlyList<Vector2>> Roads(LevelDef level)
+    public static IEnumerable<IReadOnlyList<Vector2>> Roads(LevelDef level)
         => level.Paths.Where(p => !p.Flying)
-            .Select(p => (System.Collections.Generic.IReadOnlyList<Vector2>)p.Points.Select(x => new Vector2(x[0], x[1])).ToList());
+            .Select(p => (IReadOnlyList<Vector2>)p.Points.Select(x => new Vector2(x[0], x[1])).ToList());
 }
