@@ -60,8 +60,8 @@ public partial class RadialMenu : Control
     public void Open(int spot, Vector2 screenPos)
     {
         // A tower that is still chilling can't be opened.
-        var ft = sim.TowerAt(spot);
-        if (ft?.Chilling == true) return;
+        var tower = sim.TowerAt(spot);
+        if (tower?.Chilling == true) return;
         Spot = spot;
         Visible = true;
         armed = null;
