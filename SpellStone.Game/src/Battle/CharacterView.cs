@@ -59,7 +59,7 @@ public partial class CharacterView : Node2D
         lift = flying ? 70 : 0;
         rigScale = scale;
         phase = GD.Randf() * MathF.Tau; // desync a crowd so each body bobs alone
-        clock = (float)GD.Randf() * 10f;
+        clock = GD.Randf() * 10f;
 
         shadow = lib.Sprite("shadow");
         shadow.Scale *= scale * (flying ? 0.8f : 1.1f);

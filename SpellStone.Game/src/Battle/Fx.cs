@@ -149,7 +149,7 @@ public static class Fx
         anim.Play("loop");
         // Starting on a random frame keeps several loops from pulsing in sync. Max(1, …) avoids
         // modulo by zero when "loop" has no frames.
-        anim.Frame = (int)(GD.Randi() % (uint)System.Math.Max(1, sf.GetFrameCount("loop")));
+        anim.Frame = (int)(GD.Randi() % (uint)Math.Max(1, sf.GetFrameCount("loop")));
         return anim;
     }
 

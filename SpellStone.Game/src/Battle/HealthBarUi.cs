@@ -10,7 +10,7 @@ namespace SpellStone.Game.Battle;
 /// optional gold power segment at the fill edge.
 public partial class HealthBarUi : Control
 {
-    public System.Nullable<Color> Fill { get; set; }
+    public Color? Fill { get; set; }
     private float fraction = 1;
     private float bonus;
     /// <summary>

@@ -50,7 +50,7 @@ public partial class ProjectileView : Node2D
             if (flame != null)
             {
                 sprite.Visible = false;
-                this.flyer = flame;
+                flyer = flame;
             }
         }
         // Energy projectiles (bolts, hero bolts, meteors) carry trails.

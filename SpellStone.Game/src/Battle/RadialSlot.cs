@@ -8,7 +8,7 @@ public partial class RadialSlot : Control
 {
     public string Key { get; set; } = "";
     public int? Price { get; set; }
-    public event System.Action? Tapped;
+    public event Action? Tapped;
     private Panel bg = null!;
     private TextureRect icon = null!;
     private Label? priceLabel;

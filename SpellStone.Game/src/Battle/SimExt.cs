@@ -8,6 +8,6 @@ namespace SpellStone.Game.Battle;
 /// </summary>
 public static class SimExt
 {
-    public static Vector2 V(this SpellStone.Sim.Core.Vec2 v) => new(v.X, v.Y);
-    public static SpellStone.Sim.Core.Vec2 S(this Vector2 v) => new(v.X, v.Y);
+    public static Vector2 V(this Vec2 v) => new(v.X, v.Y);
+    public static Vec2 S(this Vector2 v) => new(v.X, v.Y);
 }
