@@ -33,16 +33,16 @@ public sealed class StoryData
     public IReadOnlyDictionary<(Difficulty, int), string[]> DifficultyBriefings { get; private init; }
         = new Dictionary<(Difficulty, int), string[]>();
 
-    public IReadOnlyList<Interlude> Interludes { get; private init; } = System.Array.Empty<Interlude>();
+    public IReadOnlyList<Interlude> Interludes { get; private init; } = Array.Empty<Interlude>();
     public string BattleIntro { get; private init; } = "";
     public string BattleEntrance { get; private init; } = "";
-    public IReadOnlyList<string> BattlePhases { get; private init; } = System.Array.Empty<string>();
+    public IReadOnlyList<string> BattlePhases { get; private init; } = Array.Empty<string>();
     public string BattleDefeat { get; private init; } = "";
-    public IReadOnlyList<string> BattleDeath { get; private init; } = System.Array.Empty<string>();
+    public IReadOnlyList<string> BattleDeath { get; private init; } = Array.Empty<string>();
 
-    public IReadOnlyList<Chapter> Chapters { get; private init; } = System.Array.Empty<Chapter>();
-    public IReadOnlyList<string> Epilogue { get; private init; } = System.Array.Empty<string>();
-    public IReadOnlyList<Credit> Credits { get; private init; } = System.Array.Empty<Credit>();
+    public IReadOnlyList<Chapter> Chapters { get; private init; } = Array.Empty<Chapter>();
+    public IReadOnlyList<string> Epilogue { get; private init; } = Array.Empty<string>();
+    public IReadOnlyList<Credit> Credits { get; private init; } = Array.Empty<Credit>();
     public IReadOnlyDictionary<string, HeroVoice> Heroes { get; private init; }
         = new Dictionary<string, HeroVoice>();
 
@@ -55,8 +55,8 @@ public sealed class StoryData
 
     /// <summary>Every line a level's briefing can say, main list first.</summary>
     public string[] BriefingFor(int level, Difficulty difficulty) =>
-        [.. Briefings.GetValueOrDefault(level, System.Array.Empty<string>()),
-         .. DifficultyBriefings.GetValueOrDefault((difficulty, level), System.Array.Empty<string>())];
+        [.. Briefings.GetValueOrDefault(level, Array.Empty<string>()),
+         .. DifficultyBriefings.GetValueOrDefault((difficulty, level), Array.Empty<string>())];
 
     /// <summary>
     /// Returns null when no interlude follows the level. If several share the same "after", the
@@ -93,16 +93,16 @@ public sealed class StoryData
             foreach (var p in br.EnumerateObject())
                 briefings[int.Parse(p.Name)] = p.Value.EnumerateArray()
                     .Select(x => x.GetString() ?? "").ToArray();
-        var dif = new Dictionary<(Difficulty, int), string[]>();
+        var difficultyBriefings = new Dictionary<(Difficulty, int), string[]>();
         if (root.TryGetProperty("difficultyBriefings", out var db))
             foreach (var d in db.EnumerateObject())
                 if (Enum.TryParse<Difficulty>(d.Name, out var diff))
                     foreach (var p in d.Value.EnumerateObject())
-                        dif[(diff, int.Parse(p.Name))] = p.Value.EnumerateArray()
+                        difficultyBriefings[(diff, int.Parse(p.Name))] = p.Value.EnumerateArray()
                             .Select(x => x.GetString() ?? "").ToArray();
 
         var b = root.GetProperty("battle");
-        var story = new StoryData
+        return new StoryData
         {
             VillainEnemy = Str(v, "enemy"),
             VillainName = Str(v, "name"),
@@ -111,7 +111,7 @@ public sealed class StoryData
             SageName = sg.ValueKind == JsonValueKind.Object ? Str(sg, "name") : "",
             SageTitle = sg.ValueKind == JsonValueKind.Object ? Str(sg, "title") : "",
             Briefings = briefings,
-            DifficultyBriefings = dif,
+            DifficultyBriefings = difficultyBriefings,
             Heroes = root.TryGetProperty("heroes", out var he)
                 ? he.EnumerateObject().ToDictionary(h => h.Name, h => new HeroVoice(
                     Str(h.Value, "lore"), Str(h.Value, "quote"),
@@ -142,7 +142,6 @@ public sealed class StoryData
             Credits = root.GetProperty("credits").EnumerateArray().Select(c =>
                 new Credit(Str(c, "role"), Lines(c, "names"))).ToArray(),
         };
-        return story;
     }
 
     /// <summary>
@@ -158,7 +157,7 @@ public sealed class StoryData
     internal static string[] Lines(JsonElement e, string name) =>
         e.TryGetProperty(name, out var p) && p.ValueKind == JsonValueKind.Array
             ? p.EnumerateArray().Select(x => x.GetString() ?? "").ToArray()
-            : System.Array.Empty<string>();
+            : Array.Empty<string>();
 
     public sealed record HeroVoice(string Lore, string Quote,
         string[] Start, string[] Special, string[] Hurt, string[] Respawn,
