@@ -583,19 +583,19 @@ public partial class WorldMapScreen : Node2D, IBackHandler
             AddChild(label);
         }
 
-        var rng2 = new RandomNumberGenerator();
+        var rng = new RandomNumberGenerator();
         for (int i = 0; i < 6; i++)
         {
             int variant = 1 + i % 3;
             var tex = GD.Load<Texture2D>($"res://art/kit/clouds/cloud_{variant}.png");
             // Every cloud's texture is scaled to a fixed width in world units: 980, 820 or 460 for
             // variants 1, 2 and 3.
-            float height = variant == 1 ? 980f : variant == 2 ? 820f : 460f;
+            float width = variant == 1 ? 980f : variant == 2 ? 820f : 460f;
             var cloud = new Sprite2D
             {
                 Texture = tex,
                 Centered = false,
-                Scale = Vector2.One * height / tex.GetWidth(),
+                Scale = Vector2.One * width / tex.GetWidth(),
                 TextureFilter = CanvasItem.TextureFilterEnum.LinearWithMipmaps
             };
             if (variant == 1)
@@ -604,7 +604,7 @@ public partial class WorldMapScreen : Node2D, IBackHandler
             }
             cloud.Modulate = new Color(1, 1, 1, 0.9f);
             cloud.ZIndex = 8;
-            float band = rng2.RandfRange(100f, 1800f);
+            float band = rng.RandfRange(100f, 1800f);
             AddChild(cloud);
             Tween drift = cloud.CreateTween().SetLoops();
             // Clouds start 700 apart from x = -900 and travel 4200 to the right, then snap back to
@@ -1328,7 +1328,7 @@ public partial class WorldMapScreen : Node2D, IBackHandler
         facts.AddChild(Fact("heart", $"{def.Lives} lives"));
         facts.AddChild(Fact("coin", $"{def.StartGold} gold"));
         body.AddChild(facts);
-        List<string> unseen = def.Waves.SelectMany(w => w.SpawnsFor(profile.Difficulty)).Select(s => s.Enemy).Distinct().ToList();
+        List<string> enemies = def.Waves.SelectMany(w => w.SpawnsFor(profile.Difficulty)).Select(s => s.Enemy).Distinct().ToList();
         var lineup = UiKit.HBox(10, BoxContainer.AlignmentMode.Center);
         Label who = UiKit.Label("Enemies:", 22, UiKit.Brown, UiKit.HeavyFont);
         who.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
@@ -1339,8 +1339,8 @@ public partial class WorldMapScreen : Node2D, IBackHandler
         portraits.AddThemeConstantOverride("h_separation", 8);
         portraits.AddThemeConstantOverride("v_separation", 4);
         // Long enemy line-ups use smaller portraits so they fit the 620-px flow.
-        int size = unseen.Count > 10 ? 44 : 56;
-        foreach (string enemy in unseen)
+        int size = enemies.Count > 10 ? 44 : 56;
+        foreach (string enemy in enemies)
         {
             var pic = UiKit.Picture(enemy, size);
             if (!Progression.IsSeen(profile, "enemy:" + enemy))
