@@ -518,8 +518,8 @@ public partial class WorldMapScreen : Node2D, IBackHandler
             Progression.ApplyBattleResult(p, App.I.Catalog, i, new Sim.Battle.BattleResult
             {
                 Won = true,
-                LivesLeft = mastered ? 20 : 20 - i * 3,
-                Stars = mastered ? 3 : Rules.StarsFor(20 - i * 3),
+                LivesLeft = mastered ? Rules.StartingLives : Rules.StartingLives - i * 3,
+                Stars = mastered ? 3 : Rules.StarsFor(Rules.StartingLives - i * 3),
                 EnemiesSeen = new() { "goblin", "orc", "bat", "imp" }
             }, p.SelectedHero, Mission.Campaign);
         }
@@ -551,7 +551,7 @@ public partial class WorldMapScreen : Node2D, IBackHandler
 
         AddChild(LevelArt.BakeGround(size, world, [], 120,
             [.. map.Regions.Select(r => (new Vector2(r.X, r.Y), LevelArt.PaletteFor(r.Theme)))], null,
-            Borders(size), null, null, textures, [.. themes], 0.5f));
+            Borders(size), null, null, textures, themes, 0.5f));
 
         var riverTex = GD.Load<Texture2D>("res://textures/worldmap/river.png");
         foreach (List<float[]> river in map.Rivers)
