@@ -97,7 +97,7 @@ public partial class Chronicle : Control
         if (from <= Beat.Title && !skipAll) await TitleCard();
         if (from <= Beat.Chapters && !skipAll) await Chapters();
         if (from <= Beat.Epilogue && !skipAll) await Epilogue();
-        else Show(dawn, 0.01f);        // The dawn, when we come here from the record.
+        else Fade(dawn, 0.01f);        // The dawn, when we come here from the record.
         // Black is cleared on every path, since the chapters are what normally fade it out.
         black.Color = Colors.Black with { A = 0 };
         if (from <= Beat.Record && !skipAll) await Record();
@@ -168,7 +168,7 @@ public partial class Chronicle : Control
         proceed = null;
     }
 
-    private static void Show(CanvasItem node, float seconds, float to = 1.0f)
+    private static void Fade(CanvasItem node, float seconds, float to = 1.0f)
         => node.CreateTween().TweenProperty(node, "modulate:a", to, seconds);
 
     /// <summary>Fades the content out and discards it, ready for the next beat.</summary>
@@ -177,7 +177,7 @@ public partial class Chronicle : Control
         // A snapshot of the current children: anything added after the fade starts is not freed
         // with them.
         var old = content.GetChildren().OfType<CanvasItem>().ToList();
-        foreach (var n in old) Show(n, seconds, 0);
+        foreach (var n in old) Fade(n, seconds, 0);
         await Wait(seconds);
         foreach (var n in old) n.QueueFree();
     }
@@ -194,7 +194,7 @@ public partial class Chronicle : Control
         mark.SizeFlagsHorizontal = SizeFlags.ShrinkCenter;
         col.AddChild(mark);
         col.Modulate = Colors.Transparent;
-        Show(col, 1.2f);
+        Fade(col, 1.2f);
         App.I.Audio.Play("horn", -4, 0.06f);
         await Wait(3.6f);
         await Clear(0.8f);
@@ -406,7 +406,7 @@ public partial class Chronicle : Control
             Position = Vector2.Zero, Size = new Vector2(Screen.X, Screen.Y * 0.55f),
         };
         content.AddChild(band);
-        Show(band, 1.0f);
+        Fade(band, 1.0f);
 
         var col = UiKit.VBox(14, BoxContainer.AlignmentMode.Center);
         col.MouseFilter = MouseFilterEnum.Ignore;
@@ -428,7 +428,7 @@ public partial class Chronicle : Control
         await Wait(1.2f);
         foreach (var l in labels)
         {
-            Show(l, 1.0f);
+            Fade(l, 1.0f);
             await Wait(2.6f);
             // A click can end the wait before the fade completes, so each line is forced fully
             // visible before the next begins.
@@ -703,7 +703,7 @@ public partial class Chronicle : Control
             // The stage is registered so _Process bobs its first child, the figure, in place.
             cheering.Add((stage, i * 0.8f));
         }
-        Show(heading, 0.8f);
+        Fade(heading, 0.8f);
         await Wait(0.6f);
         foreach (var hero in cards)
         {
@@ -733,7 +733,7 @@ public partial class Chronicle : Control
         };
         band.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
         content.AddChild(band);
-        Show(band, 1.0f);
+        Fade(band, 1.0f);
 
         var roll = UiKit.VBox(8, BoxContainer.AlignmentMode.Center);
         roll.MouseFilter = MouseFilterEnum.Ignore;
@@ -807,7 +807,7 @@ public partial class Chronicle : Control
                 22, UiKit.Cream, font: UiKit.BodyFont, outline: 6, outlineColor: UiKit.Ink,
                 align: HorizontalAlignment.Center));
         end.Modulate = Colors.Transparent;
-        Show(end, 0.8f);
+        Fade(end, 0.8f);
         App.I.Audio.Play("gem");
 
         proceed = new TaskCompletionSource();
