@@ -652,28 +652,28 @@ public partial class Chronicle : Control
         col.AddChild(row);
         // Each card gets 1.5× its share of the width, capped at 210. For example, 1920 px and 10
         // heroes gives 276, so 210 is used.
-        var card = MathF.Min(210, (Screen.X - 80) / Math.Max(1, roster.Count) * 1.5f);
+        var cardHeight = MathF.Min(210, (Screen.X - 80) / Math.Max(1, roster.Count) * 1.5f);
         var cards = new List<Control>();
         for (var i = 0; i < roster.Count; i++)
         {
             var h = roster[i];
-            var won = h == champion;
+            var isChampion = h == champion;
             var panel = UiKit.VBox(0, BoxContainer.AlignmentMode.End);
             panel.MouseFilter = MouseFilterEnum.Ignore;
             // The champion is drawn 18% larger. The stage is 0.62 as wide as it is tall, and
-            // 0.31·scale is its horizontal centre.
-            var scale = card * (won ? 1.18f : 1f);
-            var stage = new Control { CustomMinimumSize = new Vector2(scale * 0.62f, scale), MouseFilter = MouseFilterEnum.Ignore };
+            // 0.31·height is its horizontal centre.
+            var height = cardHeight * (isChampion ? 1.18f : 1f);
+            var stage = new Control { CustomMinimumSize = new Vector2(height * 0.62f, height), MouseFilter = MouseFilterEnum.Ignore };
             var figure = new Control { MouseFilter = MouseFilterEnum.Ignore, Size = stage.CustomMinimumSize };
-            if (won)
+            if (isChampion)
             {
-                var halo = UiKit.Icon("glow", scale * 1.2f);
-                // The halo is 1.2·scale square and centred on (0.31, 0.5)·scale, the middle of the
+                var halo = UiKit.Icon("glow", height * 1.2f);
+                // The halo is 1.2·height square and centred on (0.31, 0.5)·height, the middle of the
                 // stage.
-                halo.Position = new Vector2(scale * 0.31f - scale * 0.6f, scale * 0.5f - scale * 0.6f);
+                halo.Position = new Vector2(height * 0.31f - height * 0.6f, height * 0.5f - height * 0.6f);
                 figure.AddChild(halo);
             }
-            var pic = UiKit.Picture(h.Id, scale);
+            var pic = UiKit.Picture(h.Id, height);
             // The heroes' bodies do not sit at the centre of their pictures: centre each
             // on the visible part of its art so the row stands on a common axis.
             var horizontalOffset = 0f;
@@ -687,13 +687,13 @@ public partial class Chronicle : Control
                     horizontalOffset = (image.GetWidth() / 2f - visible.GetCenter().X)
                         * pic.CustomMinimumSize.X / image.GetWidth();
             }
-            pic.Position = new Vector2(scale * 0.31f - pic.CustomMinimumSize.X / 2f + horizontalOffset, 0);
+            pic.Position = new Vector2(height * 0.31f - pic.CustomMinimumSize.X / 2f + horizontalOffset, 0);
             figure.AddChild(pic);
             stage.AddChild(figure);
             panel.AddChild(stage);
-            foreach (var (name, size) in new[] { (h.Name, won ? 26 : 22), (won ? "Champion" : $"Lv {Progression.HeroLevel(profile.Hero(h.Id).Xp)}", 17) })
+            foreach (var (name, size) in new[] { (h.Name, isChampion ? 26 : 22), (isChampion ? "Champion" : $"Lv {Progression.HeroLevel(profile.Hero(h.Id).Xp)}", 17) })
             {
-                var l = UiKit.HudLabel(name, size, won ? UiKit.Gold : UiKit.Cream);
+                var l = UiKit.HudLabel(name, size, isChampion ? UiKit.Gold : UiKit.Cream);
                 l.HorizontalAlignment = HorizontalAlignment.Center;
                 panel.AddChild(l);
             }
