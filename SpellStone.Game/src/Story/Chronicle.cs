@@ -327,14 +327,14 @@ public partial class Chronicle : Control
         body.AddChild(label);
         row.AddChild(body);
         card.AddChild(row);
-        var performer = UiKit.VBox(0, BoxContainer.AlignmentMode.End);
-        performer.MouseFilter = MouseFilterEnum.Ignore;
-        performer.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
-        performer.OffsetBottom = -28;
+        var column = UiKit.VBox(0, BoxContainer.AlignmentMode.End);
+        column.MouseFilter = MouseFilterEnum.Ignore;
+        column.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
+        column.OffsetBottom = -28;
         var spread = UiKit.HBox(0, BoxContainer.AlignmentMode.Center);
         spread.AddChild(card);
-        performer.AddChild(spread);
-        page.AddChild(performer);
+        column.AddChild(spread);
+        page.AddChild(column);
         // The page rises into place, then its text types itself out.
         page.Position = new Vector2(0, 420);
         var enter = page.CreateTween();
@@ -506,7 +506,7 @@ public partial class Chronicle : Control
         var stars = Progression.TotalStars(profile);
         var flawless = profile.Levels.Values.Count(l => l.Stars >= 3);
         // The longer of battle time and play time is used.
-        var alive = TimeSpan.FromSeconds(Math.Max(r.BattleSeconds, profile.PlaySeconds));
+        var warTime = TimeSpan.FromSeconds(Math.Max(r.BattleSeconds, profile.PlaySeconds));
         var counters = new List<(Label Label, int Value, Func<int, string> Format)>();
 
         void Tally(string icon, int value, string caption, Func<int, string> format = null)
@@ -532,7 +532,7 @@ public partial class Chronicle : Control
         Tally("heart", r.LivesLost, "lives lost at the gates");
         Tally("stat_special", r.HeroSpecials, "hero specials unleashed");
         Tally("meteor", r.PowerupsCast + r.ConsumablesUsed, "powers and charges cast");
-        Tally("wave", (int)alive.TotalMinutes, "time at war", n =>
+        Tally("wave", (int)warTime.TotalMinutes, "time at war", n =>
             n >= 60 ? (n / 60) + "h " + (n % 60).ToString("00") + "m" : n + "m");
 
         // The honours: the favourite tower, the champion, the closest call and the fiercest battle.
@@ -818,10 +818,10 @@ public partial class Chronicle : Control
         // This always waits for the player, even after Skip.
         await proceed.Task;
 
-        var t2 = CreateTween();
+        var fadeOut = CreateTween();
         // The whole chronicle fades out before onDone runs and the node is freed.
-        t2.TweenProperty(this, "modulate:a", 0f, 0.8);
-        await ToSignal(t2, Tween.SignalName.Finished);
+        fadeOut.TweenProperty(this, "modulate:a", 0f, 0.8);
+        await ToSignal(fadeOut, Tween.SignalName.Finished);
 
         App.I.Audio.Music("map", 1.5f);
         onDone?.Invoke();
