@@ -56,9 +56,9 @@ public partial class SageSpeech : Control
 		};
 		ring.AddChild(panel);
 		var frame = new Panel { MouseFilter = MouseFilterEnum.Ignore, Size = new Vector2(size, size) };
-		var ring2 = UiKit.Flat(Colors.Transparent, Ink, 4, (int)(size / 2));
-		ring2.DrawCenter = false;
-		frame.AddThemeStyleboxOverride("panel", ring2);
+		var outline = UiKit.Flat(Colors.Transparent, Ink, 4, (int)(size / 2));
+		outline.DrawCenter = false;
+		frame.AddThemeStyleboxOverride("panel", outline);
 		ring.AddChild(frame);
 		return ring;
 	}

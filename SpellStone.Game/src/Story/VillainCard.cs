@@ -91,9 +91,9 @@ public partial class VillainCard : Control, IBackHandler
 			}
 			AddChild(eyes);
 			// they open a beat after the cuts, once the reveal is half done
-			Tween slow = eyes.CreateTween();
-			slow.TweenInterval(1.6f);
-			slow.TweenProperty(eyes, "modulate:a", 1f, 0.8f);
+			Tween eyesOpen = eyes.CreateTween();
+			eyesOpen.TweenInterval(1.6f);
+			eyesOpen.TweenProperty(eyes, "modulate:a", 1f, 0.8f);
 		}
 
 		Container col = SafeArea.Container(GetViewport(), 14);

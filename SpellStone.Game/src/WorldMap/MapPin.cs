@@ -39,7 +39,7 @@ public partial class MapPin : Node2D
         {
             // pulsing amber halo behind the base
             var glow = App.I.Art.Sprite("glow", 0.6f); glow.Modulate = new Color(1f, 0.85f, 0.4f, 0.75f); glow.Scale *= new Vector2(1.6f, 0.7f); AddChild(glow); MoveChild(glow, 0);
-            var p = glow.CreateTween().SetLoops(); p.TweenProperty(glow, "modulate:a", 0.25f, 0.8f).SetTrans(Tween.TransitionType.Sine); p.TweenProperty(glow, "modulate:a", 0.75f, 0.8f).SetTrans(Tween.TransitionType.Sine);
+            var pulse = glow.CreateTween().SetLoops(); pulse.TweenProperty(glow, "modulate:a", 0.25f, 0.8f).SetTrans(Tween.TransitionType.Sine); pulse.TweenProperty(glow, "modulate:a", 0.75f, 0.8f).SetTrans(Tween.TransitionType.Sine);
         }
         // Stars only count once a level is cleared; any other state shows none, and out-of-range
         // counts are clamped to 0..3.
