@@ -97,7 +97,7 @@ public partial class Chronicle : Control
         if (from <= Beat.Title && !skipAll) await TitleCard();
         if (from <= Beat.Chapters && !skipAll) await Chapters();
         if (from <= Beat.Epilogue && !skipAll) await Epilogue();
-        else Show(dawn, 0.01f);        // The dawn, when we come here from the record.
+        else Fade(dawn, 0.01f);        // The dawn, when we come here from the record.
         // Black is cleared on every path, since the chapters are what normally fade it out.
         black.Color = Colors.Black with { A = 0 };
         if (from <= Beat.Record && !skipAll) await Record();
@@ -168,7 +168,7 @@ public partial class Chronicle : Control
         proceed = null;
     }
 
-    private static void Show(CanvasItem node, float seconds, float to = 1.0f)
+    private static void Fade(CanvasItem node, float seconds, float to = 1.0f)
         => node.CreateTween().TweenProperty(node, "modulate:a", to, seconds);
 
     /// <summary>Fades the content out and discards it, ready for the next beat.</summary>
@@ -177,7 +177,7 @@ public partial class Chronicle : Control
         // A snapshot of the current children: anything added after the fade starts is not freed
         // with them.
         var old = content.GetChildren().OfType<CanvasItem>().ToList();
-        foreach (var n in old) Show(n, seconds, 0);
+        foreach (var n in old) Fade(n, seconds, 0);
         await Wait(seconds);
         foreach (var n in old) n.QueueFree();
     }
@@ -194,7 +194,7 @@ public partial class Chronicle : Control
         mark.SizeFlagsHorizontal = SizeFlags.ShrinkCenter;
         col.AddChild(mark);
         col.Modulate = Colors.Transparent;
-        Show(col, 1.2f);
+        Fade(col, 1.2f);
         App.I.Audio.Play("horn", -4, 0.06f);
         await Wait(3.6f);
         await Clear(0.8f);
@@ -327,14 +327,14 @@ public partial class Chronicle : Control
         body.AddChild(label);
         row.AddChild(body);
         card.AddChild(row);
-        var performer = UiKit.VBox(0, BoxContainer.AlignmentMode.End);
-        performer.MouseFilter = MouseFilterEnum.Ignore;
-        performer.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
-        performer.OffsetBottom = -28;
+        var column = UiKit.VBox(0, BoxContainer.AlignmentMode.End);
+        column.MouseFilter = MouseFilterEnum.Ignore;
+        column.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
+        column.OffsetBottom = -28;
         var spread = UiKit.HBox(0, BoxContainer.AlignmentMode.Center);
         spread.AddChild(card);
-        performer.AddChild(spread);
-        page.AddChild(performer);
+        column.AddChild(spread);
+        page.AddChild(column);
         // The page rises into place, then its text types itself out.
         page.Position = new Vector2(0, 420);
         var enter = page.CreateTween();
@@ -406,7 +406,7 @@ public partial class Chronicle : Control
             Position = Vector2.Zero, Size = new Vector2(Screen.X, Screen.Y * 0.55f),
         };
         content.AddChild(band);
-        Show(band, 1.0f);
+        Fade(band, 1.0f);
 
         var col = UiKit.VBox(14, BoxContainer.AlignmentMode.Center);
         col.MouseFilter = MouseFilterEnum.Ignore;
@@ -428,7 +428,7 @@ public partial class Chronicle : Control
         await Wait(1.2f);
         foreach (var l in labels)
         {
-            Show(l, 1.0f);
+            Fade(l, 1.0f);
             await Wait(2.6f);
             // A click can end the wait before the fade completes, so each line is forced fully
             // visible before the next begins.
@@ -506,7 +506,7 @@ public partial class Chronicle : Control
         var stars = Progression.TotalStars(profile);
         var flawless = profile.Levels.Values.Count(l => l.Stars >= 3);
         // The longer of battle time and play time is used.
-        var alive = TimeSpan.FromSeconds(Math.Max(r.BattleSeconds, profile.PlaySeconds));
+        var warTime = TimeSpan.FromSeconds(Math.Max(r.BattleSeconds, profile.PlaySeconds));
         var counters = new List<(Label Label, int Value, Func<int, string> Format)>();
 
         void Tally(string icon, int value, string caption, Func<int, string> format = null)
@@ -532,7 +532,7 @@ public partial class Chronicle : Control
         Tally("heart", r.LivesLost, "lives lost at the gates");
         Tally("stat_special", r.HeroSpecials, "hero specials unleashed");
         Tally("meteor", r.PowerupsCast + r.ConsumablesUsed, "powers and charges cast");
-        Tally("wave", (int)alive.TotalMinutes, "time at war", n =>
+        Tally("wave", (int)warTime.TotalMinutes, "time at war", n =>
             n >= 60 ? (n / 60) + "h " + (n % 60).ToString("00") + "m" : n + "m");
 
         // The honours: the favourite tower, the champion, the closest call and the fiercest battle.
@@ -652,28 +652,28 @@ public partial class Chronicle : Control
         col.AddChild(row);
         // Each card gets 1.5× its share of the width, capped at 210. For example, 1920 px and 10
         // heroes gives 276, so 210 is used.
-        var card = MathF.Min(210, (Screen.X - 80) / Math.Max(1, roster.Count) * 1.5f);
+        var cardHeight = MathF.Min(210, (Screen.X - 80) / Math.Max(1, roster.Count) * 1.5f);
         var cards = new List<Control>();
         for (var i = 0; i < roster.Count; i++)
         {
             var h = roster[i];
-            var won = h == champion;
+            var isChampion = h == champion;
             var panel = UiKit.VBox(0, BoxContainer.AlignmentMode.End);
             panel.MouseFilter = MouseFilterEnum.Ignore;
             // The champion is drawn 18% larger. The stage is 0.62 as wide as it is tall, and
-            // 0.31·scale is its horizontal centre.
-            var scale = card * (won ? 1.18f : 1f);
-            var stage = new Control { CustomMinimumSize = new Vector2(scale * 0.62f, scale), MouseFilter = MouseFilterEnum.Ignore };
+            // 0.31·height is its horizontal centre.
+            var height = cardHeight * (isChampion ? 1.18f : 1f);
+            var stage = new Control { CustomMinimumSize = new Vector2(height * 0.62f, height), MouseFilter = MouseFilterEnum.Ignore };
             var figure = new Control { MouseFilter = MouseFilterEnum.Ignore, Size = stage.CustomMinimumSize };
-            if (won)
+            if (isChampion)
             {
-                var halo = UiKit.Icon("glow", scale * 1.2f);
-                // The halo is 1.2·scale square and centred on (0.31, 0.5)·scale, the middle of the
+                var halo = UiKit.Icon("glow", height * 1.2f);
+                // The halo is 1.2·height square and centred on (0.31, 0.5)·height, the middle of the
                 // stage.
-                halo.Position = new Vector2(scale * 0.31f - scale * 0.6f, scale * 0.5f - scale * 0.6f);
+                halo.Position = new Vector2(height * 0.31f - height * 0.6f, height * 0.5f - height * 0.6f);
                 figure.AddChild(halo);
             }
-            var pic = UiKit.Picture(h.Id, scale);
+            var pic = UiKit.Picture(h.Id, height);
             // The heroes' bodies do not sit at the centre of their pictures: centre each
             // on the visible part of its art so the row stands on a common axis.
             var horizontalOffset = 0f;
@@ -687,13 +687,13 @@ public partial class Chronicle : Control
                     horizontalOffset = (image.GetWidth() / 2f - visible.GetCenter().X)
                         * pic.CustomMinimumSize.X / image.GetWidth();
             }
-            pic.Position = new Vector2(scale * 0.31f - pic.CustomMinimumSize.X / 2f + horizontalOffset, 0);
+            pic.Position = new Vector2(height * 0.31f - pic.CustomMinimumSize.X / 2f + horizontalOffset, 0);
             figure.AddChild(pic);
             stage.AddChild(figure);
             panel.AddChild(stage);
-            foreach (var (name, size) in new[] { (h.Name, won ? 26 : 22), (won ? "Champion" : $"Lv {Progression.HeroLevel(profile.Hero(h.Id).Xp)}", 17) })
+            foreach (var (name, size) in new[] { (h.Name, isChampion ? 26 : 22), (isChampion ? "Champion" : $"Lv {Progression.HeroLevel(profile.Hero(h.Id).Xp)}", 17) })
             {
-                var l = UiKit.HudLabel(name, size, won ? UiKit.Gold : UiKit.Cream);
+                var l = UiKit.HudLabel(name, size, isChampion ? UiKit.Gold : UiKit.Cream);
                 l.HorizontalAlignment = HorizontalAlignment.Center;
                 panel.AddChild(l);
             }
@@ -703,7 +703,7 @@ public partial class Chronicle : Control
             // The stage is registered so _Process bobs its first child, the figure, in place.
             cheering.Add((stage, i * 0.8f));
         }
-        Show(heading, 0.8f);
+        Fade(heading, 0.8f);
         await Wait(0.6f);
         foreach (var hero in cards)
         {
@@ -733,7 +733,7 @@ public partial class Chronicle : Control
         };
         band.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
         content.AddChild(band);
-        Show(band, 1.0f);
+        Fade(band, 1.0f);
 
         var roll = UiKit.VBox(8, BoxContainer.AlignmentMode.Center);
         roll.MouseFilter = MouseFilterEnum.Ignore;
@@ -807,7 +807,7 @@ public partial class Chronicle : Control
                 22, UiKit.Cream, font: UiKit.BodyFont, outline: 6, outlineColor: UiKit.Ink,
                 align: HorizontalAlignment.Center));
         end.Modulate = Colors.Transparent;
-        Show(end, 0.8f);
+        Fade(end, 0.8f);
         App.I.Audio.Play("gem");
 
         proceed = new TaskCompletionSource();
@@ -818,10 +818,10 @@ public partial class Chronicle : Control
         // This always waits for the player, even after Skip.
         await proceed.Task;
 
-        var t2 = CreateTween();
+        var fadeOut = CreateTween();
         // The whole chronicle fades out before onDone runs and the node is freed.
-        t2.TweenProperty(this, "modulate:a", 0f, 0.8);
-        await ToSignal(t2, Tween.SignalName.Finished);
+        fadeOut.TweenProperty(this, "modulate:a", 0f, 0.8);
+        await ToSignal(fadeOut, Tween.SignalName.Finished);
 
         App.I.Audio.Music("map", 1.5f);
         onDone?.Invoke();
