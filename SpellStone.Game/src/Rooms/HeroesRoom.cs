@@ -4,6 +4,7 @@ using SpellStone.Game.Battle;
 using SpellStone.Game.Story;
 using SpellStone.Game.Ui;
 using SpellStone.Meta;
+using SpellStone.Sim;
 using SpellStone.Sim.Battle;
 using SpellStone.Sim.Data;
 
@@ -23,7 +24,7 @@ public partial class HeroesRoom : RoomPanel {
     };
 
     private void ShowLore(HeroDef hero, StoryData.HeroVoice voice) {
-        var modal = Ui.Modal.Create(this, null, PanelStyle.Parchment, 820, closeButton: true);
+        var modal = Modal.Create(this, null, PanelStyle.Parchment, 820, closeButton: true);
         var row = UiKit.HBox(24, BoxContainer.AlignmentMode.Begin);
         var pic = new CenterContainer { CustomMinimumSize = new Vector2(220, 240) };
         pic.AddChild(UiKit.Picture(hero.Id, 220));
@@ -198,15 +199,15 @@ public partial class HeroesRoom : RoomPanel {
         if (unlockedHero) {
             // The next-level target is capped at level 10. At level 10 the bar is forced full and
             // the text reads "Max level", so the span of 0 there is never shown.
-            var nextXp = Progression.XpForLevel(System.Math.Min(10, level + 1));
+            var nextXp = Progression.XpForLevel(System.Math.Min(Rules.HeroMaxLevel, level + 1));
             var levelStart = Progression.XpForLevel(level);
             portraitCol.AddChild(UiKit.Label($"Level {level}", 30, UiKit.Ink, UiKit.HeavyFont, 0, null, HorizontalAlignment.Center));
             var bar = new HealthBarUi { CustomMinimumSize = new Vector2(200, 16), Fill = UiKit.Gold };
             portraitCol.AddChild(bar);
             // Progress counts only the XP earned inside the current level. Max(1, ...) stops a
             // division by zero if two level thresholds are the same.
-            bar.Set(level >= 10 ? 1 : (float)(heroProgress.Xp - levelStart) / System.Math.Max(1, nextXp - levelStart));
-            portraitCol.AddChild(UiKit.Label(level >= 10 ? "Max level" : $"{heroProgress.Xp} / {nextXp} XP", 20, UiKit.Brown, null, 0, null, HorizontalAlignment.Center));
+            bar.Set(level >= Rules.HeroMaxLevel ? 1 : (float)(heroProgress.Xp - levelStart) / System.Math.Max(1, nextXp - levelStart));
+            portraitCol.AddChild(UiKit.Label(level >= Rules.HeroMaxLevel ? "Max level" : $"{heroProgress.Xp} / {nextXp} XP", 20, UiKit.Brown, null, 0, null, HorizontalAlignment.Center));
             portraitCol.AddChild(Profile.SelectedHero == hero.Id
                 ? UiKit.Button("Selected", ButtonStyle.Green, new Vector2(200, 68), null, 30)
                 : UiKit.Button("Select", ButtonStyle.Gold, new Vector2(200, 68), () => { Progression.SelectHero(Profile, Catalog, hero.Id); App.Audio.Play("select"); Refresh(); }, 30));
@@ -249,12 +250,12 @@ public partial class HeroesRoom : RoomPanel {
         var voice = App.Story.VoiceOf(hero.Id);
         if (voice is not null) {
             // The hero's quote; the longer lore opens in its own window.
-            var fridsy = UiKit.Label($"“{voice.Quote}”", 20, UiKit.Brown, UiKit.HeavyFont);
-            fridsy.AutowrapMode = TextServer.AutowrapMode.WordSmart;
-            fridsy.CustomMinimumSize = new Vector2(300, 0);
-            fridsy.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
-            fridsy.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
-            quote.AddChild(fridsy);
+            var quoteLabel = UiKit.Label($"“{voice.Quote}”", 20, UiKit.Brown, UiKit.HeavyFont);
+            quoteLabel.AutowrapMode = TextServer.AutowrapMode.WordSmart;
+            quoteLabel.CustomMinimumSize = new Vector2(300, 0);
+            quoteLabel.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
+            quoteLabel.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
+            quote.AddChild(quoteLabel);
             actions.AddChild(UiKit.Button("Their story", ButtonStyle.Stone, new Vector2(170, 52), () => ShowLore(hero, voice), 20));
         }
         // Reset only appears once at least one point has been spent, so there is always something
@@ -289,7 +290,7 @@ public partial class HeroesRoom : RoomPanel {
         // One training line per attribute: its icon, the level, a bar, and the +.
         // The bar shows what was trained through this screen, so
         // the bonus over the original stat reads straight off it.
-        float Cap(HeroAttribute attr) => Catalog.HeroList.Max(h => HeroTraining.Value(h, attr, 5));
+        float Cap(HeroAttribute attr) => Catalog.HeroList.Max(h => HeroTraining.Value(h, attr, Rules.HeroAttributeRanks));
         foreach (var (attr, ic, label) in Attributes) {
             var rank = heroProgress.Rank(attr);
             var row = UiKit.HBox(6);
@@ -328,7 +329,7 @@ public partial class HeroesRoom : RoomPanel {
             var barStack = UiKit.VBox(6);
             barStack.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
             barStack.AddChild(bar);
-            barStack.AddChild(new RankGems { Ranks = 5, Filled = rank });
+            barStack.AddChild(new RankGems { Ranks = Rules.HeroAttributeRanks, Filled = rank });
             row.AddChild(barStack);
             if (unlockedHero) {
                 var add = new TrainingAddButton { TooltipText = $"Train {label}" };
