@@ -21,8 +21,7 @@ public partial class EncyclopediaRoom : RoomPanel
         var tabRow = UiKit.HBox(10, BoxContainer.AlignmentMode.Begin);
         foreach (var (key, label) in new[] { ("story", "Story"), ("enemies", "Enemies"), ("towers", "Towers"), ("powers", "Powers") })
         {
-            var k = key;
-            tabs[key] = UiKit.Button(label, ButtonStyle.Stone, new Vector2(170, 60), () => { tab = k; Refresh(); }, 24);
+            tabs[key] = UiKit.Button(label, ButtonStyle.Stone, new Vector2(170, 60), () => { tab = key; Refresh(); }, 24);
             tabRow.AddChild(tabs[key]);
         }
         Header.AddChild(tabRow);
