@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Godot;
 using SpellStone.Game.Ui;
+using SpellStone.Sim;
 
 namespace SpellStone.Game.Rooms;
 
@@ -28,7 +29,7 @@ public partial class SkillPath : HBoxContainer
 		time += (float)delta;
 		// Redraws every frame only while a link is animating. Once locked or fully learned, only
 		// layout changes trigger a redraw.
-		if (!Locked && Learned < 5) QueueRedraw();
+		if (!Locked && Learned < Rules.UpgradeRanks) QueueRedraw();
 	}
 
 	// Device pixels per canvas unit, read from the viewport's final transform.
