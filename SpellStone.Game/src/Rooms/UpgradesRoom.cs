@@ -28,11 +28,11 @@ public partial class UpgradesRoom : RoomPanel
     public override void _Ready()
     {
         BuildFrame("Upgrades");
-        Header.AddChild(UiKit.Button("Reset", ButtonStyle.Stone, new Vector2(150, 64), Reset), false, Node.InternalMode.Disabled);
+        Header.AddChild(UiKit.Button("Reset", ButtonStyle.Stone, new Vector2(150, 64), Reset));
         // Header already holds the frame's own children, so the Reset button is moved to slot 2 to
         // sit among them rather than at the far end.
         Header.MoveChild(Header.GetChild(Header.GetChildCount() - 1), 2);
-        Header.AddChild(UpgradePointCounter(0, out upgradePoints), false, Node.InternalMode.Disabled);
+        Header.AddChild(UpgradePointCounter(0, out upgradePoints));
         // The point counter goes in slot 3, just after Reset; this index depends on the Reset move
         // above having already run.
         Header.MoveChild(Header.GetChild(Header.GetChildCount() - 1), 3);
@@ -41,7 +41,7 @@ public partial class UpgradesRoom : RoomPanel
         split.SizeFlagsVertical = SizeFlags.ExpandFill;
         rows = UiKit.VBox(8, align: BoxContainer.AlignmentMode.Center);
         rows.SizeFlagsHorizontal = SizeFlags.Fill;
-        split.AddChild(rows, false, Node.InternalMode.Disabled);
+        split.AddChild(rows);
 
         var disc = UiKit.Panel(PanelStyle.Dark);
         // Measures every rank name at the 32-point title size so the detail panel never has to
@@ -50,13 +50,13 @@ public partial class UpgradesRoom : RoomPanel
             .GetStringSize(r.Name, HorizontalAlignment.Left, -1f, 32).X)).Max();
         // The panel is at least 470 wide, with 64 extra for padding. For example, a widest name of
         // 500 gives 564.
-        disc.CustomMinimumSize = new((float)Math.Max(470, maxName + 64), 0);
+        disc.CustomMinimumSize = new(Math.Max(470, maxName + 64), 0);
         disc.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         var detail = UiKit.VBox(6, align: BoxContainer.AlignmentMode.Center);
         var iconCenter = new CenterContainer { CustomMinimumSize = new Vector2(0, 150) };
         detailIcon = new Control { CustomMinimumSize = new Vector2(140, 140) };
-        iconCenter.AddChild(detailIcon, false, Node.InternalMode.Disabled);
-        detail.AddChild(iconCenter, false, Node.InternalMode.Disabled);
+        iconCenter.AddChild(detailIcon);
+        detail.AddChild(iconCenter);
         detailKicker = UiKit.Label("", 18, new Color("c9b08a"), UiKit.HeavyFont);
         detailTitle = UiKit.Label("", 32, UiKit.Gold, UiKit.TitleFont, 6, UiKit.Ink);
         detailBody = UiKit.Label("", 22, UiKit.Cream);
@@ -66,18 +66,18 @@ public partial class UpgradesRoom : RoomPanel
         detailStatus = UiKit.Label("", 22, UiKit.Gold, UiKit.HeavyFont);
         buy = UiKit.Button("Learn", ButtonStyle.Gold, new Vector2(300, 72), Buy, 30);
         buy.SizeFlagsHorizontal = SizeFlags.ShrinkCenter;
-        detail.AddChild(detailKicker, false, Node.InternalMode.Disabled);
-        detail.AddChild(detailTitle, false, Node.InternalMode.Disabled);
-        detail.AddChild(detailBody, false, Node.InternalMode.Disabled);
-        detail.AddChild(detailStatus, false, Node.InternalMode.Disabled);
-        detail.AddChild(buy, false, Node.InternalMode.Disabled);
-        disc.AddChild(detail, false, Node.InternalMode.Disabled);
-        split.AddChild(disc, false, Node.InternalMode.Disabled);
-        Body.AddChild(split, false, Node.InternalMode.Disabled);
+        detail.AddChild(detailKicker);
+        detail.AddChild(detailTitle);
+        detail.AddChild(detailBody);
+        detail.AddChild(detailStatus);
+        detail.AddChild(buy);
+        disc.AddChild(detail);
+        split.AddChild(disc);
+        Body.AddChild(split);
         var banked = UiKit.Label($"Earn campaign stars and clear new maps for upgrade points. Full mastery opens after map {Catalog.Levels.Count}.",
             18, UiKit.Ink);
         banked.AutowrapMode = TextServer.AutowrapMode.WordSmart;
-        Body.AddChild(banked, false, Node.InternalMode.Disabled);
+        Body.AddChild(banked);
 
         // Preselects the first line that can be bought right now, at its next rank. If nothing is
         // buyable, the selection stays at the default enum value and rank 0.
@@ -112,7 +112,7 @@ public partial class UpgradesRoom : RoomPanel
             24, UiKit.Ink);
         msg.AutowrapMode = TextServer.AutowrapMode.WordSmart;
         msg.CustomMinimumSize = new Vector2(500, 0);
-        modal.Content.AddChild(msg, false, Node.InternalMode.Disabled);
+        modal.Content.AddChild(msg);
         modal.OnCancel = modal.Close;
         modal.ButtonRow(
             UiKit.Button("Keep Upgrades", ButtonStyle.Green, new Vector2(240, 72), modal.Close),
@@ -165,7 +165,7 @@ public partial class UpgradesRoom : RoomPanel
         // -50.4.
         flash.Position = size / 2 - flash.Size / 2;
         flash.Modulate = new Color(1f, 0.9f, 0.5f, 0.9f);
-        node.AddChild(flash, false, Node.InternalMode.Disabled);
+        node.AddChild(flash);
         var tw = flash.CreateTween().SetParallel();
         tw.TweenProperty(flash, "modulate:a", 0.0f, 0.6);
         tw.TweenProperty(flash, "scale", Vector2.One * 1.4f, 0.6).From(Vector2.One * 0.6f);
@@ -177,7 +177,7 @@ public partial class UpgradesRoom : RoomPanel
             Lifetime = 0.7, Texture = App.Art.Texture("spark", 1.5f), Spread = 180, InitialVelocityMin = 80, InitialVelocityMax = 170,
             Gravity = new Vector2(0, 120), ScaleAmountMin = 0.12f, ScaleAmountMax = 0.24f, Color = new Color(1f, 0.85f, 0.4f)
         };
-        node.AddChild(burst, false, Node.InternalMode.Disabled);
+        node.AddChild(burst);
         UiKit.PopIn(node, 0f, 0.45f);
     }
 
@@ -205,31 +205,31 @@ public partial class UpgradesRoom : RoomPanel
             var mark = UiKit.Icon(IconFor(line.Id), size * 0.82f);
             mark.SizeFlagsVertical = SizeFlags.ShrinkCenter;
             if (locked) mark.Material = Grey(0.9f, 0.35f);
-            lineLabel.AddChild(mark, false, Node.InternalMode.Disabled);
+            lineLabel.AddChild(mark);
             var text = UiKit.VBox(align: BoxContainer.AlignmentMode.Center);
-            text.AddChild(UiKit.Label(line.Name, 26, locked ? UiKit.Dim : UiKit.Ink, UiKit.HeavyFont, 0, null, HorizontalAlignment.Left), false, Node.InternalMode.Disabled);
+            text.AddChild(UiKit.Label(line.Name, 26, locked ? UiKit.Dim : UiKit.Ink, UiKit.HeavyFont, 0, null, HorizontalAlignment.Left));
             text.AddChild(UiKit.Label(locked ? $"Unlocks at map {line.IntroducedAtLevel}" : rank >= Catalog.MaxRank ? "Mastered" : $"{rank} / {Catalog.MaxRank} learned",
-                18, rank >= Catalog.MaxRank ? UiKit.GoldDark : UiKit.Dim, UiKit.HeavyFont, 0, null, HorizontalAlignment.Left), false, Node.InternalMode.Disabled);
-            lineLabel.AddChild(text, false, Node.InternalMode.Disabled);
-            row.AddChild(lineLabel, false, Node.InternalMode.Disabled);
+                18, rank >= Catalog.MaxRank ? UiKit.GoldDark : UiKit.Dim, UiKit.HeavyFont, 0, null, HorizontalAlignment.Left));
+            lineLabel.AddChild(text);
+            row.AddChild(lineLabel);
 
             // A locked line draws its path with nothing learned, whatever the profile holds.
             var path = new SkillPath { Learned = locked ? 0 : rank, Locked = locked, SizeFlagsHorizontal = SizeFlags.ExpandFill };
-            row.AddChild(path, false, Node.InternalMode.Disabled);
+            row.AddChild(path);
             for (int rankIndex = 0; rankIndex < Catalog.MaxRank; rankIndex++)
             {
                 // Adds an expanding spacer before every rank but the first, so MaxRank nodes have
                 // MaxRank - 1 gaps.
-                if (rankIndex > 0) path.AddChild(new Control { CustomMinimumSize = new Vector2(18, 0), SizeFlagsHorizontal = SizeFlags.ExpandFill, MouseFilter = Control.MouseFilterEnum.Ignore }, false, Node.InternalMode.Disabled);
+                if (rankIndex > 0) path.AddChild(new Control { CustomMinimumSize = new Vector2(18, 0), SizeFlagsHorizontal = SizeFlags.ExpandFill, MouseFilter = Control.MouseFilterEnum.Ignore });
                 // Copies the loop variables so each tap closure keeps its own line and rank.
                 var lineId = line.Id;
                 int index = rankIndex;
                 var node = SkillNode(line, rankIndex, StateOf(line, rankIndex, highest), size, selected == line.Id && selectedRank == rankIndex,
                     () => { if (selected == lineId && selectedRank == index && StateOf(Catalog.UpgradeLine(lineId), index, HighestUnlocked) == SkillState.Available) Buy(); else { selected = lineId; selectedRank = index; App.Audio.Play("click"); Refresh(); } });
                 nodes[(line.Id, rankIndex)] = node;
-                path.AddChild(node, false, Node.InternalMode.Disabled);
+                path.AddChild(node);
             }
-            rows.AddChild(row, false, Node.InternalMode.Disabled);
+            rows.AddChild(row);
         }
         ShowDetail();
     }
@@ -260,7 +260,7 @@ public partial class UpgradesRoom : RoomPanel
             affordable.Position = new Vector2(size, size) / 2 - affordable.Size / 2;
             affordable.Modulate = new Color(1f, 0.82f, 0.35f, 0.75f);
             affordable.MouseFilter = Control.MouseFilterEnum.Ignore;
-            b.AddChild(affordable, false, Node.InternalMode.Disabled);
+            b.AddChild(affordable);
             // The pulse loops forever and ends only when the node is freed by the next Refresh.
             var tw = affordable.CreateTween().SetLoops();
             tw.TweenProperty(affordable, "modulate:a", 0.3f, 0.9).SetTrans(Tween.TransitionType.Sine);
@@ -272,17 +272,17 @@ public partial class UpgradesRoom : RoomPanel
             soft.Position = new Vector2(size, size) / 2 - soft.Size / 2;
             soft.Modulate = new Color(1f, 0.95f, 0.75f, 0.55f);
             soft.MouseFilter = Control.MouseFilterEnum.Ignore;
-            b.AddChild(soft, false, Node.InternalMode.Disabled);
+            b.AddChild(soft);
             // The gold ring sits 5 pixels outside the icon and the dark ring 1 pixel outside. Each
             // corner radius is half the ring's size, which makes it round.
             var gold = new Panel { MouseFilter = Control.MouseFilterEnum.Ignore,
                 Position = offset - Vector2.One * 5, Size = Vector2.One * (iconSize + 10) };
             var gs = UiKit.Flat(Colors.Transparent, new Color("b8893b"), 5, (int)(iconSize / 2 + 5));
-            gs.DrawCenter = false; gold.AddThemeStyleboxOverride("panel", gs); b.AddChild(gold, false, Node.InternalMode.Disabled);
+            gs.DrawCenter = false; gold.AddThemeStyleboxOverride("panel", gs); b.AddChild(gold);
             var dark = new Panel { MouseFilter = Control.MouseFilterEnum.Ignore,
                 Position = offset - Vector2.One, Size = Vector2.One * (iconSize + 2) };
             var ds = UiKit.Flat(Colors.Transparent, new Color("5a3510"), 3, (int)(iconSize / 2 + 1));
-            ds.DrawCenter = false; dark.AddThemeStyleboxOverride("panel", ds); b.AddChild(dark, false, Node.InternalMode.Disabled);
+            ds.DrawCenter = false; dark.AddThemeStyleboxOverride("panel", ds); b.AddChild(dark);
         }
         var icon = UiKit.Icon(SkillIcon(line.Id, rank), iconSize);
         icon.Position = offset;
@@ -297,7 +297,7 @@ public partial class UpgradesRoom : RoomPanel
             SkillState.Unaffordable => Grey(0.1f, 0.06f),
             _ => null
         };
-        b.AddChild(icon, false, Node.InternalMode.Disabled);
+        b.AddChild(icon);
         // Costs is indexed by rank, so it needs an entry for every rank below MaxRank.
         int cost = line.Costs[rank];
         switch (state)
@@ -305,18 +305,18 @@ public partial class UpgradesRoom : RoomPanel
             case SkillState.Owned:
                 var check = UiKit.Icon("check", iconSize * 0.36f);
                 check.Position = offset + new Vector2(iconSize * 0.66f, iconSize * 0.62f);
-                b.AddChild(check, false, Node.InternalMode.Disabled);
+                b.AddChild(check);
                 break;
             case SkillState.Available:
             case SkillState.Unaffordable:
-                b.AddChild(PriceTag(cost, state == SkillState.Available ? UiKit.Gold : new Color("ff8a7a"), size), false, Node.InternalMode.Disabled);
+                b.AddChild(PriceTag(cost, state == SkillState.Available ? UiKit.Gold : new Color("ff8a7a"), size));
                 break;
             case SkillState.Later:
                 var padlock = UiKit.Icon("lock", iconSize * 0.36f);
                 padlock.Position = offset + new Vector2(iconSize * 0.32f, iconSize * 0.30f);
                 padlock.Modulate = new Color(1f, 1f, 1f, 0.85f);
-                b.AddChild(padlock, false, Node.InternalMode.Disabled);
-                b.AddChild(PriceTag(cost, new Color("c9b8a0"), size), false, Node.InternalMode.Disabled);
+                b.AddChild(padlock);
+                b.AddChild(PriceTag(cost, new Color("c9b8a0"), size));
                 break;
         }
         b.PivotOffset = new Vector2(size, size) / 2;
@@ -343,9 +343,9 @@ public partial class UpgradesRoom : RoomPanel
         style.ContentMarginLeft = style.ContentMarginRight = 6;
         tag.AddThemeStyleboxOverride("panel", style);
         var row = UiKit.HBox(2);
-        row.AddChild(UiKit.Icon("star", size * 0.24f), false, Node.InternalMode.Disabled);
-        row.AddChild(UiKit.Label(cost.ToString(), (int)(size * 0.26f), color, UiKit.HeavyFont, 4, UiKit.Ink, HorizontalAlignment.Left), false, Node.InternalMode.Disabled);
-        tag.AddChild(row, false, Node.InternalMode.Disabled);
+        row.AddChild(UiKit.Icon("star", size * 0.24f));
+        row.AddChild(UiKit.Label(cost.ToString(), (int)(size * 0.26f), color, UiKit.HeavyFont, 4, UiKit.Ink, HorizontalAlignment.Left));
+        tag.AddChild(row);
         // The tag's size is known only once it is ready. It is then centred across the node and
         // set on its bottom edge.
         tag.Ready += () => tag.Position = new Vector2(size / 2 - tag.Size.X / 2, size - tag.Size.Y);
@@ -367,7 +367,7 @@ public partial class UpgradesRoom : RoomPanel
         // The detail icon greys only Later and LineLocked ranks. Unaffordable ranks keep full
         // colour here, unlike in the tree.
         icon.Material = state is SkillState.Later ? Grey(0.8f, 0.08f) : state == SkillState.LineLocked ? Grey(1f, 0.3f) : null;
-        detailIcon.AddChild(icon, false, Node.InternalMode.Disabled);
+        detailIcon.AddChild(icon);
         detailKicker.Text = $"{line.Name.ToUpperInvariant()}  ·  RANK {selectedRank + 1} OF {Catalog.MaxRank}";
         detailTitle.Text = rank.Name;
         detailBody.Text = rank.Description;
