@@ -43,15 +43,15 @@ public partial class UpgradesRoom : RoomPanel
         rows.SizeFlagsHorizontal = SizeFlags.Fill;
         split.AddChild(rows);
 
-        var disc = UiKit.Panel(PanelStyle.Dark);
+        var detailPanel = UiKit.Panel(PanelStyle.Dark);
         // Measures every rank name at the 32-point title size so the detail panel never has to
         // rewrap or resize when the selection changes.
         float maxName = Catalog.UpgradeLines.SelectMany(l => l.Ranks.Select(r => UiKit.TitleFont
             .GetStringSize(r.Name, HorizontalAlignment.Left, -1f, 32).X)).Max();
         // The panel is at least 470 wide, with 64 extra for padding. For example, a widest name of
         // 500 gives 564.
-        disc.CustomMinimumSize = new(Math.Max(470, maxName + 64), 0);
-        disc.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+        detailPanel.CustomMinimumSize = new(Math.Max(470, maxName + 64), 0);
+        detailPanel.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         var detail = UiKit.VBox(6, align: BoxContainer.AlignmentMode.Center);
         var iconCenter = new CenterContainer { CustomMinimumSize = new Vector2(0, 150) };
         detailIcon = new Control { CustomMinimumSize = new Vector2(140, 140) };
@@ -71,8 +71,8 @@ public partial class UpgradesRoom : RoomPanel
         detail.AddChild(detailBody);
         detail.AddChild(detailStatus);
         detail.AddChild(buy);
-        disc.AddChild(detail);
-        split.AddChild(disc);
+        detailPanel.AddChild(detail);
+        split.AddChild(detailPanel);
         Body.AddChild(split);
         var banked = UiKit.Label($"Earn campaign stars and clear new maps for upgrade points. Full mastery opens after map {Catalog.Levels.Count}.",
             18, UiKit.Ink);
@@ -373,12 +373,12 @@ public partial class UpgradesRoom : RoomPanel
         detailBody.Text = rank.Description;
         int cost = line.Costs[selectedRank];
         // Uses the singular for a cost of 1, so it reads "1 star" but "3 stars".
-        var cur = $"{cost} star{(cost == 1 ? "" : "s")}";
+        var costText = $"{cost} star{(cost == 1 ? "" : "s")}";
         (detailStatus.Text, detailStatus.Modulate) = state switch
         {
             SkillState.Owned => ("✓ Learned", new Color(0.55f, 0.90f, 0.50f)),
-            SkillState.Available => ("Learn for " + cur, Colors.White),
-            SkillState.Unaffordable => ($"Needs {cur}, you have {Progression.UpgradePointsAvailable(Profile, Catalog)}", new Color(1f, 0.6f, 0.5f)),
+            SkillState.Available => ("Learn for " + costText, Colors.White),
+            SkillState.Unaffordable => ($"Needs {costText}, you have {Progression.UpgradePointsAvailable(Profile, Catalog)}", new Color(1f, 0.6f, 0.5f)),
             SkillState.Later => ("First learn " + line.Ranks[owned].Name, new Color(0.8f, 0.75f, 0.68f)),
             _ => ($"Unlocks at map {line.IntroducedAtLevel}", new Color(0.8f, 0.75f, 0.68f))
         };
