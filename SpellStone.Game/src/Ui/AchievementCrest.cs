@@ -30,8 +30,8 @@ public partial class AchievementCrest : Control
 	{
 		// All shapes are laid out on a 240-unit square centred on the origin; unit maps it onto
 		// the smaller side, e.g. a 48 px crest gives 0.2.
-		bool firstMoonveil=Kind==AchievementKind.PerfectGuardian;float unit=Mathf.Min(Size.X,Size.Y)/240f;
-		DrawSetTransform(Size/2,0,Vector2.One*unit);var gold=new Color("#e8b957");var light=new Color(firstMoonveil?"#fff0ba":"#ffe1a0");
+		bool perfect=Kind==AchievementKind.PerfectGuardian;float unit=Mathf.Min(Size.X,Size.Y)/240f;
+		DrawSetTransform(Size/2,0,Vector2.One*unit);var gold=new Color("#e8b957");var light=new Color(perfect?"#fff0ba":"#ffe1a0");
 		DrawCircle(Vector2.Zero,108,new Color(gold,.07f));DrawArc(Vector2.Zero,100,0,Mathf.Tau,96,new Color(gold,.30f),1.5f,true);
 		for(int side=-1;side<=1;side+=2)
 		{
@@ -54,18 +54,18 @@ public partial class AchievementCrest : Control
 		var shield=new[]{new Vector2(-57,-56),new Vector2(57,-56),new Vector2(55,26),new Vector2(37,61),new Vector2(0,87),new Vector2(-37,61),new Vector2(-55,26)};
 		DrawColoredPolygon(shield,new Color("#261d1b"));DrawPolyline([..shield,shield[0]],gold,8,true);
 		var inner=new[]{new Vector2(-46,-46),new Vector2(46,-46),new Vector2(44,22),new Vector2(29,51),new Vector2(0,73),new Vector2(-29,51),new Vector2(-44,22)};
-		DrawColoredPolygon(inner,firstMoonveil?new Color("#123c43"):new Color("#26374c"));DrawPolyline([..inner,inner[0]],light.Darkened(.18f),1.5f,true);
+		DrawColoredPolygon(inner,perfect?new Color("#123c43"):new Color("#26374c"));DrawPolyline([..inner,inner[0]],light.Darkened(.18f),1.5f,true);
 		// Faint light overlay on the left half of the inner shield only, giving a shaded look.
 		DrawColoredPolygon([new Vector2(-44,-44),new Vector2(0,-44),new Vector2(0,72),new Vector2(-29,50),new Vector2(-43,22)],new Color(1,1,1,.06f));
-		Star(new Vector2(0,9),firstMoonveil?31:27,light,gold);DrawColoredPolygon([new Vector2(0,-10),new Vector2(10,8),new Vector2(0,28),new Vector2(-10,8)],firstMoonveil?new Color("#85e7e4"):new Color("#68bcd0"));
+		Star(new Vector2(0,9),perfect?31:27,light,gold);DrawColoredPolygon([new Vector2(0,-10),new Vector2(10,8),new Vector2(0,28),new Vector2(-10,8)],perfect?new Color("#85e7e4"):new Color("#68bcd0"));
 		DrawLine(new Vector2(0,-8),new Vector2(0,26),new Color("#e8ffff"),1.5f,true);
-		if(firstMoonveil)
+		if(perfect)
 		{
 			Star(new Vector2(-28,-29),9,light,gold);Star(new Vector2(0,-33),10,light,gold);Star(new Vector2(28,-29),9,light,gold);
 		}
 		var band=new[]{new Vector2(-43,-69),new Vector2(-49,-96),new Vector2(-24,-82),new Vector2(-18,-104),new Vector2(0,-85),new Vector2(18,-104),new Vector2(24,-82),new Vector2(49,-96),new Vector2(43,-69)};
 		DrawColoredPolygon(band,gold);DrawPolyline([..band,band[0]],light,2,true);
-		DrawLine(new Vector2(-41,-72),new Vector2(41,-72),gold.Darkened(.4f),5,true);DrawColoredPolygon([new Vector2(0,-83),new Vector2(5,-77),new Vector2(0,-71),new Vector2(-5,-77)],firstMoonveil?new Color("#85e7e4"):new Color("#68bcd0"));
+		DrawLine(new Vector2(-41,-72),new Vector2(41,-72),gold.Darkened(.4f),5,true);DrawColoredPolygon([new Vector2(0,-83),new Vector2(5,-77),new Vector2(0,-71),new Vector2(-5,-77)],perfect?new Color("#85e7e4"):new Color("#68bcd0"));
 		// The outer tick ring only appears at 100 px and wider, where 1.5-unit strokes stay
 		// visible.
 		if(Size.X>=100)foreach(int i in Enumerable.Range(0,12)){float a=i*Mathf.Tau/12;var p=Vector2.FromAngle(a)*109;DrawLine(p-Vector2.FromAngle(a)*3,p+Vector2.FromAngle(a)*3,new Color(light,.65f),1.5f,true);}
