@@ -43,13 +43,13 @@ public partial class AchievementScreen : Control, IBackHandler
 
     private void Build(Profile profile, AchievementKind kind, bool celebration)
     {
-        bool realm = kind == AchievementKind.PerfectGuardian;
+        bool perfect = kind == AchievementKind.PerfectGuardian;
         // Viewports whose safe area is under 710 px tall get a smaller title and crest, e.g. 36 pt
         // and 128 px instead of 42 pt and 176 px.
         bool compact = SafeArea.Rect(GetViewport()).Size.Y < 710f;
-        var accent = new Color(realm ? "95ddd8" : "e6bd70");
+        var accent = new Color(perfect ? "95ddd8" : "e6bd70");
 
-        var dim = new ColorRect { Color = new Color(realm ? "101e25f5" : "201a19f5") };
+        var dim = new ColorRect { Color = new Color(perfect ? "101e25f5" : "201a19f5") };
         dim.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
         AddChild(dim);
         var decoration = new AchievementBackdrop { Accent = accent };
@@ -65,7 +65,7 @@ public partial class AchievementScreen : Control, IBackHandler
         center.AddChild(column);
         column.AddChild(UiKit.Label(celebration ? "ACHIEVEMENT UNLOCKED" : "COMPLETION HONOUR",
             17, accent, UiKit.HeavyFont, align: HorizontalAlignment.Center));
-        column.AddChild(UiKit.Title(realm ? "A Perfect Legacy" : "Realm Secured", compact ? 36 : 42, UiKit.Cream));
+        column.AddChild(UiKit.Title(perfect ? "A Perfect Legacy" : "Realm Secured", compact ? 36 : 42, UiKit.Cream));
 
         var crestHolder = new CenterContainer();
         var crest = new AchievementCrest
@@ -76,19 +76,19 @@ public partial class AchievementScreen : Control, IBackHandler
         crestHolder.AddChild(crest);
         column.AddChild(crestHolder);
         column.AddChild(UiKit.Title(Achievements.Title(kind), 34, accent));
-        column.AddChild(UiKit.Label(realm
+        column.AddChild(UiKit.Label(perfect
             ? "Every campaign star earned. Every challenge conquered.\nYour legend is written in gold."
             : "Every road defended. Every challenge conquered.\nThe realm stands because you stood for it.",
             23, new Color("dfd5c4"), align: HorizontalAlignment.Center));
         column.AddChild(UiKit.Label($"{profile.Difficulty}  ·  Spell & Stone",
             19, accent, UiKit.HeavyFont, align: HorizontalAlignment.Center));
         column.AddChild(UiKit.Spacer(0, 4));
-        var d = App.I.Catalog;
+        var catalog = App.I.Catalog;
         var stats = UiKit.HBox(12, BoxContainer.AlignmentMode.Center);
-        stats.AddChild(Stat($"{Achievements.MissionsWon(profile, d)} / {Achievements.MissionCount(d)}", "MISSIONS", accent));
+        stats.AddChild(Stat($"{Achievements.MissionsWon(profile, catalog)} / {Achievements.MissionCount(catalog)}", "MISSIONS", accent));
         // Each level is worth at most three stars, so 20 levels give "x / 60".
-        stats.AddChild(Stat($"{Progression.TotalStars(profile)} / {d.Levels.Count * 3}", "CAMPAIGN STARS", accent));
-        stats.AddChild(Stat($"{d.Levels.Count((LevelDef level) => profile.Level(level.Index).Completed)} / {d.Levels.Count}", "MAPS CLEARED", accent));
+        stats.AddChild(Stat($"{Progression.TotalStars(profile)} / {catalog.Levels.Count * 3}", "CAMPAIGN STARS", accent));
+        stats.AddChild(Stat($"{catalog.Levels.Count((LevelDef level) => profile.Level(level.Index).Completed)} / {catalog.Levels.Count}", "MAPS CLEARED", accent));
         column.AddChild(stats);
         column.AddChild(UiKit.Spacer(0, 3));
         var reward = UiKit.HBox(12, BoxContainer.AlignmentMode.Center);
@@ -107,7 +107,7 @@ public partial class AchievementScreen : Control, IBackHandler
             Kind = kind,
             CustomMinimumSize = new Vector2(42, 42)
         });
-        reward.AddChild(UiKit.Label(realm ? "Perfect crest unlocked" : "Realm crest unlocked",
+        reward.AddChild(UiKit.Label(perfect ? "Perfect crest unlocked" : "Realm crest unlocked",
             23, accent, UiKit.HeavyFont));
         column.AddChild(reward);
         column.AddChild(UiKit.Label("Your crest is displayed on this save slot and the world map.",
