@@ -1,7 +1,5 @@
 using System;
 using Godot;
-using Rect = Godot.Rect2;
-using Size = Godot.Vector2;
 
 namespace SpellStone.Game.Ui;
 
@@ -10,7 +8,7 @@ namespace SpellStone.Game.Ui;
 /// home-indicator insets.</summary>
 public static class SafeArea
 {
-	public static Rect Rect(Viewport viewport)
+	public static Rect2 Rect(Viewport viewport)
 	{
 		var full = viewport.GetVisibleRect();
 		var size = full.Size;
@@ -23,10 +21,10 @@ public static class SafeArea
 			var s = DisplayServer.GetDisplaySafeArea();
 			// The display safe area is in physical pixels, so both corners are scaled into
 			// viewport units before use.
-			var pos = new Size(s.Position.X, s.Position.Y) / p2u;
+			var pos = new Vector2(s.Position.X, s.Position.Y) / p2u;
 			// Scaled as a size, not an end point: Rect2 takes position and size.
-			var end = new Size(s.Size.X, s.Size.Y) / p2u;
-			return new Rect(pos, end);
+			var safeSize = new Vector2(s.Size.X, s.Size.Y) / p2u;
+			return new Rect2(pos, safeSize);
 		}
 		// A wide, high-density preview still needs notch/home-indicator insets.
 		if (App.I.Dev.PixelsPerPoint >= 3 && size.X / size.Y > 2f)
@@ -34,9 +32,9 @@ public static class SafeArea
 			float k = App.I.UnitsPerPoint;
 			// Insets scale with units per point, so the preview matches across window scales.
 			float side = 59 * k, cap = 21 * k;
-			return new Rect(side, 0, size.X - side * 2, size.Y - cap);
+			return new Rect2(side, 0, size.X - side * 2, size.Y - cap);
 		}
-		return new Rect(Vector2.Zero, size);
+		return new Rect2(Vector2.Zero, size);
 	}
 
 	/// <summary>A full-screen, mouse-ignoring MarginContainer whose margins track the safe
