@@ -40,7 +40,7 @@ public partial class BattleScreen : Node2D, IBackHandler
     // intro cards -- each new enemy's first appearance gets a card. One at a time.
     private readonly Queue<(string kicker, string name, string description, string art, EnemyDef enemy, bool picture)> introCards = new();
     /// <summary>
-    /// Lists the titles that have already had a card, so an enemy that comes back does not queue a
+    /// Lists the enemy ids that have already had a card, so an enemy that comes back does not queue a
     /// second one.
     /// </summary>
     private readonly HashSet<string> introsShown = new();
@@ -54,8 +54,8 @@ public partial class BattleScreen : Node2D, IBackHandler
     private int villainId = -1;
 
     /// <summary>
-    /// Maps a unit id to the tick value it stays locked until. A unit that has no entry here is not
-    /// locked.
+    /// Maps a build spot to the tick value its tower menu stays locked until. A spot that has no entry
+    /// here is not locked.
     /// </summary>
     private readonly Dictionary<int, ulong> menuLockedUntil = new();
 

@@ -1,6 +1,7 @@
 using System;
 using Godot;
 using SpellStone.Game.Ui;
+using SpellStone.Sim;
 
 namespace SpellStone.Game.Battle;
 
@@ -56,7 +57,7 @@ public partial class CharacterView : Node2D
         var lib = App.I.Art;
         ArtId = art;
         flying = isFlying;
-        lift = flying ? 70 : 0;
+        lift = flying ? Rules.FlyingTargetHeight : 0;
         rigScale = scale;
         phase = GD.Randf() * MathF.Tau; // desync a crowd so each body bobs alone
         clock = GD.Randf() * 10f;

@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Text.Json;
 using Godot;
+using SpellStone.Sim;
 using SpellStone.Sim.Data;
 
 namespace SpellStone.Game.Battle;
@@ -181,7 +182,7 @@ public static class LevelArt
     }
 
     // The canvas a level's geometry is laid out in.
-    public static Vector2 CanvasSize => new(3328, 1920);
+    public static Vector2 CanvasSize => new(Rules.CanvasWidth, Rules.CanvasHeight);
 
     /// <summary>Tiny 4x4 white texture for the painted lines -- cached.</summary>
     static Texture2D WhiteTexture()
