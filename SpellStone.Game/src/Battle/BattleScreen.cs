@@ -215,9 +215,9 @@ public partial class BattleScreen : Node2D, IBackHandler
                     if (e.Type == BattleEventType.TowerSold && towerViews.Remove(e.Id2, out var tvv)) tvv.QueueFree();
                     if (e.Type == BattleEventType.EnemySpawned)
                     {
-                        var x = EnemyById(e.Id); if (x?.Def != null && x.Def.Villain)
+                        var enemy = EnemyById(e.Id); if (enemy?.Def != null && enemy.Def.Villain)
                         {
-                            villainId = x.Id; BuildBossBar(x); entrancePending = app.Dev.Shot == "villain" && app.Dev.Frames == 0;
+                            villainId = enemy.Id; BuildBossBar(enemy); entrancePending = app.Dev.Shot == "villain" && app.Dev.Frames == 0;
                         }
                     }
                 }

@@ -294,24 +294,24 @@ public partial class RadialMenu : Control
         infoTitle.Text = tdef.Name;
         var lines = new List<string> { def.Description };
         // "6 → 7"-style change marker — only when `before` is set and the value differs
-        static string ch(float after, Func<TowerStats, float> get, string format = "0.#", string suffix = "", TowerStats? b = null)
+        static string Change(float after, Func<TowerStats, float> get, string format = "0.#", string suffix = "", TowerStats? b = null)
             => b is TowerStats s && Mathf.Abs(get(s) - after) > 0.001f ? $"{get(s).ToString(format)} → {after.ToString(format)}{suffix}" : after.ToString(format) + suffix;
         if (def.Category == TowerCategory.Troops)
         {
-            lines.Add($"Soldiers: {ch(st.SoldierCount, s => s.SoldierCount, "0", b: before)}   Health: {ch(st.SoldierHp, s => s.SoldierHp, b: before)}");
-            lines.Add($"Melee: {ch(st.SoldierDamage, s => s.SoldierDamage, b: before)} every {ch(st.SoldierInterval, s => s.SoldierInterval, suffix: "s", b: before)}");
-            lines.Add($"Armour: {ch(st.SoldierArmor * 100, s => s.SoldierArmor * 100, "0", "%", before)}   Respawn: {ch(st.Respawn, s => s.Respawn, suffix: "s", b: before)}");
-            if (st.ArrowDamage > 0) lines.Add($"Arrows: {ch(st.ArrowDamage, s => s.ArrowDamage, b: before)} every {ch(st.ArrowInterval, s => s.ArrowInterval, suffix: "s", b: before)}   Range: {ch(st.ArrowRange, s => s.ArrowRange, "0", b: before)}");
+            lines.Add($"Soldiers: {Change(st.SoldierCount, s => s.SoldierCount, "0", b: before)}   Health: {Change(st.SoldierHp, s => s.SoldierHp, b: before)}");
+            lines.Add($"Melee: {Change(st.SoldierDamage, s => s.SoldierDamage, b: before)} every {Change(st.SoldierInterval, s => s.SoldierInterval, suffix: "s", b: before)}");
+            lines.Add($"Armour: {Change(st.SoldierArmor * 100, s => s.SoldierArmor * 100, "0", "%", before)}   Respawn: {Change(st.Respawn, s => s.Respawn, suffix: "s", b: before)}");
+            if (st.ArrowDamage > 0) lines.Add($"Arrows: {Change(st.ArrowDamage, s => s.ArrowDamage, b: before)} every {Change(st.ArrowInterval, s => s.ArrowInterval, suffix: "s", b: before)}   Range: {Change(st.ArrowRange, s => s.ArrowRange, "0", b: before)}");
             if (before != null) lines.Add("Replaces the squad at full health, marching out from the tower.");
         }
         else
         {
-            lines.Add($"Damage per hit: {ch(st.Damage, s => s.Damage, b: before)}");
-            lines.Add($"Shot interval: {ch(st.Interval, s => s.Interval, "0.##", "s", before)}   Range: {ch(st.Range, s => s.Range, "0", b: before)}");
-            if (st.Splash > 0) lines.Add($"Splash radius: {ch(st.Splash, s => s.Splash, "0", b: before)}");
-            if (st.Slow > 0) lines.Add($"Slows {ch(st.Slow * 100, s => s.Slow * 100, "0", "%", before)} for {ch(st.SlowSeconds, s => s.SlowSeconds, suffix: "s", b: before)}");
-            if (st.BurnDps > 0) lines.Add($"Burn: {ch(st.BurnDps, s => s.BurnDps, b: before)}/s for {ch(st.BurnSeconds, s => s.BurnSeconds, suffix: "s", b: before)}");
-            if (st.Chains > 0) lines.Add($"Jumps to {ch(st.Chains, s => s.Chains, "0", "", before)} more foes; −15% damage per jump");
+            lines.Add($"Damage per hit: {Change(st.Damage, s => s.Damage, b: before)}");
+            lines.Add($"Shot interval: {Change(st.Interval, s => s.Interval, "0.##", "s", before)}   Range: {Change(st.Range, s => s.Range, "0", b: before)}");
+            if (st.Splash > 0) lines.Add($"Splash radius: {Change(st.Splash, s => s.Splash, "0", b: before)}");
+            if (st.Slow > 0) lines.Add($"Slows {Change(st.Slow * 100, s => s.Slow * 100, "0", "%", before)} for {Change(st.SlowSeconds, s => s.SlowSeconds, suffix: "s", b: before)}");
+            if (st.BurnDps > 0) lines.Add($"Burn: {Change(st.BurnDps, s => s.BurnDps, b: before)}/s for {Change(st.BurnSeconds, s => s.BurnSeconds, suffix: "s", b: before)}");
+            if (st.Chains > 0) lines.Add($"Jumps to {Change(st.Chains, s => s.Chains, "0", "", before)} more foes; −15% damage per jump");
             if (def.Category == TowerCategory.Ranged)
             {
                 if (sim.Mods.ArrowPierce > 0) lines.Add($"Ignores {sim.Mods.ArrowPierce * 100:0}% Arrow resistance");

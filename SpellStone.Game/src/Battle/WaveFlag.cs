@@ -21,18 +21,18 @@ public partial class WaveFlag : Control
     public void Init(int pathIndex)
     {
         PathIndex = pathIndex;
-        var D = UiKit.Touch(96f);
+        var diameter = UiKit.Touch(96f);
         // Size is set along with the minimum size because the children below copy Size when they
         // are built.
-        Size = CustomMinimumSize = new Vector2(D, D);
+        Size = CustomMinimumSize = new Vector2(diameter, diameter);
         MouseFilter = MouseFilterEnum.Stop;
         var back = new Panel { MouseFilter = MouseFilterEnum.Ignore, Size = Size };
         back.AddThemeStyleboxOverride("panel",
-            UiKit.Flat(new Color(0.12f, 0.08f, 0.06f, 0.9f), UiKit.Gold, 5, (int)(D / 2), 0,
+            UiKit.Flat(new Color(0.12f, 0.08f, 0.06f, 0.9f), UiKit.Gold, 5, (int)(diameter / 2), 0,
                        new Color(0, 0, 0, 0.4f), 8));
         AddChild(back);
-        var wave = UiKit.Icon("wave", D * 0.66f);
-        wave.Position = new Vector2(D * 0.17f, D * 0.14f);
+        var wave = UiKit.Icon("wave", diameter * 0.66f);
+        wave.Position = new Vector2(diameter * 0.17f, diameter * 0.14f);
         AddChild(wave);
         ring = new CooldownRing { Size = Size };
         AddChild(ring);
@@ -46,7 +46,7 @@ public partial class WaveFlag : Control
         }
         preview = UiKit.HBox(4);
         previewPanel.AddChild(preview);
-        previewPanel.Position = new Vector2(-10, D + 6);
+        previewPanel.Position = new Vector2(-10, diameter + 6);
         AddChild(previewPanel);
 
         hint = UiKit.HudLabel("Tap to start!", 22, UiKit.Gold);

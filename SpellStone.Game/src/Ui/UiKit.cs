@@ -85,7 +85,7 @@ public static class UiKit
 	public static StyleBoxFlat Flat(Color bg, Color border, int borderWidth = 0, int radius = 18, int bottomExtra = 0,
 		Color? shadow = null, int shadowSize = 0, Vector2? shadowOffset = null)
 	{
-		var fx = new StyleBoxFlat
+		var box = new StyleBoxFlat
 		{
 			BgColor = bg,
 			BorderColor = border,
@@ -98,18 +98,18 @@ public static class UiKit
 		// 6 units downward.
 		if (shadow.HasValue)
 		{
-			fx.ShadowColor = shadow.Value;
-			fx.ShadowSize = shadowSize;
-			fx.ShadowOffset = shadowOffset ?? new Vector2(0, 6);
+			box.ShadowColor = shadow.Value;
+			box.ShadowSize = shadowSize;
+			box.ShadowOffset = shadowOffset ?? new Vector2(0, 6);
 		}
-		return fx;
+		return box;
 	}
 
 	public static StyleBox Box(PanelStyle style)
 	{
 		// SoftPanel and any unlisted style get a translucent white box with no shadow and no
 		// thicker bottom.
-		var fx = style switch
+		var box = style switch
 		{
 			PanelStyle.Parchment => Flat(Parchment, Brown, 6, 26, 2, new Color(0, 0, 0, 0.45f), 18),
 			PanelStyle.Wood => Flat(new Color("6e4528"), Ink, 6, 22, 4, new Color(0, 0, 0, 0.5f), 16),
@@ -118,9 +118,9 @@ public static class UiKit
 		};
 		// Every panel style shares the same content margins, so swapping styles does not move the
 		// contents.
-		fx.ContentMarginLeft = fx.ContentMarginRight = 26;
-		fx.ContentMarginTop = fx.ContentMarginBottom = 20;
-		return fx;
+		box.ContentMarginLeft = box.ContentMarginRight = 26;
+		box.ContentMarginTop = box.ContentMarginBottom = 20;
+		return box;
 	}
 
 	static (Color bg, Color border, Color ink) ButtonColors(ButtonStyle style) => style switch

@@ -340,9 +340,9 @@ public sealed class AutoPlayer
     /// <summary>The level's first ranged tower on every spot.</summary>
     string[] NaivePlan()
     {
-        string def = sim.Level.Towers.FirstOrDefault(t => sim.Catalog.Towers[t].Category == TowerCategory.Ranged)
+        string towerId = sim.Level.Towers.FirstOrDefault(t => sim.Catalog.Towers[t].Category == TowerCategory.Ranged)
                      ?? sim.Level.Towers[0];
-        return Enumerable.Repeat(def, sim.Spots.Length).ToArray();
+        return Enumerable.Repeat(towerId, sim.Spots.Length).ToArray();
     }
 
     /// <summary>
