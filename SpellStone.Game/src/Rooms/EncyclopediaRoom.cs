@@ -111,7 +111,7 @@ public partial class EncyclopediaRoom : RoomPanel
     /// <summary>
     /// A null icon is the lock signal. It selects the disabled style and drops the click action.
     /// </summary>
-    private void AddEntry(string name, string? icon, System.Action show, bool showNow)
+    private void AddEntry(string name, string? icon, Action show, bool showNow)
     {
         var b = UiKit.Button(name, ButtonStyle.Wood,
             new Vector2(310, 68), icon is null ? null : show, 24);
@@ -167,7 +167,7 @@ public partial class EncyclopediaRoom : RoomPanel
             AddStoryEntry("Epilogue", true, ShowEpilogue, false);
     }
 
-    private void AddStoryEntry(string name, bool open, System.Action show, bool showNow, bool villain = false)
+    private void AddStoryEntry(string name, bool open, Action show, bool showNow, bool villain = false)
     {
         var b = UiKit.Button(name, villain ? ButtonStyle.Stone : ButtonStyle.Wood,
             new Vector2(310, 60), open ? show : null, 22);

@@ -199,14 +199,14 @@ public partial class HeroesRoom : RoomPanel {
         if (unlockedHero) {
             // The next-level target is capped at level 10. At level 10 the bar is forced full and
             // the text reads "Max level", so the span of 0 there is never shown.
-            var nextXp = Progression.XpForLevel(System.Math.Min(Rules.HeroMaxLevel, level + 1));
+            var nextXp = Progression.XpForLevel(Math.Min(Rules.HeroMaxLevel, level + 1));
             var levelStart = Progression.XpForLevel(level);
             portraitCol.AddChild(UiKit.Label($"Level {level}", 30, UiKit.Ink, UiKit.HeavyFont, 0, null, HorizontalAlignment.Center));
             var bar = new HealthBarUi { CustomMinimumSize = new Vector2(200, 16), Fill = UiKit.Gold };
             portraitCol.AddChild(bar);
             // Progress counts only the XP earned inside the current level. Max(1, ...) stops a
             // division by zero if two level thresholds are the same.
-            bar.Set(level >= Rules.HeroMaxLevel ? 1 : (float)(heroProgress.Xp - levelStart) / System.Math.Max(1, nextXp - levelStart));
+            bar.Set(level >= Rules.HeroMaxLevel ? 1 : (float)(heroProgress.Xp - levelStart) / Math.Max(1, nextXp - levelStart));
             portraitCol.AddChild(UiKit.Label(level >= Rules.HeroMaxLevel ? "Max level" : $"{heroProgress.Xp} / {nextXp} XP", 20, UiKit.Brown, null, 0, null, HorizontalAlignment.Center));
             portraitCol.AddChild(Profile.SelectedHero == hero.Id
                 ? UiKit.Button("Selected", ButtonStyle.Green, new Vector2(200, 68), null, 30)
@@ -314,8 +314,8 @@ public partial class HeroesRoom : RoomPanel {
             var cap = Cap(attr);
             // Fractions are clamped to at least 0.05 so a weak stat still shows a sliver, and to
             // at most 1 in case a value goes over the cap.
-            var before = System.Math.Clamp(HeroTraining.Value(hero, attr, 0) / cap, 0.05f, 1f);
-            var now = System.Math.Clamp(HeroTraining.Value(hero, attr, rank) / cap, 0.05f, 1f);
+            var before = Math.Clamp(HeroTraining.Value(hero, attr, 0) / cap, 0.05f, 1f);
+            var now = Math.Clamp(HeroTraining.Value(hero, attr, rank) / cap, 0.05f, 1f);
             row.TooltipText = TrainingHint(hero, attr);
             var bar = new HealthBarUi {
                 CustomMinimumSize = new Vector2(110, 14),

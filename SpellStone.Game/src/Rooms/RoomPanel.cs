@@ -8,7 +8,7 @@ namespace SpellStone.Game.Rooms;
 /// <summary>Room 公共殼：半透明蒙層 + 羊皮紙大板 + 標題列 + 關閉鈕。</summary>
 public partial class RoomPanel : Control
 {
-	public event System.Action? Closed;
+	public event Action? Closed;
 
 	protected App App => App.I;
 	protected Profile Profile => App.Profile;

@@ -35,7 +35,7 @@ public partial class AchievementCrest : Control
 		DrawCircle(Vector2.Zero,108,new Color(gold,.07f));DrawArc(Vector2.Zero,100,0,Mathf.Tau,96,new Color(gold,.30f),1.5f,true);
 		for(int side=-1;side<=1;side+=2)
 		{
-			var points=new System.Collections.Generic.List<Vector2>();
+			var points=new List<Vector2>();
 			// Ten leaves per side from 34° to 151° at radius 89, forming a wreath that mirrors by
 			// side; alternate leaves are darkened for texture.
 			for(int i=0;i<10;i++)

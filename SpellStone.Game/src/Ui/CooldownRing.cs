@@ -41,7 +41,7 @@ public partial class CooldownRing : Control
 		var c = Size / 2;
 		// Four units of inset keep the slice inside the button edge.
 		float r = Mathf.Min(Size.X, Size.Y) / 2 - 4;
-		var pts = new System.Collections.Generic.List<Vector2> { c };
+		var pts = new List<Vector2> { c };
 		const int N = 40;
 		// Starts at twelve o'clock and sweeps clockwise, since Godot's y axis points down; 41 rim
 		// points plus the centre form the fan.

@@ -83,7 +83,7 @@ public static partial class SettingsPanel
 			Row(toggles, null, "Fullscreen", Toggle(() => s.Fullscreen, v => { s.Fullscreen = v; App.I.ApplyDisplay(); }));
 			Row(toggles, null, "VSync", Toggle(() => s.VSync, v => { s.VSync = v; App.I.ApplyDisplay(); }));
 		}
-		var extras = new System.Collections.Generic.List<Button>();
+		var extras = new List<Button>();
 		extras.Add(UiKit.Button("Credits", ButtonStyle.Stone, new Vector2(220, 68), () => OpenCredits(parent)));
 		extras.AddRange(extra);
 		if (App.I.Store.IsIos)
@@ -102,7 +102,7 @@ public static partial class SettingsPanel
 
 	/// <summary>Music or SFX icon: a toggle button that swaps to the *_off art when muted.
 	/// Returns the button and a refresh action.</summary>
-	private static (Button box, System.Action refresh) SoundIcon(string icon, string label, System.Func<bool> on)
+	private static (Button box, Action refresh) SoundIcon(string icon, string label, Func<bool> on)
 	{
 		var box = new Button
 		{
@@ -166,7 +166,7 @@ public static partial class SettingsPanel
 		grid.AddChild(control);
 	}
 
-	private static HSlider Slider(float value, bool on, System.Action<float> changed, System.Action released = null)
+	private static HSlider Slider(float value, bool on, Action<float> changed, Action released = null)
 	{
 		var s = new HSlider
 		{
@@ -210,7 +210,7 @@ public static partial class SettingsPanel
 		return knob = ImageTexture.CreateFromImage(image);
 	}
 
-	private static Button Toggle(System.Func<bool> get, System.Action<bool> set)
+	private static Button Toggle(Func<bool> get, Action<bool> set)
 	{
 		// Declared before assignment so the press callback can refer back to its own button.
 		Button b = null;
