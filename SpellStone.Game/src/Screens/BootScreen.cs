@@ -10,7 +10,6 @@ namespace SpellStone.Game.Screens;
 
 /// <summary>First scene of the game. Painted loading screen while the art library preloads, then
 /// straight to the Home Village.</summary>
-[Godot.ScriptPath("res://src/Screens/BootScreen.cs")]
 public partial class BootScreen : Control
 {
 	private ProgressBar bar;

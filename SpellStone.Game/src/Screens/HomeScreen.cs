@@ -9,7 +9,6 @@ namespace SpellStone.Game.Screens;
 /// <summary>The home screen, where Boot lands: the title, Play to pick one of the three save slots
 /// (continue it, start a new game on an empty one, or delete it), settings, the full-game panel on
 /// iOS and quit on desktop.</summary>
-[Godot.ScriptPath("res://src/Screens/HomeScreen.cs")]
 public partial class HomeScreen : Control, IBackHandler
 {
 	public override void _Ready()
